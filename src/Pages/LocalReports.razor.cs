@@ -299,7 +299,7 @@ public class LocalReports : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         await PermService.LoadAsync();
-        if (!PermService.HasModule(PermissionModule.LocalReports))
+        if (!PermService.HasModule(AppModule.LocalReports))
         {
             // Users without the module are sent away, and return skips the report load so no data
             // is queried for them.

@@ -1,0 +1,7 @@
+namespace CallCenter.Shared.DTOs;
+
+public class ChangePasswordRequest
+{
+    public string CurrentPassword { get; set; } = string.Empty;
+    public string NewPassword { get; set; } = string.Empty;
+}

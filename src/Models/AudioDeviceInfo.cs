@@ -1,0 +1,7 @@
+namespace CallCenter.Windows.Models;
+
+public class AudioDeviceInfo
+{
+    public int DeviceIndex { get; set; }
+    public string DeviceName { get; set; } = string.Empty;
+}

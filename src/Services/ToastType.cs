@@ -1,0 +1,9 @@
+namespace CallCenter.Windows.Services;
+
+public enum ToastType
+{
+    Success,
+    Error,
+    Warning,
+    Info
+}
