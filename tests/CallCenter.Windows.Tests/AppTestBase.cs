@@ -1,0 +1,62 @@
+using Bunit;
+using CallCenter.Server;
+using CallCenter.Windows.Services;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CallCenter.Windows.Tests;
+
+/// <summary>
+/// Each test gets a fresh stand-in server on a loopback port, its own local app data folder, and
+/// the app's own service registration pointed at that server.
+/// </summary>
+public abstract class AppTestBase : BunitContext, IAsyncLifetime
+{
+    protected WebApplication Server { get; private set; } = null!;
+    protected StubState State => Server.Services.GetRequiredService<StubState>();
+    protected string ApiUrl { get; private set; } = "";
+    protected string DataHome { get; } = Directory.CreateTempSubdirectory("callcenter-test-").FullName;
+
+    /// <summary>Extra settings a test class needs, on top of the API address.</summary>
+    protected virtual Dictionary<string, string?> Settings => new();
+
+    public virtual async Task InitializeAsync()
+    {
+        // LocalApplicationData follows XDG_DATA_HOME here, so storage and databases stay per test.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Server = StubServerHost.Create(["--urls", "http://127.0.0.1:0", "--Sip:Port", "0"]);
+        await Server.StartAsync();
+        ApiUrl = Server.Urls.First() + "/";
+
+        var settings = new Dictionary<string, string?>
+        {
+            ["Api:BaseUrl"] = ApiUrl,
+            ["Encryption:Key"] = "test-encryption-key",
+            ["ConnectionStrings:LocalDb"] = $"Data Source={Path.Combine(DataHome, "local.db")}"
+        };
+        foreach (var (key, value) in Settings) settings[key] = value;
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
+
+        Services.AddSingleton<IConfiguration>(configuration);
+        Services.AddCallCenterServices(configuration);
+        JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    async Task IAsyncLifetime.DisposeAsync()
+    {
+        await DisposeAsync();
+        await Server.StopAsync();
+        await Server.DisposeAsync();
+        try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { }
+    }
+
+    /// <summary>Signs in through the app's own auth service, as the login page does.</summary>
+    protected async Task SignInAsync(string userName, string password)
+    {
+        var result = await Services.GetRequiredService<WindowsAuthService>()
+            .LoginAsync(new Shared.DTOs.LoginRequest { UserName = userName, Password = password });
+        Assert.True(result.Success, result.ErrorMessage);
+    }
+}
