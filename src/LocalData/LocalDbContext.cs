@@ -1,5 +1,6 @@
 using CallCenter.Windows.LocalData.Entities;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace CallCenter.Windows.LocalData;
 
@@ -10,6 +11,14 @@ public class LocalDbContext : DbContext
 
     public DbSet<LocalCallRecord> CallRecords => Set<LocalCallRecord>();
     public DbSet<LocalSipAccount> SipAccounts => Set<LocalSipAccount>();
+
+    /// <summary>Every time is kept in UTC; SQLite gives it back without a kind, so it is marked UTC on read.</summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<DateTime>().HaveConversion<UtcConverter>();
+    }
+
+    private class UtcConverter() : ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

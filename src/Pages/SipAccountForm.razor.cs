@@ -205,6 +205,7 @@ public class SipAccountForm : ComponentBase
             Name = sip.Name,
             Server = sip.Server,
             Port = sip.Port,
+            Domain = sip.Domain,
             Transport = sip.Transport ?? "UDP",
             WsUri = sip.WsUri,
             UseSrtp = sip.UseSrtp,

@@ -1,8 +1,87 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using CallCenter.Shared.DTOs;
+using CallCenter.Windows.LocalData;
+using CallCenter.Windows.LocalData.Entities;
+
 namespace CallCenter.Windows.Services;
 
-/// <summary>Uploads finished call recordings to the targets the server names (issue 6).</summary>
+/// <summary>
+/// Uploads finished call recordings to the targets the server names, and remembers per target what
+/// went through. A recording waits until its call has a server id.
+/// </summary>
 public class RecordingUploadService
 {
-    /// <summary>No recording is kept before issue 6, so none waits for an upload.</summary>
-    public Task<bool> HasAnyPendingRequiredUploadsAsync() => Task.FromResult(false);
+    private readonly HttpClient _http;
+    private readonly ILocalRepository _repository;
+    private RecordingUploadTargetsDto? _targets;
+
+    public RecordingUploadService(HttpClient http, ILocalRepository repository)
+    {
+        _http = http;
+        _repository = repository;
+    }
+
+    /// <summary>
+    /// True while a recording waits for a target that is on. Off line the targets last read are used;
+    /// with none read yet it throws, and MainLayout keeps the session.
+    /// </summary>
+    public async Task<bool> HasAnyPendingRequiredUploadsAsync()
+    {
+        var targets = await GetTargetsAsync(CancellationToken.None);
+        return (await GetWaitingAsync(targets)).Count > 0;
+    }
+
+    /// <summary>Tries each waiting recording once per target; failures stay pending.</summary>
+    public async Task UploadPendingAsync(CancellationToken cancellationToken)
+    {
+        var targets = await GetTargetsAsync(cancellationToken);
+        foreach (var record in await GetWaitingAsync(targets))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (record.BackendCallId is null) continue;
+
+            if (targets.UploadToPlatform && !record.RecordingUploadedToPlatform
+                && await TryUploadAsync($"api/calls/{record.BackendCallId}/recording", record.RecordingPath!, cancellationToken))
+                await _repository.UpdateCallRecordAsync(record.Uid, r => r.RecordingUploadedToPlatform = true);
+
+            if (targets.UploadToCustomerStorage && !record.RecordingUploadedToCustomerStorage && targets.CustomerStorageUrl is { } storageUrl
+                && await TryUploadAsync(storageUrl, record.RecordingPath!, cancellationToken))
+                await _repository.UpdateCallRecordAsync(record.Uid, r => r.RecordingUploadedToCustomerStorage = true);
+        }
+    }
+
+    /// <summary>A recording whose file is gone cannot be sent, so it does not wait.</summary>
+    private async Task<List<LocalCallRecord>> GetWaitingAsync(RecordingUploadTargetsDto targets) =>
+        (await _repository.GetRecordingsAwaitingUploadAsync(targets.UploadToPlatform, targets.UploadToCustomerStorage))
+            .Where(r => File.Exists(r.RecordingPath)).ToList();
+
+    private async Task<RecordingUploadTargetsDto> GetTargetsAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            _targets = await _http.GetFromJsonAsync<RecordingUploadTargetsDto>("api/recordings/upload-targets", cancellationToken);
+        }
+        catch (HttpRequestException) when (_targets is not null)
+        {
+        }
+        return _targets ?? throw new InvalidOperationException("Kayit hedefleri okunamadi.");
+    }
+
+    private async Task<bool> TryUploadAsync(string url, string path, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await using var file = File.OpenRead(path);
+            using var content = new MultipartFormDataContent();
+            var part = new StreamContent(file);
+            part.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            content.Add(part, "file", Path.GetFileName(path));
+            return (await _http.PostAsync(url, content, cancellationToken)).IsSuccessStatusCode;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return false;
+        }
+    }
 }

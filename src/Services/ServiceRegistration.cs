@@ -36,6 +36,7 @@ public static class ServiceRegistration
         services.AddSingleton<CallSyncService>();
         services.AddSingleton<RecordingUploadService>();
         services.AddSingleton<BackgroundSyncService>();
+        services.AddHostedService(sp => sp.GetRequiredService<BackgroundSyncService>());
         services.AddSingleton<LocalReportService>();
         services.AddSingleton<CrmContactService>();
         services.AddSingleton<UpdateService>();

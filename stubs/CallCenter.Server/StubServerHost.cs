@@ -20,6 +20,8 @@ public static class StubServerHost
         app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
         app.MapAuthEndpoints();
         app.MapControlEndpoints();
+        app.MapCallSyncEndpoints();
+        app.MapSipAccountAdminEndpoints();
         return app;
     }
 }

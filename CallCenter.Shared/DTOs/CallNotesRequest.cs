@@ -1,0 +1,6 @@
+namespace CallCenter.Shared.DTOs;
+
+public class CallNotesRequest
+{
+    public string? Notes { get; set; }
+}

@@ -1,0 +1,229 @@
+using Bunit;
+using CallCenter.Shared.Enums;
+using CallCenter.Windows.LocalData;
+using CallCenter.Windows.LocalData.Entities;
+using CallCenter.Windows.Pages;
+using CallCenter.Windows.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CallCenter.Windows.Tests;
+
+public class CallRecordTests : AppTestBase
+{
+    private CallSyncService Calls => Services.GetRequiredService<CallSyncService>();
+    private BackgroundSyncService Sync => Services.GetRequiredService<BackgroundSyncService>();
+    private RecordingUploadService Recordings => Services.GetRequiredService<RecordingUploadService>();
+    private ILocalRepository Repository => Services.GetRequiredService<ILocalRepository>();
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        await SignInAsync("operator", "Operator1!");
+        // As MainLayout does once signed in, before any page needs them off line.
+        await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
+    }
+
+    private async Task<CallStartResult> MakeCallAsync(string number, string? recordingPath = null)
+    {
+        var call = await Calls.StartCallAsync("1001", number);
+        await Calls.AnswerCallAsync(call.Uid, call.BackendCallId);
+        await Calls.EndCallAsync(call.Uid, call.BackendCallId, recordingPath);
+        return call;
+    }
+
+    private StubCallView ServerCall(int id) { lock (State.Lock) { var c = State.Calls.Single(c => c.Id == id); return new(c.StatusId, c.DurationSeconds, c.Notes); } }
+
+    private record StubCallView(int StatusId, int DurationSeconds, string? Notes);
+
+    [Fact]
+    public async Task Answered_call_is_reported_with_its_duration_and_synced_and_a_busy_one_as_missed()
+    {
+        var call = await Calls.StartCallAsync("1001", "05321112233");
+        await Calls.AnswerCallAsync(call.Uid, call.BackendCallId);
+        await Task.Delay(1100);
+        await Calls.EndCallAsync(call.Uid, call.BackendCallId, null);
+        var busy = await Calls.StartCallAsync("1001", "05559998877");
+        await Calls.MissCallAsync(busy.Uid, busy.BackendCallId);
+
+        var page = Render<LocalReports>();
+
+        page.WaitForAssertion(() =>
+        {
+            var rows = page.FindAll("tbody tr");
+            Assert.Equal(2, rows.Count);
+            Assert.Contains("Cevapsiz", rows[0].TextContent);
+            Assert.Contains("Tamamlandi", rows[1].TextContent);
+            Assert.Contains("00:01", rows[1].TextContent);
+            Assert.Contains("Ayse Yilmaz", rows[1].TextContent);
+            Assert.Equal(2, page.FindAll("tbody .bi-cloud-check-fill").Count);
+        });
+        Assert.Equal(new StubCallView(CallStatuses.Completed.Id, 1, null), ServerCall(call.BackendCallId!.Value));
+        Assert.Equal(CallStatuses.Missed.Id, ServerCall(busy.BackendCallId!.Value).StatusId);
+    }
+
+    [Fact]
+    public async Task Call_made_offline_stays_unsynced_until_the_background_sync_sends_it()
+    {
+        State.Offline = true;
+        var call = await MakeCallAsync("05321112233");
+        Assert.Null(call.BackendCallId);
+
+        var page = Render<LocalReports>();
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody .bi-cloud-slash-fill")));
+
+        State.Offline = false;
+        await Sync.FlushOnceAsync(CancellationToken.None);
+
+        page.Find("button.btn-primary").Click();
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody .bi-cloud-check-fill")));
+        lock (State.Lock)
+            Assert.Contains(State.Calls, c => c.CalleeNumber == "05321112233" && c.StatusId == CallStatuses.Completed.Id);
+    }
+
+    [Fact]
+    public async Task Notes_are_kept_locally_and_sent_on_save_which_fails_loudly_offline()
+    {
+        var call = await Calls.StartCallAsync("1001", "05321112233");
+        await Calls.AnswerCallAsync(call.Uid, call.BackendCallId);
+
+        await Calls.SaveNotesLocalAsync(call.Uid, "Fatura sorusu");
+        Assert.Equal("Fatura sorusu", Assert.Single(await Repository.GetUnsyncedCallRecordsAsync()).Notes);
+        Assert.Null(ServerCall(call.BackendCallId!.Value).Notes);
+
+        await Calls.SaveNotesToServerAsync(call.Uid, call.BackendCallId, "Fatura sorusu");
+        Assert.Equal("Fatura sorusu", ServerCall(call.BackendCallId.Value).Notes);
+        Assert.Empty(await Repository.GetUnsyncedCallRecordsAsync());
+
+        State.Offline = true;
+        await Assert.ThrowsAsync<HttpRequestException>(() => Calls.SaveNotesToServerAsync(call.Uid, call.BackendCallId, "Geri aranacak"));
+        Assert.Single(await Repository.GetUnsyncedCallRecordsAsync());
+    }
+
+    [Fact]
+    public async Task Sync_sends_only_what_the_server_has_not_taken()
+    {
+        var synced = await MakeCallAsync("05321112233");
+        State.Offline = true;
+        await MakeCallAsync("05334445566");
+        State.Offline = false;
+        lock (State.Lock) State.Calls.Single(c => c.Id == synced.BackendCallId).Notes = "sunucuda";
+
+        await Sync.FlushOnceAsync(CancellationToken.None);
+        await Sync.FlushOnceAsync(CancellationToken.None);
+
+        lock (State.Lock)
+        {
+            Assert.Single(State.Calls, c => c.CalleeNumber == "05334445566");
+            Assert.Equal("sunucuda", State.Calls.Single(c => c.Id == synced.BackendCallId).Notes);
+        }
+        Assert.Empty(await Repository.GetUnsyncedCallRecordsAsync());
+    }
+
+    private string WriteRecording(string name)
+    {
+        var path = Path.Combine(DataHome, name);
+        File.WriteAllBytes(path, [1, 2, 3, 4]);
+        return path;
+    }
+
+    [Fact]
+    public async Task Recording_waits_for_the_platform_upload_and_is_stored_there_once_the_server_is_back()
+    {
+        var call = await MakeCallAsync("05321112233", WriteRecording("kayit.enc"));
+        Assert.True(await Recordings.HasAnyPendingRequiredUploadsAsync());
+
+        State.Offline = true;
+        await Sync.FlushOnceAsync(CancellationToken.None);
+        Assert.True(await Recordings.HasAnyPendingRequiredUploadsAsync());
+
+        State.Offline = false;
+        await Sync.FlushOnceAsync(CancellationToken.None);
+        Assert.False(await Recordings.HasAnyPendingRequiredUploadsAsync());
+        var stored = Path.Combine(DataHome, "stub-data", "recordings", "1", $"{call.BackendCallId}-kayit.enc");
+        Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(stored));
+    }
+
+    [Fact]
+    public async Task Pending_check_counts_only_targets_that_are_on_and_recordings_that_exist()
+    {
+        lock (State.Lock)
+        {
+            State.RecordingTargets[0].UploadToPlatform = false;
+            State.RecordingTargets[0].UploadToCustomerStorage = true;
+        }
+        await MakeCallAsync("05321112233", WriteRecording("musteri.enc"));
+        await MakeCallAsync("05334445566", Path.Combine(DataHome, "silinmis.enc"));
+        Assert.True(await Recordings.HasAnyPendingRequiredUploadsAsync());
+
+        await Sync.FlushOnceAsync(CancellationToken.None);
+        Assert.False(await Recordings.HasAnyPendingRequiredUploadsAsync());
+        Assert.True(File.Exists(Path.Combine(DataHome, "stub-data", "storage", "demo-cagri-merkezi", "musteri.enc")));
+
+        lock (State.Lock) State.RecordingTargets[0].UploadToCustomerStorage = false;
+        await MakeCallAsync("05334445566", WriteRecording("yerel.enc"));
+        Assert.False(await Recordings.HasAnyPendingRequiredUploadsAsync());
+    }
+
+    [Fact]
+    public void Dialer_warns_when_no_storage_target_is_on()
+    {
+        lock (State.Lock) State.RecordingTargets[0].UploadToPlatform = false;
+
+        var page = Render<Dialer>();
+
+        page.WaitForAssertion(() => Assert.Contains("Depolama ayari yapilmamis", page.Markup));
+    }
+
+    [Fact]
+    public async Task Local_report_shows_the_chosen_range_with_quick_ranges_and_paging()
+    {
+        var now = DateTime.UtcNow;
+        for (var i = 0; i < 25; i++)
+            await Repository.AddCallRecordAsync(new LocalCallRecord { Uid = Guid.NewGuid(), StartedAt = now.AddMinutes(-i), Status = "Completed" });
+        await Repository.AddCallRecordAsync(new LocalCallRecord { Uid = Guid.NewGuid(), StartedAt = now.AddDays(-20), Status = "Missed" });
+
+        var page = Render<LocalReports>();
+        page.WaitForAssertion(() => Assert.Equal(25, page.FindAll("tbody tr").Count));
+
+        page.FindAll(".btn-group button")[2].Click();
+        page.WaitForAssertion(() => Assert.Contains("26", page.Find(".fs-3").TextContent));
+        page.Find(".card-footer button:last-child").Click();
+        page.WaitForAssertion(() => Assert.Contains("Cevapsiz", Assert.Single(page.FindAll("tbody tr")).TextContent));
+
+        page.FindAll(".btn-group button")[0].Click();
+        page.WaitForAssertion(() => Assert.Contains("25", page.Find(".fs-3").TextContent));
+    }
+
+    [Fact]
+    public async Task Report_range_includes_both_end_days_whole_and_nothing_outside()
+    {
+        var from = new DateTime(2026, 3, 10, 0, 0, 0, DateTimeKind.Local);
+        var toEnd = new DateTime(2026, 3, 12, 23, 59, 59, DateTimeKind.Local);
+        foreach (var startedAt in new[] { from.AddSeconds(-1), from, toEnd, toEnd.AddSeconds(1) })
+            await Repository.AddCallRecordAsync(new LocalCallRecord { Uid = Guid.NewGuid(), StartedAt = startedAt.ToUniversalTime() });
+
+        var reports = Services.GetRequiredService<LocalReportService>();
+
+        Assert.Equal(2, (await reports.GetCallStatsAsync(from, toEnd)).TotalCalls);
+        Assert.Equal([toEnd, from], (await reports.GetCallRecordsAsync(from, toEnd, 1, 25)).Select(r => r.StartedAt.ToLocalTime()));
+    }
+}
+
+public class LocalReportsWithoutDatabaseTests : AppTestBase
+{
+    protected override Dictionary<string, string?> Settings => new() { ["ConnectionStrings:LocalDb"] = null };
+
+    [Fact]
+    public async Task Page_warns_without_a_local_database_and_sends_users_without_the_module_away()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var page = Render<LocalReports>();
+        page.WaitForAssertion(() => Assert.Contains("Lokal veritabani yapilandirilmamis", page.Markup));
+
+        lock (State.Lock) State.Users.Single(u => u.UserName == "lider").ModuleIds.Remove((int)AppModule.LocalReports);
+        await SignInAsync("lider", "Lider123!");
+        var other = Render<LocalReports>();
+        var nav = Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        other.WaitForAssertion(() => Assert.EndsWith("/dashboard", nav.Uri));
+    }
+}
