@@ -43,6 +43,8 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
         Services.AddSingleton<IConfiguration>(configuration);
         Services.AddCallCenterServices(configuration);
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // The machine is shared: a first render that builds the EF model can take seconds.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
     }
 
     async Task IAsyncLifetime.DisposeAsync()

@@ -1,0 +1,170 @@
+using AngleSharp.Dom;
+using Bunit;
+using CallCenter.Server;
+using CallCenter.Windows.LocalData;
+using CallCenter.Windows.Pages;
+using CallCenter.Windows.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CallCenter.Windows.Tests;
+
+public class SipAccountTests : AppTestBase
+{
+    private readonly List<string> _toasts = new();
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        await SignInAsync("admin", "Admin123!");
+        Services.GetRequiredService<ToastService>().OnShow += t => _toasts.Add(t.Message);
+    }
+
+    private static IElement Button(IRenderedComponent<SipAccounts> page, string text) =>
+        page.FindAll("button").First(b => b.TextContent.Contains(text));
+
+    private static IElement Row(IRenderedComponent<SipAccounts> page, string name) =>
+        page.FindAll("tbody tr").Single(r => r.TextContent.Contains(name));
+
+    private IRenderedComponent<SipAccounts> RenderList()
+    {
+        var page = Render<SipAccounts>();
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody tr").Count));
+        return page;
+    }
+
+    private StubSipAccount? Gateway(string name) { lock (State.Lock) return State.SipAccounts.SingleOrDefault(a => a.Name == name); }
+
+    private void OpenEdit(IRenderedComponent<SipAccounts> page, string name)
+    {
+        Row(page, name).QuerySelector("button[title=Duzenle]")!.Click();
+        page.WaitForAssertion(() => Assert.Contains("Kanal 1", page.Find(".modal-body").TextContent));
+    }
+
+    [Fact]
+    public void List_shows_gateways_with_line_counts_and_Yenile_reloads()
+    {
+        var page = RenderList();
+        Assert.Contains("3 / 3", Row(page, "GoIP Merkez").TextContent);
+        Assert.Contains("2 / 2", Row(page, "GoIP Yedek").TextContent);
+
+        lock (State.Lock) State.SipAccounts.Add(new StubSipAccount { Id = 9, CustomerId = 1, Name = "Sube", Server = "127.0.0.1" });
+        Button(page, "Yenile").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("0 / 0", Row(page, "Sube").TextContent));
+    }
+
+    [Fact]
+    public void New_gateway_needs_name_and_server_keeps_codec_order_and_its_lines()
+    {
+        var page = RenderList();
+        Button(page, "Yeni Gateway").Click();
+        page.Find("form").Submit();
+        Assert.Equal("Gateway adi zorunludur.", page.Find(".alert-danger").TextContent);
+        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("Sube Gateway");
+        page.Find("form").Submit();
+        Assert.Equal("Sunucu adresi zorunludur.", page.Find(".alert-danger").TextContent);
+
+        page.Find("input[placeholder='sip.example.com']").Change("127.0.0.1");
+        page.Find("#codecPcma").Change(true);
+        page.Find("#codecOpus").Change(true);
+        Button(page, "Hat Ekle").Click();
+        page.FindAll(".modal-body .border.rounded.p-2 input")[1].Change("3001");
+        page.FindAll(".modal-body .border.rounded.p-2 input")[2].Change("sip3001");
+        page.Find("form").Submit();
+
+        page.WaitForAssertion(() => Assert.Contains("1 / 1", Row(page, "Sube Gateway").TextContent));
+        Assert.Equal("[\"pcma\",\"opus\"]", Gateway("Sube Gateway")!.PreferredCodecs);
+        lock (State.Lock) Assert.Single(State.SipLines, l => l.SipAccountId == Gateway("Sube Gateway")!.Id && l.Username == "3001");
+    }
+
+    [Fact]
+    public void Edit_loads_fields_and_lines_adds_and_deletes_a_line_and_saves()
+    {
+        var page = RenderList();
+        OpenEdit(page, "GoIP Merkez");
+        Assert.Equal("GoIP Merkez", page.Find("input[placeholder='Ornek: Ofis Gateway']").GetAttribute("value"));
+        Assert.True(page.Find("#codecPcmu").HasAttribute("checked"));
+
+        Button(page, "Hat Ekle").Click();
+        page.FindAll(".border-primary input")[0].Change("7");
+        page.FindAll(".border-primary button")[0].Click();
+        Assert.Equal("Hat kullanici adi zorunludur.", page.Find(".alert-danger").TextContent);
+        page.FindAll(".border-primary input")[1].Change("1007");
+        page.FindAll(".border-primary input")[2].Change("sip1007");
+        page.FindAll(".border-primary button")[0].Click();
+        page.WaitForAssertion(() => Assert.Contains("Kanal 7 — 1007", page.Find(".modal-body").TextContent));
+
+        page.FindAll(".modal-body .btn-outline-danger")[0].Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Kanal 1 — 1001", page.Find(".modal-body").TextContent));
+
+        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("GoIP Merkez 2");
+        page.Find("form").Submit();
+        page.WaitForAssertion(() => Assert.Contains("3 / 3", Row(page, "GoIP Merkez 2").TextContent));
+        Assert.Equal("127.0.0.1", Gateway("GoIP Merkez 2")!.Domain);
+    }
+
+    [Fact]
+    public void Gateway_is_deleted_from_the_form_and_the_list_but_not_while_a_line_serves_a_signed_in_agent()
+    {
+        StubUser agent;
+        lock (State.Lock)
+        {
+            agent = State.Users.Single(u => u.UserName == "operator");
+            State.SipLines.Single(l => l.Id == 4).AssignedUserId = agent.Id;
+        }
+        State.IssueToken(agent);
+        var page = RenderList();
+
+        Row(page, "GoIP Yedek").QuerySelector("button[title=Sil]")!.Click();
+        page.WaitForAssertion(() => Assert.Contains("Silme islemi basarisiz.", _toasts));
+        Assert.NotNull(Gateway("GoIP Yedek"));
+
+        OpenEdit(page, "GoIP Merkez");
+        Button(page, "Sil").Click();
+        Button(page, "Evet, Sil").Click();
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody tr")));
+        Assert.Null(Gateway("GoIP Merkez"));
+
+        State.RevokeTokensOf(agent.Id);
+        Row(page, "GoIP Yedek").QuerySelector("button[title=Sil]")!.Click();
+        page.WaitForAssertion(() => Assert.Contains("SIP gateway bulunamadi", page.Markup));
+        lock (State.Lock) Assert.Empty(State.SipLines);
+    }
+
+    [Fact]
+    public async Task Gateway_saved_offline_is_queued_and_reaches_the_server_once_it_is_back()
+    {
+        var page = RenderList();
+        Button(page, "Yeni Gateway").Click();
+        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("Sube Gateway");
+        page.Find("input[placeholder='sip.example.com']").Change("127.0.0.1");
+        State.Offline = true;
+        page.Find("form").Submit();
+        page.WaitForAssertion(() => Assert.Contains("Gateway eklendi (cevrimdisi kuyruga eklendi).", _toasts));
+
+        State.Offline = false;
+        await Services.GetRequiredService<BackgroundSyncService>().FlushOnceAsync(CancellationToken.None);
+
+        Assert.NotNull(Gateway("Sube Gateway"));
+    }
+
+    [Fact]
+    public async Task Buffered_edit_updates_the_gateway_it_came_from_and_is_sent_once()
+    {
+        var page = RenderList();
+        OpenEdit(page, "GoIP Yedek");
+        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("GoIP Yedek 2");
+        State.Offline = true;
+        page.Find("form").Submit();
+        page.WaitForAssertion(() => Assert.Contains("Gateway guncellendi (cevrimdisi kuyruga eklendi).", _toasts));
+        State.Offline = false;
+        var sync = Services.GetRequiredService<BackgroundSyncService>();
+
+        await sync.FlushOnceAsync(CancellationToken.None);
+        lock (State.Lock) State.SipAccounts.Single(a => a.Id == 2).Name = "Sunucuda degisti";
+        await sync.FlushOnceAsync(CancellationToken.None);
+
+        lock (State.Lock) Assert.Equal(["GoIP Merkez", "Sunucuda degisti"], State.SipAccounts.Select(a => a.Name));
+        Assert.Empty(await Services.GetRequiredService<ILocalRepository>().GetUnsyncedSipAccountsAsync());
+    }
+}
