@@ -23,19 +23,16 @@ public class RecordingUploadService
     }
 
     /// <summary>
-    /// True while a recording waits for a target that is on. Off line the targets last read are used;
-    /// with none read yet it throws, and MainLayout keeps the session.
+    /// True while a recording waits for a target that is on. The server's targets are read each
+    /// time; off line the last ones read count, and before any was read every target counts as on.
     /// </summary>
-    public async Task<bool> HasAnyPendingRequiredUploadsAsync()
-    {
-        var targets = await GetTargetsAsync(CancellationToken.None);
-        return (await GetWaitingAsync(targets)).Count > 0;
-    }
+    public async Task<bool> HasAnyPendingRequiredUploadsAsync() =>
+        (await GetWaitingAsync(await GetTargetsAsync(CancellationToken.None))).Count > 0;
 
     /// <summary>Tries each waiting recording once per target; failures stay pending.</summary>
     public async Task UploadPendingAsync(CancellationToken cancellationToken)
     {
-        var targets = await GetTargetsAsync(cancellationToken);
+        if (await GetTargetsAsync(cancellationToken) is not { } targets) return;
         foreach (var record in await GetWaitingAsync(targets))
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -52,20 +49,21 @@ public class RecordingUploadService
     }
 
     /// <summary>A recording whose file is gone cannot be sent, so it does not wait.</summary>
-    private async Task<List<LocalCallRecord>> GetWaitingAsync(RecordingUploadTargetsDto targets) =>
-        (await _repository.GetRecordingsAwaitingUploadAsync(targets.UploadToPlatform, targets.UploadToCustomerStorage))
+    private async Task<List<LocalCallRecord>> GetWaitingAsync(RecordingUploadTargetsDto? targets) =>
+        (await _repository.GetRecordingsAwaitingUploadAsync(targets?.UploadToPlatform ?? true, targets?.UploadToCustomerStorage ?? true))
             .Where(r => File.Exists(r.RecordingPath)).ToList();
 
-    private async Task<RecordingUploadTargetsDto> GetTargetsAsync(CancellationToken cancellationToken)
+    /// <summary>The server's targets, or the last ones read (null before any) when it cannot be reached.</summary>
+    private async Task<RecordingUploadTargetsDto?> GetTargetsAsync(CancellationToken cancellationToken)
     {
         try
         {
             _targets = await _http.GetFromJsonAsync<RecordingUploadTargetsDto>("api/recordings/upload-targets", cancellationToken);
         }
-        catch (HttpRequestException) when (_targets is not null)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
         }
-        return _targets ?? throw new InvalidOperationException("Kayit hedefleri okunamadi.");
+        return _targets;
     }
 
     private async Task<bool> TryUploadAsync(string url, string path, CancellationToken cancellationToken)
