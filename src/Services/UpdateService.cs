@@ -9,7 +9,7 @@ public class UpdateService
     public event Action<int>? DownloadProgressChanged;
     public event Action? DownloadCompleted;
 
-    public Task CheckForUpdateAsync() => throw new NotImplementedException("issue 11");
+    public Task CheckForUpdateAsync() => Task.FromException(new NotImplementedException("issue 11"));
     public Task<string?> DownloadUpdateAsync() => throw new NotImplementedException("issue 11");
     public void LaunchInstaller(string path) => throw new NotImplementedException("issue 11");
 }

@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Authorization;
 using CallCenter.Server;
 using CallCenter.Windows.Services;
 using Microsoft.Extensions.Configuration;
@@ -41,6 +42,8 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
 
         Services.AddSingleton<IConfiguration>(configuration);
         Services.AddCallCenterServices(configuration);
+        // bUnit puts a placeholder in front of the real authorization service; the app's own rules run here.
+        Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
 
@@ -50,6 +53,17 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
         await Server.StopAsync();
         await Server.DisposeAsync();
         try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { }
+    }
+
+    /// <summary>Polls until the condition holds, for effects that reach no render of the component under test.</summary>
+    protected static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
+            await Task.Delay(25);
+        }
     }
 
     /// <summary>Signs in through the app's own auth service, as the login page does.</summary>

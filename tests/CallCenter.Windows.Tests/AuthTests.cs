@@ -1,4 +1,6 @@
 using Bunit;
+using CallCenter.Server;
+using CallCenter.Windows.Layout;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Components;
@@ -10,14 +12,93 @@ public class AuthTests : AppTestBase
 {
     private NavigationManager Nav => Services.GetRequiredService<NavigationManager>();
 
+    private static void Submit<T>(IRenderedComponent<T> page, params (string Id, string Value)[] fields) where T : IComponent
+    {
+        foreach (var (id, value) in fields) page.Find("#" + id).Change(value);
+        page.Find("form").Submit();
+    }
+
     [Fact]
-    public void Login_page_signs_in_and_goes_to_the_dialer()
+    public async Task Login_page_warns_while_the_server_is_down_and_retry_clears_it()
+    {
+        await Server.StopAsync();
+        var page = Render<Login>();
+        page.WaitForAssertion(() => Assert.Contains("Sunucuya baglan", page.Find(".alert-warning").TextContent));
+
+        await using var restarted = StubServerHost.Create(["--urls", ApiUrl.TrimEnd('/'), "--Sip:Port", "0"]);
+        await restarted.StartAsync();
+        page.Find(".alert-warning button").Click();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".alert-warning")));
+        await restarted.StopAsync();
+    }
+
+    [Fact]
+    public void Login_signs_in_refuses_a_wrong_password_and_empty_fields()
     {
         var page = Render<Login>();
-        page.Find("#username").Change("operator");
-        page.Find("#password").Change("Operator1!");
-        page.Find("form").Submit();
+        Submit(page, ("username", ""), ("password", ""));
+        page.WaitForAssertion(() => Assert.Contains("zorunludur", page.Find(".alert-danger").TextContent));
 
+        Submit(page, ("username", "operator"), ("password", "yanlis"));
+        page.WaitForAssertion(() => Assert.Contains("hatali", page.Find(".alert-danger").TextContent));
+
+        Submit(page, ("username", "operator"), ("password", "Operator1!"));
         page.WaitForAssertion(() => Assert.EndsWith("/dashboard", Nav.Uri));
+    }
+
+    [Fact]
+    public async Task Must_change_password_user_is_sent_to_change_it_and_the_server_checks_the_new_one()
+    {
+        await SignInAsync("yeni", "Gecici1!");
+        var layout = Render<MainLayout>();
+        layout.WaitForAssertion(() => Assert.EndsWith("/change-password", Nav.Uri));
+
+        var page = Render<ChangePassword>();
+        Submit(page, ("currentPassword", "Gecici1!"), ("newPassword", "zayif"), ("confirmPassword", "zayif"));
+        page.WaitForAssertion(() => Assert.Contains("en az 8 karakter", page.Find(".alert-danger").TextContent));
+
+        Submit(page, ("newPassword", "Yeni-Sifre9"), ("confirmPassword", "Yeni-Sifre9"));
+        page.WaitForAssertion(() => Assert.EndsWith("/dashboard", Nav.Uri), TimeSpan.FromSeconds(5));
+        Assert.Equal("false", await Services.GetRequiredService<SecureStorage>().GetAsync("must_change_pw"));
+        Assert.Equal("Yeni-Sifre9", State.Users.Single(u => u.UserName == "yeni").Password);
+    }
+
+    [Fact]
+    public async Task Logout_revokes_the_token_on_the_server_and_returns_to_login()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var token = await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync();
+        var layout = Render<MainLayout>();
+
+        layout.Find(".btn-logout").Click();
+
+        layout.WaitForAssertion(() => Assert.EndsWith("/login", Nav.Uri));
+        Assert.Null(State.UserForToken(token));
+        Assert.Null(await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync());
+    }
+
+    [Fact]
+    public void Authorized_page_while_signed_out_goes_to_login()
+    {
+        Nav.NavigateTo("/dialer");
+        Render<BlazorApp>();
+        Assert.EndsWith("/login", Nav.Uri);
+    }
+
+    [Fact]
+    public async Task A_401_from_the_server_ends_the_session_with_a_warning()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var warnings = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += m => { if (m.Type == ToastType.Warning) warnings.Add(m.Message); };
+        var layout = Render<MainLayout>();
+        layout.WaitForAssertion(() => Assert.Contains("Ayse Yilmaz", layout.Markup));
+
+        State.RevokeTokensOf(1);
+        Assert.False(await Services.GetRequiredService<WindowsAuthService>().IsCurrentSessionActiveAsync());
+
+        await WaitUntilAsync(() => Nav.Uri.EndsWith("/login"));
+        Assert.Contains(warnings, w => w.Contains("Oturum"));
+        Assert.Null(await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync());
     }
 }
