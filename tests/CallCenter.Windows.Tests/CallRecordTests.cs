@@ -2,6 +2,7 @@ using Bunit;
 using CallCenter.Shared.Enums;
 using CallCenter.Windows.LocalData;
 using CallCenter.Windows.LocalData.Entities;
+using CallCenter.Windows.Layout;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -65,7 +66,7 @@ public class CallRecordTests : AppTestBase
     public async Task Call_made_offline_stays_unsynced_until_the_background_sync_sends_it()
     {
         State.Offline = true;
-        var call = await MakeCallAsync("05321112233");
+        var call = await MakeCallAsync("05551234567");
         Assert.Null(call.BackendCallId);
 
         var page = Render<LocalReports>();
@@ -77,7 +78,7 @@ public class CallRecordTests : AppTestBase
         page.Find("button.btn-primary").Click();
         page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody .bi-cloud-check-fill")));
         lock (State.Lock)
-            Assert.Contains(State.Calls, c => c.CalleeNumber == "05321112233" && c.StatusId == CallStatuses.Completed.Id);
+            Assert.Equal(CallStatuses.Completed.Id, State.Calls.Single(c => c.CalleeNumber == "05551234567").StatusId);
     }
 
     [Fact]
@@ -127,20 +128,25 @@ public class CallRecordTests : AppTestBase
     }
 
     [Fact]
-    public async Task Recording_waits_for_the_platform_upload_and_is_stored_there_once_the_server_is_back()
+    public async Task Recorded_call_blocks_logout_until_its_recording_reaches_the_platform()
     {
-        var call = await MakeCallAsync("05321112233", WriteRecording("kayit.enc"));
-        Assert.True(await Recordings.HasAnyPendingRequiredUploadsAsync());
-
+        var warnings = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += m => warnings.Add(m.Message);
+        var nav = Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
         State.Offline = true;
-        await Sync.FlushOnceAsync(CancellationToken.None);
-        Assert.True(await Recordings.HasAnyPendingRequiredUploadsAsync());
+        await MakeCallAsync("05551234567", WriteRecording("kayit.enc"));
+        var layout = Render<MainLayout>();
+        layout.WaitForAssertion(() => Assert.Contains("Ayse Yilmaz", layout.Markup));
+
+        layout.Find(".btn-logout").Click();
+        layout.WaitForAssertion(() => Assert.Contains("Bekleyen ses kaydi uploadlari var. Kayitlar kaybolmasin diye cikis yapilmadi.", warnings));
+        Assert.False(nav.Uri.EndsWith("/login"));
 
         State.Offline = false;
-        await Sync.FlushOnceAsync(CancellationToken.None);
-        Assert.False(await Recordings.HasAnyPendingRequiredUploadsAsync());
-        var stored = Path.Combine(DataHome, "stub-data", "recordings", "1", $"{call.BackendCallId}-kayit.enc");
-        Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(stored));
+        layout.Find(".btn-logout").Click();
+        layout.WaitForAssertion(() => Assert.EndsWith("/login", nav.Uri));
+        var id = Assert.Single(State.Calls, c => c.CalleeNumber == "05551234567").Id;
+        Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(Path.Combine(DataHome, "stub-data", "recordings", "1", $"{id}-kayit.enc")));
     }
 
     [Fact]

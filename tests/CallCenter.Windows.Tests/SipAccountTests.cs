@@ -34,10 +34,18 @@ public class SipAccountTests : AppTestBase
 
     private StubSipAccount? Gateway(string name) { lock (State.Lock) return State.SipAccounts.SingleOrDefault(a => a.Name == name); }
 
-    private void OpenEdit(IRenderedComponent<SipAccounts> page, string name)
+    /// <summary>Waits until the form shows the text and no line request is running, so no render is still due.</summary>
+    private static void WaitForLines(IRenderedComponent<SipAccounts> page, Func<string, bool> condition) =>
+        page.WaitForAssertion(() =>
+        {
+            Assert.True(condition(page.Find(".modal-body").TextContent));
+            Assert.Empty(page.FindAll(".modal-body button[disabled]"));
+        });
+
+    private static void OpenEdit(IRenderedComponent<SipAccounts> page, string name)
     {
         Row(page, name).QuerySelector("button[title=Duzenle]")!.Click();
-        page.WaitForAssertion(() => Assert.Contains("Kanal 1", page.Find(".modal-body").TextContent));
+        WaitForLines(page, text => text.Contains("Kanal 1"));
     }
 
     [Fact]
@@ -92,10 +100,10 @@ public class SipAccountTests : AppTestBase
         page.FindAll(".border-primary input")[1].Change("1007");
         page.FindAll(".border-primary input")[2].Change("sip1007");
         page.FindAll(".border-primary button")[0].Click();
-        page.WaitForAssertion(() => Assert.Contains("Kanal 7 — 1007", page.Find(".modal-body").TextContent));
+        WaitForLines(page, text => text.Contains("Kanal 7 — 1007"));
 
         page.FindAll(".modal-body .btn-outline-danger")[0].Click();
-        page.WaitForAssertion(() => Assert.DoesNotContain("Kanal 1 — 1001", page.Find(".modal-body").TextContent));
+        WaitForLines(page, text => !text.Contains("Kanal 1 — 1001"));
 
         page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("GoIP Merkez 2");
         page.Find("form").Submit();
