@@ -18,7 +18,7 @@ public class LocalRepository : ILocalRepository
     private static DbContextOptions<LocalDbContext> CreateDatabase(IConfiguration configuration)
     {
         var connection = new SqliteConnectionStringBuilder(configuration.GetConnectionString("LocalDb")
-            ?? throw new InvalidOperationException("ConnectionStrings:LocalDb is not set"));
+            ?? throw new InvalidOperationException("Lokal veritabani yapilandirilmamis (ConnectionStrings:LocalDb)."));
         if (!Path.IsPathRooted(connection.DataSource))
         {
             Directory.CreateDirectory(AppPaths.DataDirectory);

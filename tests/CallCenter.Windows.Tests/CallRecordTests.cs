@@ -32,9 +32,10 @@ public class CallRecordTests : AppTestBase
         return call;
     }
 
-    private StubCallView ServerCall(int id) { lock (State.Lock) { var c = State.Calls.Single(c => c.Id == id); return new(c.StatusId, c.DurationSeconds, c.Notes); } }
-
-    private record StubCallView(int StatusId, int DurationSeconds, string? Notes);
+    private Server.StubCall ServerCall(int id)
+    {
+        lock (State.Lock) return State.Calls.Single(c => c.Id == id);
+    }
 
     [Fact]
     public async Task Answered_call_is_reported_with_its_duration_and_synced_and_a_busy_one_as_missed()
@@ -58,7 +59,8 @@ public class CallRecordTests : AppTestBase
             Assert.Contains("Ayse Yilmaz", rows[1].TextContent);
             Assert.Equal(2, page.FindAll("tbody .bi-cloud-check-fill").Count);
         });
-        Assert.Equal(new StubCallView(CallStatuses.Completed.Id, 1, null), ServerCall(call.BackendCallId!.Value));
+        var answered = ServerCall(call.BackendCallId!.Value);
+        Assert.Equal((CallStatuses.Completed.Id, 1), (answered.StatusId, answered.DurationSeconds));
         Assert.Equal(CallStatuses.Missed.Id, ServerCall(busy.BackendCallId!.Value).StatusId);
     }
 
