@@ -3,6 +3,9 @@ using CallCenter.Server;
 using CallCenter.Windows.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -41,6 +44,8 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
 
         Services.AddSingleton<IConfiguration>(configuration);
         Services.AddCallCenterServices(configuration);
+        // The app's host provides this; UpdateService closes the app through it.
+        Services.AddSingleton<IHostApplicationLifetime>(new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance));
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
 

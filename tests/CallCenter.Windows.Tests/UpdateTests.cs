@@ -1,0 +1,77 @@
+using Bunit;
+using CallCenter.Windows.Layout;
+using CallCenter.Windows.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace CallCenter.Windows.Tests;
+
+public class UpdateTests : AppTestBase
+{
+    private async Task<IRenderedComponent<MainLayout>> RenderWithOfferAsync(string version, bool mandatory = false)
+    {
+        State.AppVersion = new() { LatestVersion = version, ReleaseNotes = "Hata duzeltmeleri", IsMandatory = mandatory };
+        await SignInAsync("operator", "Operator1!");
+        return Render<MainLayout>();
+    }
+
+    [Fact]
+    public async Task Banner_shows_a_newer_version_and_its_notes_after_sign_in()
+    {
+        var layout = await RenderWithOfferAsync("99.1");
+
+        layout.WaitForAssertion(() => Assert.Contains("v99.1", layout.Find(".update-banner").TextContent));
+        Assert.Contains("Hata duzeltmeleri", layout.Find(".update-banner").TextContent);
+    }
+
+    [Fact]
+    public async Task Guncelle_downloads_with_progress_and_Kur_runs_the_installer_and_closes_the_app()
+    {
+        var layout = await RenderWithOfferAsync("99.2");
+        var installer = Path.Combine(Path.GetTempPath(), "CallCenter-Setup-99.2.sh");
+        File.Delete(installer + ".installed");
+        var progress = new List<int>();
+        Services.GetRequiredService<UpdateService>().DownloadProgressChanged += progress.Add;
+
+        layout.WaitForElement(".update-banner .btn-primary").Click();
+        layout.WaitForElement(".update-banner .btn-success").Click();
+
+        Assert.Equal(100, progress.Last());
+        layout.WaitForAssertion(() => Assert.True(File.Exists(installer + ".installed")), TimeSpan.FromSeconds(5));
+        Assert.True(Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+        File.Delete(installer);
+        File.Delete(installer + ".installed");
+    }
+
+    [Fact]
+    public async Task An_optional_update_can_be_dismissed_and_a_mandatory_one_cannot()
+    {
+        var layout = await RenderWithOfferAsync("99.3");
+        layout.WaitForElement(".update-banner .btn-close").Click();
+        Assert.Empty(layout.FindAll(".update-banner"));
+
+        State.AppVersion.IsMandatory = true;
+        var mandatory = Render<MainLayout>();
+        mandatory.WaitForElement(".update-banner");
+        Assert.Empty(mandatory.FindAll(".update-banner .btn-close"));
+    }
+
+    [Fact]
+    public async Task Only_a_version_above_the_running_one_is_offered()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var updates = Services.GetRequiredService<UpdateService>();
+        var offered = new List<string>();
+        updates.UpdateAvailable += info => offered.Add(info.LatestVersion);
+        var running = typeof(UpdateService).Assembly.GetName().Version!;
+        var newer = $"{running.Major}.{running.Minor}.{running.Build}.{running.Revision + 10}";
+
+        foreach (var version in new[] { running.ToString(3), newer, $"{running.Major - 1}.{running.Minor + 10}", "v2-beta" })
+        {
+            State.AppVersion = new() { LatestVersion = version };
+            await updates.CheckForUpdateAsync();
+        }
+
+        Assert.Equal([newer], offered);
+    }
+}
