@@ -579,10 +579,9 @@ public class Dialer : ComponentBase, IAsyncDisposable
         builder.OpenElement(328, "div");
         builder.AddAttribute(329, "style", "display: " + (sideTab == "contacts" ? "block" : "none"));
         builder.AddAttribute(330, CssScope);
-        builder.OpenElement(331, "CrmContactsPanel");
-        builder.AddAttribute(332, "OnCallRequested", "HandleCallFromContact");
-        builder.AddAttribute(333, CssScope);
-        builder.CloseElement();
+        builder.OpenComponent<ContactsPanel>(331);
+        builder.AddComponentParameter(332, "OnCallRequested", EventCallback.Factory.Create<string>(this, HandleCallFromContact));
+        builder.CloseComponent();
         builder.CloseElement();
         builder.AddMarkupContent(334, "\n");
         builder.OpenElement(335, "div");

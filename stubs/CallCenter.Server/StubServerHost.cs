@@ -21,6 +21,7 @@ public static class StubServerHost
         app.MapAuthEndpoints();
         app.MapControlEndpoints();
         app.MapUpdateEndpoints();
+        app.MapContactEndpoints();
         return app;
     }
 }
