@@ -308,6 +308,8 @@ public class ContactsPanel : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
+        // isReadOnly needs the role, which the Dialer may still be loading when the panel starts.
+        await PermService.LoadAsync();
         await RefreshListAsync();
 
         // Liste bos gelirse 2sn sonra tekrar dene
