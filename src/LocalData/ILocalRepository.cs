@@ -23,4 +23,9 @@ public interface ILocalRepository
     Task SaveSipAccountAsync(LocalSipAccount account);
     Task<List<LocalSipAccount>> GetUnsyncedSipAccountsAsync();
     Task MarkSipAccountSyncedAsync(int id, int backendSipAccountId);
+
+    Task AddContactChangeAsync(LocalContactChange change);
+    /// <summary>Queued address-book changes, oldest first.</summary>
+    Task<List<LocalContactChange>> GetContactChangesAsync();
+    Task DeleteContactChangeAsync(int id);
 }

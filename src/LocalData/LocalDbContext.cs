@@ -10,6 +10,7 @@ public class LocalDbContext : DbContext
 
     public DbSet<LocalCallRecord> CallRecords => Set<LocalCallRecord>();
     public DbSet<LocalSipAccount> SipAccounts => Set<LocalSipAccount>();
+    public DbSet<LocalContactChange> ContactChanges => Set<LocalContactChange>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

@@ -108,4 +108,23 @@ public class LocalRepository : ILocalRepository
             .SetProperty(a => a.IsSyncedToBackend, true)
             .SetProperty(a => a.BackendSipAccountId, backendSipAccountId));
     }
+
+    public async Task AddContactChangeAsync(LocalContactChange change)
+    {
+        await using var db = Open();
+        db.ContactChanges.Add(change);
+        await db.SaveChangesAsync();
+    }
+
+    public async Task<List<LocalContactChange>> GetContactChangesAsync()
+    {
+        await using var db = Open();
+        return await db.ContactChanges.AsNoTracking().OrderBy(c => c.Id).ToListAsync();
+    }
+
+    public async Task DeleteContactChangeAsync(int id)
+    {
+        await using var db = Open();
+        await db.ContactChanges.Where(c => c.Id == id).ExecuteDeleteAsync();
+    }
 }

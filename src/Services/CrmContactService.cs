@@ -1,6 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 using CallCenter.Shared.DTOs;
+using CallCenter.Windows.LocalData;
+using CallCenter.Windows.LocalData.Entities;
 
 namespace CallCenter.Windows.Services;
 
@@ -8,10 +12,12 @@ namespace CallCenter.Windows.Services;
 public class CrmContactService
 {
     private readonly HttpClient _http;
+    private readonly ILocalRepository _repository;
 
-    public CrmContactService(HttpClient http)
+    public CrmContactService(HttpClient http, ILocalRepository repository)
     {
         _http = http;
+        _repository = repository;
     }
 
     public Task<List<CrmContactSimpleDto>> GetFavoritesAsync() => GetListAsync("api/contacts/favorites");
@@ -58,20 +64,52 @@ public class CrmContactService
         }
     }
 
-    /// <summary>True when the server took the change; a refusal (4xx, 500) throws.</summary>
-    private async Task<bool> SendChangeAsync(HttpMethod method, string url, CrmContactSimpleDto? contact)
+    /// <summary>
+    /// True when the server took the change. When it cannot take it now, the change is queued in the
+    /// local database for the background sync and false is returned; a refusal throws.
+    /// </summary>
+    private async Task<bool> SendChangeAsync(HttpMethod method, string path, CrmContactSimpleDto? contact)
     {
-        return await TrySendAsync(method, url, contact);
+        var change = new LocalContactChange
+        {
+            Method = method.Method,
+            Path = path,
+            ContactJson = contact is null ? null : JsonSerializer.Serialize(contact, JsonSerializerOptions.Web)
+        };
+        if (await TrySendAsync(change)) return true;
+        await _repository.AddContactChangeAsync(change);
+        return false;
     }
 
-    /// <summary>False when the server cannot be reached: no answer or 503.</summary>
-    private async Task<bool> TrySendAsync(HttpMethod method, string url, CrmContactSimpleDto? contact)
+    /// <summary>
+    /// Sends the queued changes oldest first, removing each the server took or refused (a refusal
+    /// would never be taken); stops at the first the server still cannot take.
+    /// </summary>
+    public async Task FlushQueueAsync(CancellationToken cancellationToken)
+    {
+        foreach (var change in await _repository.GetContactChangesAsync())
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            try
+            {
+                if (!await TrySendAsync(change)) return;
+            }
+            catch (HttpRequestException) { }
+            await _repository.DeleteContactChangeAsync(change.Id);
+        }
+    }
+
+    /// <summary>False when the server cannot take the change now: no answer, 503, or no live session (401).</summary>
+    private async Task<bool> TrySendAsync(LocalContactChange change)
     {
         try
         {
-            using var request = new HttpRequestMessage(method, url) { Content = contact is null ? null : JsonContent.Create(contact) };
+            using var request = new HttpRequestMessage(new HttpMethod(change.Method), change.Path)
+            {
+                Content = change.ContactJson is null ? null : new StringContent(change.ContactJson, Encoding.UTF8, "application/json")
+            };
             using var response = await _http.SendAsync(request);
-            if (response.StatusCode == HttpStatusCode.ServiceUnavailable) return false;
+            if (response.StatusCode is HttpStatusCode.ServiceUnavailable or HttpStatusCode.Unauthorized) return false;
             response.EnsureSuccessStatusCode();
             return true;
         }

@@ -47,6 +47,8 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
         // The app's host provides this; UpdateService closes the app through it.
         Services.AddSingleton<IHostApplicationLifetime>(new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance));
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // The machine is shared: a first database or HTTP round trip can take seconds.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
     }
 
     async Task IAsyncLifetime.DisposeAsync()

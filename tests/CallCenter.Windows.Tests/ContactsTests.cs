@@ -1,7 +1,9 @@
 using AngleSharp.Dom;
 using Bunit;
+using CallCenter.Windows.LocalData;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CallCenter.Windows.Tests;
@@ -21,12 +23,12 @@ public class ContactsTests : AppTestBase
         var page = Render<Contacts>();
         page.WaitForAssertion(() => Assert.Equal(["Ali Veli", "Fatma Sahin", "Hasan Celik"], Names(page)));
 
-        page.Find("input").Input("LOJISTIK");
-        page.WaitForAssertion(() => Assert.Equal(["Fatma Sahin"], Names(page)));
-        Row(page, "Fatma Sahin").QuerySelector("button[title=Favori]")!.Click();
-        page.Find(".mb-2 > .btn").Click();
+        await page.Find("input").InputAsync(new() { Value = "LOJISTIK" });
+        Assert.Equal(["Fatma Sahin"], Names(page));
+        await Row(page, "Fatma Sahin").QuerySelector("button[title=Favori]")!.ClickAsync(new());
+        await page.Find(".mb-2 > .btn").ClickAsync(new());
 
-        page.WaitForAssertion(() => Assert.Equal(["Ali Veli", "Fatma Sahin"], Names(page)));
+        Assert.Equal(["Ali Veli", "Fatma Sahin"], Names(page));
     }
 
     [Fact]
@@ -36,21 +38,22 @@ public class ContactsTests : AppTestBase
         var page = Render<Contacts>();
         page.WaitForAssertion(() => Assert.Equal(3, Names(page).Length));
 
-        page.Find(".page-header .btn-primary").Click();
+        await page.Find(".page-header .btn-primary").ClickAsync(new());
         page.FindAll(".modal-body input")[1].Change("0 (544) 777-88-99");
-        page.Find(".modal-footer .btn-primary").Click();
+        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
         Assert.Equal(3, State.Contacts.Count);
         page.FindAll(".modal-body input")[0].Change("Deniz Ak");
-        page.Find(".modal-footer .btn-primary").Click();
-        page.WaitForAssertion(() => Assert.Equal("05447778899", State.Contacts.Single(c => c.FullName == "Deniz Ak").PhoneNumber));
+        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
+        Assert.Equal("05447778899", State.Contacts.Single(c => c.FullName == "Deniz Ak").PhoneNumber);
 
-        page.WaitForAssertion(() => Row(page, "Deniz Ak").QuerySelector("button[title=Duzenle]")!.Click());
+        await Row(page, "Deniz Ak").QuerySelector("button[title=Duzenle]")!.ClickAsync(new());
         page.FindAll(".modal-body input")[2].Change("Ak Ltd");
-        page.Find(".modal-footer .btn-primary").Click();
-        page.WaitForAssertion(() => Assert.Contains("Ak Ltd", Row(page, "Deniz Ak").TextContent));
+        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
+        Assert.Contains("Ak Ltd", Row(page, "Deniz Ak").TextContent);
 
-        Row(page, "Deniz Ak").QuerySelector("button[title=Sil]")!.Click();
-        page.WaitForAssertion(() => Assert.DoesNotContain(State.Contacts, c => c.FullName == "Deniz Ak"));
+        await Row(page, "Deniz Ak").QuerySelector("button[title=Sil]")!.ClickAsync(new());
+        Assert.Equal(3, State.Contacts.Count);
+        Assert.DoesNotContain("Deniz Ak", Names(page));
     }
 
     [Fact]
@@ -72,16 +75,61 @@ public class ContactsTests : AppTestBase
         var dialer = Render<Dialer>();
         dialer.WaitForAssertion(() => Assert.Equal(3, dialer.FindAll(".contacts-panel-inner .list-group-item").Count));
 
-        dialer.FindAll(".contacts-panel-inner .list-group-item")[1].QuerySelector("button[title=Ara]")!.Click();
-        dialer.WaitForAssertion(() => Assert.Equal("05334445566", dialer.Find(".number-input").GetAttribute("value")));
+        await dialer.FindAll(".contacts-panel-inner .list-group-item")[1].QuerySelector("button[title=Ara]")!.ClickAsync(new());
+        Assert.Equal("05334445566", dialer.Find(".number-input").GetAttribute("value"));
 
-        dialer.Find(".contacts-btn").Click();
-        dialer.WaitForAssertion(() => Assert.Equal(["Ali Veli"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent)));
-        var search = dialer.Find(".contact-picker-search input");
-        search.Input("celik");
-        search.KeyUp("k");
-        dialer.WaitForAssertion(() => Assert.Equal(["Hasan Celik"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent)));
-        dialer.Find(".contact-pick-item").Click();
+        await dialer.Find(".contacts-btn").ClickAsync(new());
+        Assert.Equal(["Ali Veli"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent));
+        dialer.Find(".contact-picker-search input").Input("celik");
+        await dialer.Find(".contact-picker-search input").KeyUpAsync(new KeyboardEventArgs { Key = "k" });
+        Assert.Equal(["Hasan Celik"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent));
+        await dialer.Find(".contact-pick-item").ClickAsync(new());
         Assert.Equal("02125556677", dialer.Find(".number-input").GetAttribute("value"));
+    }
+
+    [Fact]
+    public async Task Contact_added_while_the_server_is_offline_is_queued_and_synced_later()
+    {
+        await SignInAsync("lider", "Lider123!");
+        var toasts = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += toast => toasts.Add(toast.Message);
+        var page = Render<Contacts>();
+        page.WaitForAssertion(() => Assert.Equal(3, Names(page).Length));
+
+        State.Offline = true;
+        await page.Find(".page-header .btn-primary").ClickAsync(new());
+        page.FindAll(".modal-body input")[0].Change("Deniz Ak");
+        page.FindAll(".modal-body input")[1].Change("05447778899");
+        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
+        Assert.Contains("Kisi eklendi (cevrimdisi kuyruga eklendi)", toasts);
+
+        State.Offline = false;
+        await Services.GetRequiredService<BackgroundSyncService>().FlushOnceAsync(CancellationToken.None);
+        Assert.Contains(State.Contacts, c => c.FullName == "Deniz Ak");
+    }
+
+    [Fact]
+    public async Task Queued_changes_wait_for_the_server_then_go_in_order_and_a_refused_one_is_dropped()
+    {
+        await SignInAsync("lider", "Lider123!");
+        var contacts = Services.GetRequiredService<CrmContactService>();
+        var sync = Services.GetRequiredService<BackgroundSyncService>();
+        var queue = Services.GetRequiredService<ILocalRepository>();
+
+        State.Offline = true;
+        Assert.False(await contacts.UpdateAsync(2, "Fatma Kaya", "05334445566", null, null, false));
+        Assert.False(await contacts.DeleteAsync(99));
+        Assert.False(await contacts.DeleteAsync(3));
+        await sync.FlushOnceAsync(CancellationToken.None);
+        Assert.Equal(3, (await queue.GetContactChangesAsync()).Count);
+
+        State.Offline = false;
+        await sync.FlushOnceAsync(CancellationToken.None);
+        Assert.Equal(["Ali Veli", "Fatma Kaya"], State.Contacts.Select(c => c.FullName));
+        Assert.Empty(await queue.GetContactChangesAsync());
+
+        await Server.StopAsync();
+        Assert.False(await contacts.DeleteAsync(1));
+        Assert.Single(await queue.GetContactChangesAsync());
     }
 }

@@ -33,12 +33,13 @@ public class UpdateTests : AppTestBase
         var progress = new List<int>();
         Services.GetRequiredService<UpdateService>().DownloadProgressChanged += progress.Add;
 
-        layout.WaitForElement(".update-banner .btn-primary").Click();
-        layout.WaitForElement(".update-banner .btn-success").Click();
-
+        await layout.WaitForElement(".update-banner .btn-primary").ClickAsync(new());
         Assert.Equal(100, progress.Last());
-        layout.WaitForAssertion(() => Assert.True(File.Exists(installer + ".installed")), TimeSpan.FromSeconds(5));
+        await layout.Find(".update-banner .btn-success").ClickAsync(new());
+
         Assert.True(Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+        for (var i = 0; i < 100 && !File.Exists(installer + ".installed"); i++) await Task.Delay(100);
+        Assert.True(File.Exists(installer + ".installed"));
         File.Delete(installer);
         File.Delete(installer + ".installed");
     }
@@ -47,7 +48,7 @@ public class UpdateTests : AppTestBase
     public async Task An_optional_update_can_be_dismissed_and_a_mandatory_one_cannot()
     {
         var layout = await RenderWithOfferAsync("99.3");
-        layout.WaitForElement(".update-banner .btn-close").Click();
+        await layout.WaitForElement(".update-banner .btn-close").ClickAsync(new());
         Assert.Empty(layout.FindAll(".update-banner"));
 
         State.AppVersion.IsMandatory = true;
