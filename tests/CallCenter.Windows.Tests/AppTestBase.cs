@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Authorization;
 using CallCenter.Server;
 using CallCenter.Windows.Services;
 using Microsoft.Extensions.Configuration;
@@ -46,6 +47,8 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
         Services.AddCallCenterServices(configuration);
         // The app's host provides this; UpdateService closes the app through it.
         Services.AddSingleton<IHostApplicationLifetime>(new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance));
+        // bUnit puts a placeholder in front of the real authorization service; the app's own rules run here.
+        Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
         JSInterop.Mode = JSRuntimeMode.Loose;
         // The machine is shared: a first database or HTTP round trip can take seconds.
         DefaultWaitTimeout = TimeSpan.FromSeconds(10);
@@ -57,6 +60,17 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
         await Server.StopAsync();
         await Server.DisposeAsync();
         try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { }
+    }
+
+    /// <summary>Polls until the condition holds, for effects that reach no render of the component under test.</summary>
+    protected static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
+            await Task.Delay(25);
+        }
     }
 
     /// <summary>Signs in through the app's own auth service, as the login page does.</summary>

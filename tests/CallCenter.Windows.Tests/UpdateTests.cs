@@ -38,8 +38,7 @@ public class UpdateTests : AppTestBase
         await layout.Find(".update-banner .btn-success").ClickAsync(new());
 
         Assert.True(Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
-        for (var i = 0; i < 100 && !File.Exists(installer + ".installed"); i++) await Task.Delay(100);
-        Assert.True(File.Exists(installer + ".installed"));
+        await WaitUntilAsync(() => File.Exists(installer + ".installed"));
         File.Delete(installer);
         File.Delete(installer + ".installed");
     }
