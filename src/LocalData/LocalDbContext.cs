@@ -11,6 +11,7 @@ public class LocalDbContext : DbContext
 
     public DbSet<LocalCallRecord> CallRecords => Set<LocalCallRecord>();
     public DbSet<LocalSipAccount> SipAccounts => Set<LocalSipAccount>();
+    public DbSet<LocalContactChange> ContactChanges => Set<LocalContactChange>();
 
     /// <summary>Every time is kept in UTC; SQLite gives it back without a kind, so it is marked UTC on read.</summary>
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)

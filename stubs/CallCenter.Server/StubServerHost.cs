@@ -22,6 +22,8 @@ public static class StubServerHost
         app.MapControlEndpoints();
         app.MapCallSyncEndpoints();
         app.MapSipAccountAdminEndpoints();
+        app.MapUpdateEndpoints();
+        app.MapContactEndpoints();
         return app;
     }
 }

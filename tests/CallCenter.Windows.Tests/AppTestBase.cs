@@ -4,6 +4,9 @@ using CallCenter.Server;
 using CallCenter.Windows.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -43,10 +46,12 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
 
         Services.AddSingleton<IConfiguration>(configuration);
         Services.AddCallCenterServices(configuration);
+        // The app's host provides this; UpdateService closes the app through it.
+        Services.AddSingleton<IHostApplicationLifetime>(new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance));
         // bUnit puts a placeholder in front of the real authorization service; the app's own rules run here.
         Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
         JSInterop.Mode = JSRuntimeMode.Loose;
-        // The machine is shared: a first render that builds the EF model can take seconds.
+        // The machine is shared: a first database or HTTP round trip can take seconds.
         DefaultWaitTimeout = TimeSpan.FromSeconds(10);
     }
 
