@@ -351,6 +351,16 @@ public class TasksPanel : ComponentBase, IDisposable
                         builder.AddAttribute(74, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallItem(item)));
                         builder.AddMarkupContent(75, "<i class=\"bi bi-telephone-fill\"></i>");
                         builder.CloseElement();
+                        // One result button per finished status; each opens the note dialog.
+                        foreach (var finishedId in CampaignContactStatuses.FinishedIds)
+                        {
+                            builder.OpenElement(147, "button");
+                            builder.AddAttribute(148, "class", "btn btn-sm btn-outline-secondary py-0 px-1");
+                            builder.AddAttribute(149, "style", "font-size:0.6rem;");
+                            builder.AddAttribute(150, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => MarkStatus(item, finishedId)));
+                            builder.AddContent(151, CampaignContactStatuses.GetById(finishedId)?.Description);
+                            builder.CloseElement();
+                        }
                     }
                     builder.CloseElement();
 

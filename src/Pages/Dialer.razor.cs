@@ -46,6 +46,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
 
     [Inject] private WindowsHubService HubService { get; set; } = default!;
 
+    [SupplyParameterFromQuery] public string? Number { get; set; }
+
     private string _phoneNumber = "";
     private string statusMessage = "";
     private string statusClass = "";
@@ -745,6 +747,12 @@ public class Dialer : ComponentBase, IAsyncDisposable
         builder.AddComponentParameter(429, "OnClosed", EventCallback.Factory.Create(this, CloseTransferDialog));
         builder.AddComponentParameter(430, "OnTransferred", EventCallback.Factory.Create<bool>(this, HandleTransferred));
         builder.CloseComponent();
+    }
+
+    /// <summary>The popup's Accept, Contacts and the dashboard open /dialer?number=...; the number goes into the field.</summary>
+    protected override void OnParametersSet()
+    {
+        if (!string.IsNullOrEmpty(Number)) phoneNumber = Number;
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 // Stand-in back end: sign-in, sign-out, password change and the current user.
 using CallCenter.Shared.DTOs;
+using Microsoft.AspNetCore.SignalR;
 
 namespace CallCenter.Server;
 
@@ -10,7 +11,7 @@ public static class AuthEndpoints
 
     public static void MapAuthEndpoints(this WebApplication app)
     {
-        app.MapPost("/api/auth/login", (LoginRequest request, StubState state) =>
+        app.MapPost("/api/auth/login", async (LoginRequest request, StubState state, IHubContext<CallCenterHub> hub) =>
         {
             StubUser? user;
             lock (state.Lock)
@@ -18,6 +19,8 @@ public static class AuthEndpoints
                     string.Equals(u.UserName, request.UserName, StringComparison.OrdinalIgnoreCase) && u.Password == request.Password);
             if (user is null)
                 return Results.BadRequest(new LoginResponse { ErrorMessage = "Kullanici adi veya sifre hatali." });
+            if (await hub.EndEarlierSessionAsync(state, user) is { } refusal)
+                return Results.BadRequest(new LoginResponse { ErrorMessage = refusal });
 
             return Results.Ok(new LoginResponse
             {

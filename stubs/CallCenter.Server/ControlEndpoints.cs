@@ -6,7 +6,7 @@ public static class ControlEndpoints
 {
     public static void MapControlEndpoints(this WebApplication app)
     {
-        app.MapPost("/stub/offline", (StubState state) => { state.Offline = true; return Results.Ok(); });
+        app.MapPost("/stub/offline", (StubState state) => { state.Offline = true; state.AbortHubConnections(); return Results.Ok(); });
         app.MapPost("/stub/online", (StubState state) => { state.Offline = false; return Results.Ok(); });
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in back end: every api/ route needs a live bearer token (the hub takes it as
-// access_token); while the control endpoint has taken the server offline, api/ answers 503.
+// access_token); while the control endpoint has taken the server offline, api/ and the hub answer 503.
 namespace CallCenter.Server;
 
 public class StubAuthMiddleware
@@ -12,7 +12,7 @@ public class StubAuthMiddleware
     {
         var path = context.Request.Path;
         var isApi = path.StartsWithSegments("/api");
-        if (isApi && state.Offline)
+        if ((isApi || path.StartsWithSegments("/hubs")) && state.Offline)
         {
             context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
             return;

@@ -20,6 +20,7 @@ public static class StubServerHost
         app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
         app.MapAuthEndpoints();
         app.MapControlEndpoints();
+        app.MapHubEndpoints();
         return app;
     }
 }
