@@ -121,11 +121,14 @@ public partial class StubState
         lock (Lock) return _hubConnections.Where(c => who(c.Value.User)).Select(c => c.Key).ToList();
     }
 
-    /// <summary>Drops every hub connection, as a server going down does (/stub/offline).</summary>
+    /// <summary>
+    /// Cuts every hub connection, as a server going down does (/stub/offline). The transport is cut
+    /// rather than the hub connection closed, so clients reconnect.
+    /// </summary>
     public void AbortHubConnections()
     {
         List<HubCallerContext> contexts;
         lock (Lock) contexts = _hubConnections.Values.Select(c => c.Context).ToList();
-        foreach (var context in contexts) context.Abort();
+        foreach (var context in contexts) context.GetHttpContext()?.Abort();
     }
 }

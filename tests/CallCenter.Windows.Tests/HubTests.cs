@@ -1,0 +1,148 @@
+using System.Net.Http.Json;
+using Bunit;
+using CallCenter.Server;
+using CallCenter.Shared.DTOs;
+using CallCenter.Windows.Components;
+using CallCenter.Windows.Layout;
+using CallCenter.Windows.Pages;
+using CallCenter.Windows.Pages.Calls;
+using CallCenter.Windows.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CallCenter.Windows.Tests;
+
+public class HubTests : HubTestBase
+{
+    private NavigationManager Nav => Services.GetRequiredService<NavigationManager>();
+
+    private async Task<IRenderedComponent<MainLayout>> SignedInLayoutAsync()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var layout = Render<MainLayout>();
+        layout.WaitForAssertion(() => Assert.Contains("Musait", layout.Find(".status-badge").TextContent), Wait);
+        return layout;
+    }
+
+    private async Task<LoginResponse> SecondSignInAsync() =>
+        (await (await StubPostAsync("api/auth/login", new LoginRequest { UserName = "operator", Password = "Operator1!" }))
+            .Content.ReadFromJsonAsync<LoginResponse>())!;
+
+    private async Task<CallNotification> QueueCallAsync(string? userName) =>
+        (await (await StubPostAsync("stub/queue-call", new QueueCallRequest("05321112233", "Satis", userName, 1)))
+            .Content.ReadFromJsonAsync<CallNotification>())!;
+
+    [Fact]
+    public async Task Badge_turns_available_on_connect_and_the_dropdown_sets_the_servers_status()
+    {
+        var layout = await SignedInLayoutAsync();
+        await EventuallyAsync(() => State.AgentStatusIds.GetValueOrDefault(1) == 2);
+
+        await layout.InvokeAsync(() => layout.Find(".status-badge").Click());
+        await layout.InvokeAsync(() => layout.FindAll(".status-option").Single(o => o.TextContent.Contains("Mola")).Click());
+
+        await EventuallyAsync(() => State.AgentStatusIds[1] == 3);
+        layout.WaitForAssertion(() => Assert.Contains("Mola", layout.Find(".status-badge").TextContent), Wait);
+    }
+
+    [Fact]
+    public async Task Wifi_off_shows_while_the_server_is_down_and_goes_when_it_is_back()
+    {
+        var layout = await SignedInLayoutAsync();
+        await StubPostAsync("stub/offline");
+        layout.WaitForElement(".connection-indicator", Wait);
+        await EventuallyAsync(() => State.AgentStatusIds[1] == 1);
+
+        await StubPostAsync("stub/online");
+        layout.WaitForAssertion(() => Assert.Empty(layout.FindAll(".connection-indicator")), Wait);
+        Assert.Contains("Musait", layout.Find(".status-badge").TextContent);
+        await EventuallyAsync(() => State.AgentStatusIds[1] == 2);
+    }
+
+    [Fact]
+    public async Task Second_sign_in_logs_the_first_session_out()
+    {
+        var layout = await SignedInLayoutAsync();
+        var firstToken = await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync();
+
+        Assert.True((await SecondSignInAsync()).Success);
+
+        layout.WaitForAssertion(() => Assert.Contains("baska bir cihazda oturum acti", layout.Markup), Wait);
+        await EventuallyAsync(() => Nav.Uri.EndsWith("/login"));
+        Assert.Null(State.UserForToken(firstToken));
+    }
+
+    [Fact]
+    public async Task Second_sign_in_is_refused_while_the_first_session_is_busy()
+    {
+        var layout = await SignedInLayoutAsync();
+        await Hub.UpdateStatusAsync(5);
+
+        var second = await SecondSignInAsync();
+
+        Assert.False(second.Success);
+        Assert.Contains("Giris reddedildi", second.ErrorMessage);
+        layout.WaitForAssertion(() => Assert.Contains("aktif gorusme nedeniyle reddedildi", layout.Markup), Wait);
+        Assert.NotNull(State.UserForToken(await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync()));
+    }
+
+    [Fact]
+    public async Task Queue_call_pops_up_and_accept_sets_busy_and_opens_the_dialer_with_its_number()
+    {
+        await SignInAsync("operator", "Operator1!");
+        await Hub.ConnectAsync();
+        var popup = Render<IncomingCallNotification>();
+
+        await QueueCallAsync("operator");
+        popup.WaitForAssertion(() => Assert.Contains("Veli Ticaret", popup.Markup), Wait);
+        Assert.Contains("Ali Veli", popup.Markup);
+        Assert.Contains("05321112233", popup.Markup);
+        Assert.Contains("Satis", popup.Markup);
+
+        await popup.InvokeAsync(() => popup.Find(".call-action-btn.accept").Click());
+        await EventuallyAsync(() => State.AgentStatusIds[1] == 5);
+        popup.WaitForAssertion(() => Assert.Empty(popup.FindAll(".incoming-call-popup")), Wait);
+        Assert.EndsWith("/dialer?number=05321112233", Nav.Uri);
+
+        var dialer = Render<Dialer>();
+        dialer.WaitForAssertion(() => Assert.Equal("05321112233", dialer.Find(".number-input").GetAttribute("value")), Wait);
+    }
+
+    [Fact]
+    public async Task Reject_ends_the_call_on_the_server_and_a_server_end_closes_the_popup()
+    {
+        await SignInAsync("operator", "Operator1!");
+        await Hub.ConnectAsync();
+        var popup = Render<IncomingCallNotification>();
+
+        var rejected = await QueueCallAsync("operator");
+        popup.WaitForElement(".call-action-btn.reject", Wait);
+        await popup.InvokeAsync(() => popup.Find(".call-action-btn.reject").Click());
+        await EventuallyAsync(() => State.Calls.Single(c => c.Id == rejected.CallId).StatusId == 7);
+        popup.WaitForAssertion(() => Assert.Empty(popup.FindAll(".incoming-call-popup")), Wait);
+
+        var ended = await QueueCallAsync("operator");
+        popup.WaitForElement(".incoming-call-popup", Wait);
+        await StubPostAsync($"stub/calls/{ended.CallId}/end");
+        popup.WaitForAssertion(() => Assert.Empty(popup.FindAll(".incoming-call-popup")), Wait);
+    }
+
+    [Fact]
+    public async Task Active_calls_page_lists_active_and_queued_calls_and_follows_hub_events()
+    {
+        await QueueCallAsync("operator");
+        await QueueCallAsync(null);
+        await SignInAsync("lider", "Lider123!");
+        await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
+        await Hub.ConnectAsync();
+        var page = Render<Active>();
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".call-card-actions")), Wait);
+        Assert.Contains("Kuyrukta Bekleyen Aramalar", page.Markup);
+
+        var call = await QueueCallAsync("lider");
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".call-card-actions").Count), Wait);
+
+        await StubPostAsync($"stub/calls/{call.CallId}/end");
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".call-card-actions")), Wait);
+    }
+}
