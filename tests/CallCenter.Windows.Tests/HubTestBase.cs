@@ -7,7 +7,7 @@ namespace CallCenter.Windows.Tests;
 /// <summary>
 /// What the hub and call-list tests share. Hub messages and loads re-render off the test thread, so
 /// the tests find and act on an element inside InvokeAsync (no render in between), and wait for
-/// what changes without a render (the stand-in's state, navigation) with EventuallyAsync.
+/// what changes without a render (the stand-in's state, navigation) with WaitUntilAsync.
 /// </summary>
 public abstract class HubTestBase : AppTestBase
 {
@@ -19,15 +19,5 @@ public abstract class HubTestBase : AppTestBase
     {
         using var http = new HttpClient { BaseAddress = new Uri(ApiUrl) };
         return await http.PostAsJsonAsync(path, body);
-    }
-
-    protected static async Task EventuallyAsync(Func<bool> condition)
-    {
-        var until = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < until, "The expected state was not reached.");
-            await Task.Delay(50);
-        }
     }
 }

@@ -36,12 +36,12 @@ public class HubTests : HubTestBase
     public async Task Badge_turns_available_on_connect_and_the_dropdown_sets_the_servers_status()
     {
         var layout = await SignedInLayoutAsync();
-        await EventuallyAsync(() => State.AgentStatusIds.GetValueOrDefault(1) == 2);
+        await WaitUntilAsync(() => State.AgentStatusIds.GetValueOrDefault(1) == 2);
 
         await layout.InvokeAsync(() => layout.Find(".status-badge").Click());
         await layout.InvokeAsync(() => layout.FindAll(".status-option").Single(o => o.TextContent.Contains("Mola")).Click());
 
-        await EventuallyAsync(() => State.AgentStatusIds[1] == 3);
+        await WaitUntilAsync(() => State.AgentStatusIds[1] == 3);
         layout.WaitForAssertion(() => Assert.Contains("Mola", layout.Find(".status-badge").TextContent), Wait);
     }
 
@@ -51,12 +51,12 @@ public class HubTests : HubTestBase
         var layout = await SignedInLayoutAsync();
         await StubPostAsync("stub/offline");
         layout.WaitForElement(".connection-indicator", Wait);
-        await EventuallyAsync(() => State.AgentStatusIds[1] == 1);
+        await WaitUntilAsync(() => State.AgentStatusIds[1] == 1);
 
         await StubPostAsync("stub/online");
         layout.WaitForAssertion(() => Assert.Empty(layout.FindAll(".connection-indicator")), Wait);
         Assert.Contains("Musait", layout.Find(".status-badge").TextContent);
-        await EventuallyAsync(() => State.AgentStatusIds[1] == 2);
+        await WaitUntilAsync(() => State.AgentStatusIds[1] == 2);
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public class HubTests : HubTestBase
         Assert.True((await SecondSignInAsync()).Success);
 
         layout.WaitForAssertion(() => Assert.Contains("baska bir cihazda oturum acti", layout.Markup), Wait);
-        await EventuallyAsync(() => Nav.Uri.EndsWith("/login"));
+        await WaitUntilAsync(() => Nav.Uri.EndsWith("/login"));
         Assert.Null(State.UserForToken(firstToken));
     }
 
@@ -100,7 +100,7 @@ public class HubTests : HubTestBase
         Assert.Contains("Satis", popup.Markup);
 
         await popup.InvokeAsync(() => popup.Find(".call-action-btn.accept").Click());
-        await EventuallyAsync(() => State.AgentStatusIds[1] == 5);
+        await WaitUntilAsync(() => State.AgentStatusIds[1] == 5);
         popup.WaitForAssertion(() => Assert.Empty(popup.FindAll(".incoming-call-popup")), Wait);
         Assert.EndsWith("/dialer?number=05321112233", Nav.Uri);
 
@@ -118,7 +118,7 @@ public class HubTests : HubTestBase
         var rejected = await QueueCallAsync("operator");
         popup.WaitForElement(".call-action-btn.reject", Wait);
         await popup.InvokeAsync(() => popup.Find(".call-action-btn.reject").Click());
-        await EventuallyAsync(() => State.Calls.Single(c => c.Id == rejected.CallId).StatusId == 7);
+        await WaitUntilAsync(() => State.Calls.Single(c => c.Id == rejected.CallId).StatusId == 7);
         popup.WaitForAssertion(() => Assert.Empty(popup.FindAll(".incoming-call-popup")), Wait);
 
         var ended = await QueueCallAsync("operator");

@@ -41,7 +41,7 @@ public class TasksTests : HubTestBase
         panel.WaitForAssertion(() => Assert.Contains("2 bekliyor / 3 toplam", panel.Markup), Wait);
 
         await panel.InvokeAsync(() => panel.FindAll(".task-item")[0].QuerySelector("button[title=Ara]")!.Click());
-        await EventuallyAsync(() => _requested.Count == 1);
+        await WaitUntilAsync(() => _requested.Count == 1);
         Assert.Equal((2, "05321112233"), (State.CampaignContacts[0].StatusId, _requested[0]));
 
         await panel.InvokeAsync(() => panel.FindAll(".task-item")[1].QuerySelectorAll("button").Single(b => b.TextContent == "Ulasildi").Click());
@@ -74,7 +74,7 @@ public class TasksTests : HubTestBase
 
         // Reached: an answered call to the number, then after-call work.
         await panel.InvokeAsync(() => panel.Find("button[title='Geri Ara']").Click());
-        await EventuallyAsync(() => State.Calls.Single(c => c.Id == 2).CallbackStatusId == 2);
+        await WaitUntilAsync(() => State.Calls.Single(c => c.Id == 2).CallbackStatusId == 2);
         StoreCall(2, 6, "05334445566", 30, minutesAgo: 0);
         await Hub.UpdateStatusAsync(6);
         panel.WaitForAssertion(() => Assert.DoesNotContain("05334445566", panel.Markup), Wait);
