@@ -36,11 +36,13 @@ public class WindowsHubService
 
     /// <summary>
     /// Connects once and returns; when the server cannot be reached the first time, the start is
-    /// tried again in the background until it connects or DisconnectAsync is called.
+    /// tried again in the background until it connects or DisconnectAsync is called. A connection
+    /// that gave up (its token refused) is replaced.
     /// </summary>
     public async Task ConnectAsync()
     {
-        if (_connection is not null) return;
+        var previous = _connection;
+        if (previous is { State: not HubConnectionState.Disconnected }) return;
         var connection = new HubConnectionBuilder()
             .WithUrl(new Uri(_http.BaseAddress!, "hubs/callcenter"), o => o.AccessTokenProvider = _auth.GetTokenAsync)
             .WithAutomaticReconnect(new RetryPolicy())
@@ -61,6 +63,7 @@ public class WindowsHubService
         connection.Closed += _ => RaiseStateAsync(HubConnectionState.Disconnected);
 
         _connection = connection;
+        if (previous is not null) await previous.DisposeAsync();
         if (!await StartAsync(connection))
             _ = KeepStartingAsync(connection);
     }
