@@ -24,6 +24,7 @@ public static class StubServerHost
         app.MapSipAccountAdminEndpoints();
         app.MapUpdateEndpoints();
         app.MapContactEndpoints();
+        app.MapHubEndpoints();
         return app;
     }
 }
