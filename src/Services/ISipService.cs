@@ -14,6 +14,7 @@ public interface ISipService : IAsyncDisposable
     event Func<string, Task>? OnCallFailed;
     event Func<int, Task>? OnLineChanged;
     event Func<bool, Task>? OnMuteChanged;
+    event Func<string, Task>? OnDtmfReceived;
 
     bool IsRegistered { get; }
     bool IsInCall { get; }

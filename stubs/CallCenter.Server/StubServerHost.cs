@@ -13,6 +13,7 @@ public static class StubServerHost
         });
         builder.Services.AddSingleton(StubState.Load(Path.Combine(AppContext.BaseDirectory, "seed.json")));
         builder.Services.AddSignalR();
+        builder.Services.AddSingleton<SipServer>().AddHostedService(sp => sp.GetRequiredService<SipServer>());
 
         var app = builder.Build();
         app.UseMiddleware<StubAuthMiddleware>();
@@ -20,6 +21,8 @@ public static class StubServerHost
         app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
         app.MapAuthEndpoints();
         app.MapControlEndpoints();
+        app.MapSipConnectionEndpoints();
+        app.MapSipControlEndpoints();
         return app;
     }
 }

@@ -1,0 +1,225 @@
+using System.Net.Http.Json;
+using Bunit;
+using CallCenter.Server;
+using CallCenter.Shared.DTOs;
+using CallCenter.Windows.Models;
+using CallCenter.Windows.Pages;
+using CallCenter.Windows.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CallCenter.Windows.Tests;
+
+/// <summary>The SIP user agent against the SIP stand-in on loopback, through the Dialer and SipService.</summary>
+public class SipTests : AppTestBase
+{
+    private ISipService Sip => Services.GetRequiredService<ISipService>();
+    private SipServer SipServer => Server.Services.GetRequiredService<SipServer>();
+
+    private async Task<SipConnectionInfoDto> RegisterAsync()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var info = (await Services.GetRequiredService<HttpClient>().GetFromJsonAsync<SipConnectionInfoDto>("api/sipaccounts/my/connection"))!;
+        await Sip.InitializeAsync(info);
+        Assert.True(Sip.IsRegistered);
+        return info;
+    }
+
+    private StubSipCall? LastCall()
+    {
+        lock (State.Lock) return State.SipCalls.LastOrDefault();
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    private async Task<StubSipCall> RingAsync(string from = "05334445566")
+    {
+        var response = await new HttpClient().PostAsync($"{ApiUrl}stub/sip/ring?user=operator&from={from}", null);
+        response.EnsureSuccessStatusCode();
+        return LastCall()!;
+    }
+
+    [Fact]
+    public void Digest_response_follows_rfc_2617()
+    {
+        Assert.Equal("6629fae49393a05397450978507c4ef1", SipDigest.Response("Mufasa", "testrealm@host.com", "Circle Of Life",
+            "GET", "/dir/index.html", "dcd98b7102dd2f0e8b11d0f600bfb0c093", "auth", "00000001", "0a4f113b"));
+    }
+
+    [Fact]
+    public async Task Dialer_registers_its_line_and_shows_the_voicemail_count_which_dials_voicemail()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var page = Render<Dialer>();
+        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup), TimeSpan.FromSeconds(5));
+        page.WaitForAssertion(() => Assert.Equal("2", page.Find("button[title='Sesli Mesaj'] span").TextContent));
+
+        await new HttpClient().PostAsync($"{ApiUrl}stub/sip/lines/1/voicemail?count=5", null);
+        page.WaitForAssertion(() => Assert.Equal("5", page.Find("button[title='Sesli Mesaj'] span").TextContent));
+
+        await page.Find("button[title='Sesli Mesaj']").ClickAsync(new());
+        await WaitUntilAsync(() => LastCall() is { Number: "*97", State: "Answered" });
+    }
+
+    [Fact]
+    public async Task Registration_fails_with_the_servers_answer_or_the_unsupported_transport()
+    {
+        var info = await RegisterAsync();
+        var failures = new List<string>();
+        Sip.OnRegistrationFailed += reason => { failures.Add(reason); return Task.CompletedTask; };
+
+        info.Password = "yanlis";
+        await Sip.InitializeAsync(info);
+        info.Transport = "TLS";
+        await Sip.InitializeAsync(info);
+
+        Assert.False(Sip.IsRegistered);
+        Assert.Equal(["403 Forbidden", "Desteklenmeyen SIP transport: TLS"], failures);
+    }
+
+    [Fact]
+    public async Task Outbound_call_connects_echoes_sends_dtmf_holds_resumes_and_ends_with_bye()
+    {
+        await RegisterAsync();
+        var ended = 0;
+        Sip.OnCallEnded += () => { ended++; return Task.CompletedTask; };
+
+        Assert.True(await Sip.MakeCallAsync("05321112233"));
+        var call = LastCall()!;
+        Assert.Equal("Answered", call.State);
+        await Sip.SendDtmfAsync("4");
+        await Sip.SendDtmfAsync("2");
+        Assert.True(await Sip.HoldAsync());
+        Assert.True(call.HeldByAgent && Sip.IsOnHold);
+        Assert.True(await Sip.UnholdAsync());
+        Assert.False(call.HeldByAgent || Sip.IsOnHold);
+        await WaitUntilAsync(() => call.EchoedPackets > 5);
+
+        await Sip.HangupAsync();
+        Assert.Equal(("42", "Ended", 1), (call.Digits, call.State, ended));
+        Assert.False(Sip.IsInCall);
+    }
+
+    [Fact]
+    public async Task Hangup_while_ringing_cancels_and_a_refused_number_fails_with_its_code()
+    {
+        await RegisterAsync();
+        var events = new List<string>();
+        Sip.OnCallEnded += () => { events.Add("ended"); return Task.CompletedTask; };
+        Sip.OnCallFailed += error => { events.Add(error); return Task.CompletedTask; };
+
+        var ringing = Sip.MakeCallAsync("05559990000");
+        await WaitUntilAsync(() => LastCall()?.State == "Ringing" && Sip.IsInCall);
+        await Sip.HangupAsync();
+        Assert.False(await ringing);
+        Assert.Equal("Cancelled", LastCall()!.State);
+
+        Assert.False(await Sip.MakeCallAsync("05550000503"));
+        Assert.Equal(["ended", "503 Service Unavailable"], events);
+    }
+
+    [Fact]
+    public async Task Dialer_retries_a_busy_number_on_another_line_of_the_gateway()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var page = Render<Dialer>();
+        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup), TimeSpan.FromSeconds(5));
+
+        page.Find("input.number-input").Input("05551110486");
+        await page.Find("button.call-start").ClickAsync(new());
+
+        page.WaitForAssertion(() => Assert.Contains("Kapat", page.Markup), TimeSpan.FromSeconds(5));
+        var (busy, answered) = (State.SipCalls[^2], LastCall()!);
+        Assert.Equal((486, 1, "Answered", 2), (busy.ResponseCode, busy.LineId, answered.State, answered.LineId));
+        lock (State.Lock) Assert.Equal([2], State.SipLines.Where(l => l.AssignedUserId == 1).Select(l => l.Id));
+
+        await page.Find("button.call-end").ClickAsync(new());
+        page.Find("input.number-input").Input("05550000486");
+        await page.Find("button.call-start").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Contains("Hat mesgul", page.Markup), TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task Incoming_call_rings_is_answered_gets_dtmf_and_ends_by_the_callers_bye()
+    {
+        await RegisterAsync();
+        var events = new List<string>();
+        Sip.OnIncomingCall += (uri, display) => { events.Add(uri); return Task.CompletedTask; };
+        Sip.OnDtmfReceived += digit => { events.Add(digit); return Task.CompletedTask; };
+        Sip.OnCallEnded += () => { events.Add("ended"); return Task.CompletedTask; };
+
+        var call = await RingAsync();
+        await WaitUntilAsync(() => events.Count == 1);
+        Assert.False(Sip.IsInCall);
+        await Sip.AnswerCallAsync();
+        await WaitUntilAsync(() => call.State == "Answered");
+        await SipServer.SendDtmfAsync(call, "7");
+        await SipServer.HangUpAsync(call);
+
+        await WaitUntilAsync(() => events.Count == 3);
+        Assert.Equal(["sip:05334445566@127.0.0.1", "7", "ended"], events);
+    }
+
+    [Fact]
+    public async Task Incoming_call_is_refused_by_reject_and_dnd_answered_by_auto_answer_and_ended_by_cancel()
+    {
+        await RegisterAsync();
+        var rung = 0;
+        Sip.OnIncomingCall += (_, _) => { rung++; return Task.CompletedTask; };
+
+        var rejected = await RingAsync();
+        await WaitUntilAsync(() => rung == 1);
+        await Sip.HangupAsync();
+        await WaitUntilAsync(() => rejected.ResponseCode == 486);
+
+        var cancelled = await RingAsync();
+        await WaitUntilAsync(() => rung == 2);
+        await SipServer.HangUpAsync(cancelled);
+        await WaitUntilAsync(() => !Sip.GetLinesAsync().Result.Any());
+
+        Sip.SetDnd(true);
+        var dnd = await RingAsync();
+        await WaitUntilAsync(() => dnd.ResponseCode == 486);
+
+        Sip.SetDnd(false);
+        Sip.SetAutoAnswer(true);
+        var auto = await RingAsync();
+        await WaitUntilAsync(() => auto.State == "Answered" && Sip.IsInCall);
+        Assert.Equal(2, rung);
+    }
+
+    [Fact]
+    public async Task Dialer_shows_two_lines_and_switching_holds_one_and_resumes_the_other()
+    {
+        await SignInAsync("operator", "Operator1!");
+        var page = Render<Dialer>();
+        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup), TimeSpan.FromSeconds(5));
+        Assert.True(await Sip.MakeCallAsync("05321112233"));
+        var first = LastCall()!;
+        var second = await RingAsync();
+        await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Count == 2);
+        await Sip.AnswerCallAsync();
+
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".line-panel .line-item").Count));
+        Assert.True(first.HeldByAgent && !second.HeldByAgent);
+        await page.Find(".line-panel .line-item").ClickAsync(new());
+        Assert.True(!first.HeldByAgent && second.HeldByAgent);
+        Assert.Equal([LineState.Connected, LineState.OnHold], (await Sip.GetLinesAsync()).Select(l => l.State));
+    }
+
+    [Fact]
+    public async Task Blind_transfer_is_accepted_and_the_line_ends_when_the_far_end_hangs_up()
+    {
+        await RegisterAsync();
+        var ended = false;
+        Sip.OnCallEnded += () => { ended = true; return Task.CompletedTask; };
+        Assert.True(await Sip.MakeCallAsync("05321112233"));
+
+        Assert.True(await Sip.BlindTransferAsync("1002"));
+        await WaitUntilAsync(() => ended && !Sip.IsInCall);
+        Assert.Equal(("Transferred", "1002"), (LastCall()!.State, LastCall()!.TransferTarget));
+    }
+}
