@@ -14,13 +14,10 @@ public static class SipControlEndpoints
         // Rings the line the user holds, from a number; 404 when the user holds no registered line.
         app.MapPost("/stub/sip/ring", async (string user, string from, StubState state, SipServer sip) =>
         {
-            int? lineId;
+            int? userId;
             lock (state.Lock)
-            {
-                var agent = state.Users.FirstOrDefault(u => string.Equals(u.UserName, user, StringComparison.OrdinalIgnoreCase));
-                lineId = state.SipLines.FirstOrDefault(l => agent is not null && l.AssignedUserId == agent.Id)?.Id;
-            }
-            var call = lineId is null ? null : await sip.RingAsync(lineId.Value, from);
+                userId = state.Users.FirstOrDefault(u => string.Equals(u.UserName, user, StringComparison.OrdinalIgnoreCase))?.Id;
+            var call = userId is null ? null : await sip.RingUserAsync(userId.Value, from);
             return call is null ? Results.NotFound("Kullanicinin kayitli hatti yok.") : Results.Ok(call);
         });
 

@@ -379,23 +379,26 @@ public sealed class SipServer : IHostedService
         await flow.SendAsync(ack2xx);
     }
 
-    /// <summary>Rings the agent's registered line from a number; null when the line has no registration.</summary>
-    public async Task<StubSipCall?> RingAsync(int lineId, string fromNumber)
+    /// <summary>
+    /// Rings the registered line the user holds from a number (an INVITE to its contact); null when
+    /// the user holds no registered line.
+    /// </summary>
+    public async Task<StubSipCall?> RingUserAsync(int userId, string fromNumber)
     {
         StubSipRegistration? registration;
-        StubSipLine line;
+        StubSipLine? line;
         string domain;
         lock (_state.Lock)
         {
-            registration = _state.SipRegistrations.FirstOrDefault(r => r.LineId == lineId && r.ExpiresAt > DateTime.UtcNow);
-            line = _state.SipLines.First(l => l.Id == lineId);
-            domain = _state.SipAccounts.FirstOrDefault(a => a.Id == line.SipAccountId)?.Domain ?? Host;
+            line = _state.SipLines.FirstOrDefault(l => l.AssignedUserId == userId);
+            registration = _state.SipRegistrations.FirstOrDefault(r => r.LineId == line?.Id && r.ExpiresAt > DateTime.UtcNow);
+            domain = _state.SipAccounts.FirstOrDefault(a => a.Id == line?.SipAccountId)?.Domain ?? Host;
         }
-        if (registration is null) return null;
+        if (line is null || registration is null) return null;
 
         var call = new StubSipCall
         {
-            CallId = SipMessage.NewTag() + "@stub", LineId = lineId, Direction = "Inbound", Number = fromNumber,
+            CallId = SipMessage.NewTag() + "@stub", LineId = line.Id, Direction = "Inbound", Number = fromNumber,
             Flow = registration.Flow, RemoteHeader = $"<sip:{line.Username}@{domain}>", RemoteTarget = registration.Contact
         };
         call.LocalHeader = $"\"{fromNumber}\" <sip:{fromNumber}@{domain}>;tag={call.LocalTag}";
