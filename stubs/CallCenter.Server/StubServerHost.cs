@@ -23,6 +23,7 @@ public static class StubServerHost
         app.MapControlEndpoints();
         app.MapSipConnectionEndpoints();
         app.MapSipControlEndpoints();
+        app.MapIvrEndpoints();
         return app;
     }
 }
