@@ -66,13 +66,13 @@ public class IncomingCallPipelineService
 
         _ = Task.Run(async () =>
         {
-            var answered = await Task.WhenAny(choice.Task, Task.Delay(TimeSpan.FromSeconds(settings.DtmfTimeoutSeconds))) == choice.Task;
+            var chosen = await Task.WhenAny(choice.Task, Task.Delay(TimeSpan.FromSeconds(settings.DtmfTimeoutSeconds))) == choice.Task;
             _sip.OnDtmfReceived -= onDigit;
             _sip.OnCallEnded -= onEnded;
             IsIvrActive = false;
-            if (answered && choice.Task.Result is null) return;
+            if (chosen && choice.Task.Result is null) return;
 
-            var option = answered ? settings.Options.FirstOrDefault(o => o.Digit == choice.Task.Result) : null;
+            var option = chosen ? settings.Options.FirstOrDefault(o => o.Digit == choice.Task.Result) : null;
             if (option is not null && OnIvrRouteSelected is { } route)
                 await route(option.QueueId, option.Extension ?? "", option.HoldMusicPath ?? "");
             else if (option is null && OnIvrFallback is { } fallback)
