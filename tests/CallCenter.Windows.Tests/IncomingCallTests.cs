@@ -77,7 +77,7 @@ public class IncomingCallTests : AppTestBase
         await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Count == 1);
         Assert.Equal("Ringing", call.State);
         popup.WaitForAssertion(() => Assert.Contains("IVR Aktif", popup.Markup), Wait);
-        Assert.Equal("Answered", call.State);
+        await WaitUntilAsync(() => call.State == "Answered");
 
         await SipServer.SendDtmfAsync(call, "2");
         popup.WaitForAssertion(() => Assert.DoesNotContain("IVR Aktif", popup.Markup), Wait);
@@ -94,6 +94,7 @@ public class IncomingCallTests : AppTestBase
 
         var unknown = await RingAsync("lider");
         popup.WaitForAssertion(() => Assert.Contains("IVR Aktif", popup.Markup), Wait);
+        await WaitUntilAsync(() => unknown.State == "Answered");
         await SipServer.SendDtmfAsync(unknown, "9");
         popup.WaitForAssertion(() => Assert.DoesNotContain("IVR Aktif", popup.Markup), Wait);
         Assert.True(unknown.State == "Answered" && Sip.IsInCall && !pipeline.IsIvrActive);
@@ -101,6 +102,7 @@ public class IncomingCallTests : AppTestBase
 
         var hungUp = await RingAsync("lider");
         popup.WaitForAssertion(() => Assert.Contains("IVR Aktif", popup.Markup), Wait);
+        await WaitUntilAsync(() => hungUp.State == "Answered");
         await SipServer.HangUpAsync(hungUp);
         popup.WaitForAssertion(() => Assert.DoesNotContain("IVR Aktif", popup.Markup), Wait);
         await WaitUntilAsync(() => !pipeline.IsIvrActive);
