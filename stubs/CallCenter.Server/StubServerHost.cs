@@ -13,6 +13,7 @@ public static class StubServerHost
         });
         builder.Services.AddSingleton(StubState.Load(Path.Combine(AppContext.BaseDirectory, "seed.json")));
         builder.Services.AddSignalR();
+        builder.Services.AddSingleton<SipServer>().AddHostedService(sp => sp.GetRequiredService<SipServer>());
 
         var app = builder.Build();
         app.UseMiddleware<StubAuthMiddleware>();
@@ -25,6 +26,9 @@ public static class StubServerHost
         app.MapUpdateEndpoints();
         app.MapContactEndpoints();
         app.MapHubEndpoints();
+        app.MapSipConnectionEndpoints();
+        app.MapSipControlEndpoints();
+        app.MapIvrEndpoints();
         return app;
     }
 }
