@@ -25,13 +25,20 @@ internal sealed class RtpPacket
         return data;
     }
 
+    /// <summary>The length of a packet's header with its CSRC list and extension.</summary>
+    public static int HeaderLengthOf(ReadOnlySpan<byte> data)
+    {
+        var headerLength = HeaderLength + 4 * (data[0] & 0x0F);
+        if ((data[0] & 0x10) != 0 && data.Length >= headerLength + 4)
+            headerLength += 4 + 4 * BinaryPrimitives.ReadUInt16BigEndian(data[(headerLength + 2)..]);
+        return headerLength;
+    }
+
     /// <summary>Null for anything that is not an RTP version 2 packet.</summary>
     public static RtpPacket? Parse(ReadOnlySpan<byte> data)
     {
         if (data.Length < HeaderLength || data[0] >> 6 != 2) return null;
-        var headerLength = HeaderLength + 4 * (data[0] & 0x0F);
-        if ((data[0] & 0x10) != 0 && data.Length >= headerLength + 4)
-            headerLength += 4 + 4 * BinaryPrimitives.ReadUInt16BigEndian(data[(headerLength + 2)..]);
+        var headerLength = HeaderLengthOf(data);
         if (data.Length < headerLength) return null;
         return new RtpPacket
         {

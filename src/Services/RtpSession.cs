@@ -5,12 +5,17 @@ using NAudio.Wave;
 namespace CallCenter.Windows.Services;
 
 /// <summary>
-/// The media of one call: microphone frames of 20 ms are encoded and sent as RTP, received RTP is
-/// decoded and played on the speaker. Held or muted, no microphone audio is sent.
+/// The media of one call: microphone frames of 20 ms are scaled, encoded, protected (SRTP) and
+/// sent as RTP; received RTP is checked, decoded, scaled and played on the speaker. Held or muted,
+/// no microphone audio is sent. With the echo guard on, the microphone is attenuated while the far
+/// end is speaking. A recorder, when set, gets both directions.
 /// </summary>
 internal sealed class RtpSession : IAsyncDisposable
 {
     private const int FrameMilliseconds = 20;
+    private const int SpeakingPeak = 2000;
+    private const int SpeakingHoldMilliseconds = 300;
+    private const float EchoGuardGain = 0.2f;
 
     private readonly Socket _socket;
     private readonly CancellationTokenSource _stop = new();
@@ -18,44 +23,69 @@ internal sealed class RtpSession : IAsyncDisposable
     private readonly List<short> _unsent = new();
     private IPEndPoint? _remote;
     private RtpCodec? _codec;
+    private SrtpContext? _sendSrtp;
+    private SrtpContext? _receiveSrtp;
     private WaveInEvent? _microphone;
     private WaveOutEvent? _speaker;
     private BufferedWaveProvider? _playback;
+    private long _farEndSpeakingUntil;
     private ushort _sequence = (ushort)Random.Shared.Next(ushort.MaxValue);
     private uint _timestamp = (uint)Random.Shared.NextInt64(uint.MaxValue);
 
-    private RtpSession(Socket socket) => _socket = socket;
+    private RtpSession(Socket socket, IPEndPoint publicEndPoint)
+    {
+        _socket = socket;
+        PublicEndPoint = publicEndPoint;
+    }
 
-    public int LocalPort => ((IPEndPoint)_socket.LocalEndPoint!).Port;
+    /// <summary>Where the far end sends RTP: the socket's address, or the one STUN reported.</summary>
+    public IPEndPoint PublicEndPoint { get; }
 
     public bool IsMuted { get; set; }
     public bool IsHeld { get; set; }
+    public float MicrophoneVolume { get; set; } = 1f;
+    public float SpeakerVolume { get; set; } = 1f;
+    public bool EchoGuard { get; set; }
+    public CallRecorder? Recorder { get; set; }
 
     /// <summary>The codec the media runs with once started.</summary>
     public RtpCodec? Codec => _codec;
 
-    public static RtpSession Open(IPAddress localAddress)
+    public static async Task<RtpSession> OpenAsync(IPAddress localAddress, string? stunServer)
     {
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         socket.Bind(new IPEndPoint(localAddress, 0));
-        return new RtpSession(socket);
+        var mapped = stunServer is null ? null : await StunClient.GetMappedAddressAsync(socket, stunServer);
+        return new RtpSession(socket, mapped ?? (IPEndPoint)socket.LocalEndPoint!);
     }
 
     /// <summary>Starts the devices and both directions; a second call only moves the far end.</summary>
-    public void Start(IPEndPoint remote, RtpCodec codec, int inputDevice, int outputDevice)
+    public void Start(IPEndPoint remote, RtpCodec codec, int inputDevice, int outputDevice, SrtpContext? send, SrtpContext? receive)
     {
         _remote = remote;
         if (_codec is not null) return;
         _codec = codec;
-        var format = new WaveFormat(codec.SampleRate, 16, 1);
-        _playback = new BufferedWaveProvider(format, TimeSpan.FromSeconds(1)) { DiscardOnBufferOverflow = true };
+        _sendSrtp = send;
+        _receiveSrtp = receive;
+        _playback = new BufferedWaveProvider(new WaveFormat(codec.SampleRate, 16, 1), TimeSpan.FromSeconds(1)) { DiscardOnBufferOverflow = true };
+        SetDevices(inputDevice, outputDevice);
+        _ = ReceiveLoopAsync();
+    }
+
+    /// <summary>Moves a started call's microphone and speaker to other devices.</summary>
+    public void SetDevices(int inputDevice, int outputDevice)
+    {
+        if (_codec is null) return;
+        CloseDevices();
         _speaker = new WaveOutEvent { DeviceNumber = outputDevice };
-        _speaker.Init(_playback);
+        _speaker.Init(_playback!);
         _speaker.Play();
-        _microphone = new WaveInEvent { DeviceNumber = inputDevice, WaveFormat = format, BufferMilliseconds = FrameMilliseconds };
+        _microphone = new WaveInEvent
+        {
+            DeviceNumber = inputDevice, WaveFormat = new WaveFormat(_codec.SampleRate, 16, 1), BufferMilliseconds = FrameMilliseconds
+        };
         _microphone.DataAvailable += OnMicrophoneData;
         _microphone.StartRecording();
-        _ = ReceiveLoopAsync();
     }
 
     private void OnMicrophoneData(object? sender, WaveInEventArgs e)
@@ -73,16 +103,16 @@ internal sealed class RtpSession : IAsyncDisposable
                 // The RTP clock of every codec here runs at 8 kHz, 160 ticks a frame.
                 _timestamp += 8000 * FrameMilliseconds / 1000;
                 _sequence++;
-                if (IsMuted || IsHeld || _remote is null) continue;
-                var packet = new RtpPacket
+                var silent = IsMuted || IsHeld || _remote is null;
+                var gain = silent ? 0f : MicrophoneVolume * (EchoGuard && Environment.TickCount64 < _farEndSpeakingUntil ? EchoGuardGain : 1f);
+                Scale(frame, gain);
+                Recorder?.AddLocal(frame);
+                if (silent) continue;
+                var rtp = new RtpPacket
                 {
-                    PayloadType = codec.PayloadType,
-                    SequenceNumber = _sequence,
-                    Timestamp = _timestamp,
-                    Ssrc = _ssrc,
-                    Payload = codec.Encode(frame)
-                };
-                try { _socket.SendTo(packet.ToBytes(), _remote); }
+                    PayloadType = codec.PayloadType, SequenceNumber = _sequence, Timestamp = _timestamp, Ssrc = _ssrc, Payload = codec.Encode(frame)
+                }.ToBytes();
+                try { _socket.SendTo(_sendSrtp?.Protect(rtp) ?? rtp, _remote!); }
                 catch (ObjectDisposedException) { return; }
             }
         }
@@ -96,9 +126,15 @@ internal sealed class RtpSession : IAsyncDisposable
             while (!_stop.IsCancellationRequested)
             {
                 var received = await _socket.ReceiveFromAsync(buffer, new IPEndPoint(IPAddress.Any, 0), _stop.Token);
-                var packet = RtpPacket.Parse(buffer.AsSpan(0, received.ReceivedBytes));
+                var data = buffer.AsSpan(0, received.ReceivedBytes);
+                var rtp = _receiveSrtp is null ? data.ToArray() : _receiveSrtp.Unprotect(data);
+                var packet = rtp is null ? null : RtpPacket.Parse(rtp);
                 if (packet is null || packet.PayloadType != _codec!.PayloadType || IsHeld) continue;
                 var pcm = _codec.Decode(packet.Payload);
+                Recorder?.AddRemote(pcm);
+                if (pcm.Any(s => Math.Abs((int)s) > SpeakingPeak))
+                    _farEndSpeakingUntil = Environment.TickCount64 + SpeakingHoldMilliseconds;
+                Scale(pcm, SpeakerVolume);
                 var bytes = new byte[pcm.Length * 2];
                 Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
                 _playback!.AddSamples(bytes, 0, bytes.Length);
@@ -109,13 +145,25 @@ internal sealed class RtpSession : IAsyncDisposable
         }
     }
 
-    public ValueTask DisposeAsync()
+    private static void Scale(short[] pcm, float gain)
     {
-        _stop.Cancel();
+        if (gain == 1f) return;
+        for (var i = 0; i < pcm.Length; i++)
+            pcm[i] = (short)Math.Clamp(pcm[i] * gain, short.MinValue, short.MaxValue);
+    }
+
+    private void CloseDevices()
+    {
         _microphone?.StopRecording();
         _microphone?.Dispose();
         _speaker?.Stop();
         _speaker?.Dispose();
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        _stop.Cancel();
+        CloseDevices();
         _socket.Dispose();
         return ValueTask.CompletedTask;
     }

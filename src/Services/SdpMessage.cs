@@ -4,17 +4,23 @@ namespace CallCenter.Windows.Services;
 
 /// <summary>
 /// The part of an SDP body (RFC 4566) a one-stream audio call needs: address, port, payload formats
-/// in order of preference and the direction. The SIP stand-in compiles this file too.
+/// in order of preference, the direction and an SDES crypto key (RFC 4568). The SIP stand-in
+/// compiles this file too.
 /// </summary>
 internal sealed class SdpMessage
 {
+    /// <summary>The one SRTP suite offered and taken (SrtpContext).</summary>
+    public const string CryptoSuite = "AES_CM_128_HMAC_SHA1_80";
+
     public string Address { get; set; } = "127.0.0.1";
     public int Port { get; set; }
-    public string Profile { get; set; } = "RTP/AVP";
     public List<(int PayloadType, string Name, int ClockRate)> Formats { get; } = new();
 
     /// <summary>sendrecv, sendonly, recvonly or inactive.</summary>
     public string Direction { get; set; } = "sendrecv";
+
+    /// <summary>The inline master key and salt of an AES_CM_128_HMAC_SHA1_80 crypto line; set, the profile is RTP/SAVP.</summary>
+    public string? Crypto { get; set; }
 
     public override string ToString()
     {
@@ -24,9 +30,10 @@ internal sealed class SdpMessage
             .Append("s=-\r\n")
             .Append($"c=IN IP4 {Address}\r\n")
             .Append("t=0 0\r\n")
-            .Append($"m=audio {Port} {Profile} {string.Join(' ', Formats.Select(f => f.PayloadType))}\r\n");
+            .Append($"m=audio {Port} {(Crypto is null ? "RTP/AVP" : "RTP/SAVP")} {string.Join(' ', Formats.Select(f => f.PayloadType))}\r\n");
         foreach (var (payloadType, name, clockRate) in Formats)
             sdp.Append($"a=rtpmap:{payloadType} {name}/{clockRate}\r\n");
+        if (Crypto is not null) sdp.Append($"a=crypto:1 {CryptoSuite} inline:{Crypto}\r\n");
         return sdp.Append("a=ptime:20\r\n").Append($"a={Direction}\r\n").ToString();
     }
 
@@ -46,7 +53,6 @@ internal sealed class SdpMessage
             {
                 var parts = line[8..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 sdp.Port = int.Parse(parts[0]);
-                sdp.Profile = parts[1];
                 order.AddRange(parts.Skip(2).Select(int.Parse));
             }
             else if (line.StartsWith("a=rtpmap:"))
@@ -55,6 +61,8 @@ internal sealed class SdpMessage
                 var codec = parts[1].Split('/');
                 rtpmap[int.Parse(parts[0])] = (codec[0], int.Parse(codec[1]));
             }
+            else if (line.StartsWith("a=crypto:") && line.Split(' ') is [_, CryptoSuite, var key, ..] && key.StartsWith("inline:"))
+                sdp.Crypto = key[7..].Split('|')[0];
             else if (line is "a=sendrecv" or "a=sendonly" or "a=recvonly" or "a=inactive")
                 sdp.Direction = line[2..];
         }

@@ -41,6 +41,9 @@ internal sealed class SipCall
     public int LocalCSeq { get; set; }
     public RtpSession Media { get; }
 
+    /// <summary>This side's SRTP key of the running media, or null for plain RTP.</summary>
+    public string? SendKey { get; set; }
+
     /// <summary>A 2xx answered the INVITE.</summary>
     public bool IsAnswered { get; set; }
 

@@ -30,10 +30,10 @@ internal sealed class SipClient : IAsyncDisposable
         _onRequest = onRequest;
     }
 
-    public static async Task<SipClient> ConnectAsync(SipConnectionInfoDto info, Func<SipClient, SipMessage, Task> onRequest)
+    public static async Task<SipClient> ConnectAsync(SipConnectionInfoDto info, string? stunServer, Func<SipClient, SipMessage, Task> onRequest)
     {
         var client = new SipClient(info, onRequest);
-        client._transport = await SipTransport.ConnectAsync(info.Transport, info.Server, info.Port, client.OnMessageAsync);
+        client._transport = await SipTransport.ConnectAsync(info.Transport, info.Server, info.Port, stunServer, client.OnMessageAsync);
         return client;
     }
 
@@ -50,7 +50,8 @@ internal sealed class SipClient : IAsyncDisposable
     public string Contact =>
         $"<sip:{_info.AuthUsername}@{_transport.LocalEndPoint};transport={_transport.Name.ToLowerInvariant()}>";
 
-    public System.Net.IPAddress LocalAddress => _transport.LocalEndPoint.Address;
+    /// <summary>The address the SIP socket is bound to, for the calls' RTP sockets.</summary>
+    public System.Net.IPAddress BindAddress => _transport.BoundAddress;
 
     /// <summary>A request URI on the server's domain for a number or a full SIP URI.</summary>
     public string UriFor(string target) =>

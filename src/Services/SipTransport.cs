@@ -22,6 +22,8 @@ internal sealed class SipTransport : IAsyncDisposable
     /// <summary>The address the server reaches this client at, for Via and Contact.</summary>
     public IPEndPoint LocalEndPoint { get; private set; }
 
+    public IPAddress BoundAddress => ((IPEndPoint)_socket.LocalEndPoint!).Address;
+
     private SipTransport(string name, Socket socket, IPEndPoint server, Func<SipMessage, Task> onMessage)
     {
         Name = name;
@@ -32,8 +34,12 @@ internal sealed class SipTransport : IAsyncDisposable
         if (name == "TCP") _stream = new NetworkStream(socket, ownsSocket: true);
     }
 
-    /// <summary>Opens the flow; a transport other than UDP or TCP throws NotSupportedException naming it.</summary>
-    public static async Task<SipTransport> ConnectAsync(string transport, string host, int port, Func<SipMessage, Task> onMessage)
+    /// <summary>
+    /// Opens the flow; a transport other than UDP or TCP throws NotSupportedException naming it.
+    /// Over UDP with a STUN server, the address it reports becomes the local end point.
+    /// </summary>
+    public static async Task<SipTransport> ConnectAsync(string transport, string host, int port, string? stunServer,
+        Func<SipMessage, Task> onMessage)
     {
         var name = transport.Trim().ToUpperInvariant();
         if (name is not ("UDP" or "TCP"))
@@ -53,6 +59,8 @@ internal sealed class SipTransport : IAsyncDisposable
             await socket.ConnectAsync(server);
         }
         var sipTransport = new SipTransport(name, socket, server, onMessage);
+        if (name == "UDP" && stunServer is not null && await StunClient.GetMappedAddressAsync(socket, stunServer) is { } mapped)
+            sipTransport.LocalEndPoint = mapped;
         _ = sipTransport.ReceiveLoopAsync();
         return sipTransport;
     }

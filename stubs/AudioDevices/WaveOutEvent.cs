@@ -13,8 +13,6 @@ public sealed class WaveOutEvent : IDisposable
 
     public int DeviceNumber { get; set; }
 
-    public PlaybackState PlaybackState => _stop is null ? PlaybackState.Stopped : PlaybackState.Playing;
-
     public void Init(IWaveProvider waveProvider) => _source = waveProvider;
 
     public void Play()

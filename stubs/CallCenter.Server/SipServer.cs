@@ -1,6 +1,7 @@
 // Stand-in back end: the SIP server (gateway) stand-in on loopback UDP and TCP. A registrar with
-// digest authentication against the seeded lines; it answers the agents' calls (or refuses the
-// numbers the seed marks), echoes their RTP, keeps INFO digits, takes hold re-INVITEs, CANCEL,
+// digest authentication against the seeded lines; it answers the agents' calls with the first
+// offered codec it knows and an SRTP offer with the same key (or refuses the numbers the seed
+// marks), echoes their RTP, keeps INFO digits, takes hold re-INVITEs, CANCEL,
 // BYE and REFER, sends message-summary NOTIFYs, and rings agents' lines for the control routes.
 using System.Net;
 using System.Net.Sockets;
@@ -10,7 +11,7 @@ namespace CallCenter.Server;
 
 public sealed class SipServer : IHostedService
 {
-    private static readonly string[] SupportedCodecs = ["PCMU", "PCMA"];
+    private static readonly string[] SupportedCodecs = ["PCMU", "PCMA", "G722"];
 
     private readonly StubState _state;
     private readonly ILogger<SipServer> _logger;
@@ -276,6 +277,8 @@ public sealed class SipServer : IHostedService
         }
 
         OpenEcho(call, format.Name);
+        call.CryptoKey = offer.Crypto;
+        call.Srtp = offer.Crypto is not null;
         await flow.SendAsync(Response(call, invite, 180, "Ringing"));
         _ = Task.Run(async () =>
         {
@@ -404,7 +407,7 @@ public sealed class SipServer : IHostedService
         call.LocalHeader = $"\"{fromNumber}\" <sip:{fromNumber}@{domain}>;tag={call.LocalTag}";
         OpenEcho(call, null);
         var offer = new SdpMessage { Address = Host, Port = ((IPEndPoint)call.Rtp!.LocalEndPoint!).Port };
-        foreach (var (name, payloadType) in new[] { ("PCMU", 0), ("PCMA", 8) })
+        foreach (var (name, payloadType) in SupportedCodecs.Zip(new[] { 0, 8, 9 }))
             offer.Formats.Add((payloadType, name, 8000));
         var invite = call.Invite = CreateRequest(call, "INVITE");
         invite["Content-Type"] = "application/sdp";
@@ -521,7 +524,10 @@ public sealed class SipServer : IHostedService
 
     private SdpMessage Sdp(StubSipCall call, (int PayloadType, string Name, int ClockRate) format, string direction)
     {
-        var sdp = new SdpMessage { Address = Host, Port = ((IPEndPoint)call.Rtp!.LocalEndPoint!).Port, Direction = direction };
+        var sdp = new SdpMessage
+        {
+            Address = Host, Port = ((IPEndPoint)call.Rtp!.LocalEndPoint!).Port, Direction = direction, Crypto = call.CryptoKey
+        };
         sdp.Formats.Add(format);
         return sdp;
     }

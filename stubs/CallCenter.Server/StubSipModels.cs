@@ -40,6 +40,9 @@ public class StubSipCall
     public string? TransferTarget { get; set; }
     public bool HeldByAgent { get; set; }
     public string? Codec { get; set; }
+
+    /// <summary>The agent offered SRTP; the answer took its key, so the echo decrypts on its side.</summary>
+    public bool Srtp { get; set; }
     public int EchoedPackets { get; set; }
 
     internal SipServerFlow Flow { get; set; } = null!;
@@ -50,4 +53,5 @@ public class StubSipCall
     internal string RemoteTarget { get; set; } = string.Empty;
     internal int LocalCSeq { get; set; }
     internal Socket? Rtp { get; set; }
+    internal string? CryptoKey { get; set; }
 }

@@ -1,7 +1,5 @@
-using System.Net.Http.Json;
 using Bunit;
 using CallCenter.Server;
-using CallCenter.Shared.DTOs;
 using CallCenter.Windows.Models;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
@@ -10,38 +8,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace CallCenter.Windows.Tests;
 
 /// <summary>The SIP user agent against the SIP stand-in on loopback, through the Dialer and SipService.</summary>
-public class SipTests : AppTestBase
+public class SipTests : SipTestBase
 {
-    private ISipService Sip => Services.GetRequiredService<ISipService>();
-    private SipServer SipServer => Server.Services.GetRequiredService<SipServer>();
-
-    private async Task<SipConnectionInfoDto> RegisterAsync()
-    {
-        await SignInAsync("operator", "Operator1!");
-        var info = (await Services.GetRequiredService<HttpClient>().GetFromJsonAsync<SipConnectionInfoDto>("api/sipaccounts/my/connection"))!;
-        await Sip.InitializeAsync(info);
-        Assert.True(Sip.IsRegistered);
-        return info;
-    }
-
-    private StubSipCall? LastCall()
-    {
-        lock (State.Lock) return State.SipCalls.LastOrDefault();
-    }
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
-    private async Task<StubSipCall> RingAsync(string from = "05334445566")
-    {
-        var response = await new HttpClient().PostAsync($"{ApiUrl}stub/sip/ring?user=operator&from={from}", null);
-        response.EnsureSuccessStatusCode();
-        return LastCall()!;
-    }
-
     [Fact]
     public void Digest_response_follows_rfc_2617()
     {
