@@ -47,6 +47,7 @@ public static class SipConnectionEndpoints
 
                 foreach (var other in held.Where(l => l != line)) other.AssignedUserId = null;
                 line.AssignedUserId = user.Id;
+                state.SipLastLineOfUser[user.Id] = line.Id;
                 var domain = account.Domain ?? sip.Host;
                 return Results.Ok(new SipConnectionInfoDto
                 {

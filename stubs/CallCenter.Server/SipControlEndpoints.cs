@@ -11,7 +11,7 @@ public static class SipControlEndpoints
             lock (state.Lock) return Results.Ok(state.SipCalls.ToList());
         });
 
-        // Rings the line the user holds, from a number; 404 when the user holds no registered line.
+        // Rings the user's line from a number; 404 when the user has no registered line.
         app.MapPost("/stub/sip/ring", async (string user, string from, StubState state, SipServer sip) =>
         {
             int? userId;

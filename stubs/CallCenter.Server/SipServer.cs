@@ -383,8 +383,8 @@ public sealed class SipServer : IHostedService
     }
 
     /// <summary>
-    /// Rings the registered line the user holds from a number (an INVITE to its contact); null when
-    /// the user holds no registered line.
+    /// Rings the registered line the user holds, or else was last given, from a number (an INVITE
+    /// to its contact); null when that line has no registration.
     /// </summary>
     public async Task<StubSipCall?> RingUserAsync(int userId, string fromNumber)
     {
@@ -393,7 +393,8 @@ public sealed class SipServer : IHostedService
         string domain;
         lock (_state.Lock)
         {
-            line = _state.SipLines.FirstOrDefault(l => l.AssignedUserId == userId);
+            line = _state.SipLines.FirstOrDefault(l => l.AssignedUserId == userId)
+                ?? _state.SipLines.FirstOrDefault(l => _state.SipLastLineOfUser.GetValueOrDefault(userId) == l.Id);
             registration = _state.SipRegistrations.FirstOrDefault(r => r.LineId == line?.Id && r.ExpiresAt > DateTime.UtcNow);
             domain = _state.SipAccounts.FirstOrDefault(a => a.Id == line?.SipAccountId)?.Domain ?? Host;
         }

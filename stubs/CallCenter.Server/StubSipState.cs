@@ -8,4 +8,7 @@ public partial class StubState
 
     public List<StubSipRegistration> SipRegistrations { get; } = new();
     public List<StubSipCall> SipCalls { get; } = new();
+
+    /// <summary>The line each user was last given; the Dialer gives it back when it closes but stays registered on it.</summary>
+    public Dictionary<int, int> SipLastLineOfUser { get; } = new();
 }
