@@ -73,10 +73,9 @@ public class ContactsTests : AppTestBase
     {
         await SignInAsync("operator", "Operator1!");
         var dialer = Render<Dialer>();
+        // Registration re-renders the page; act on it once it is settled.
+        dialer.WaitForAssertion(() => Assert.Contains("SIP Kayitli", dialer.Markup));
         dialer.WaitForAssertion(() => Assert.Equal(3, dialer.FindAll(".contacts-panel-inner .list-group-item").Count));
-
-        await dialer.FindAll(".contacts-panel-inner .list-group-item")[1].QuerySelector("button[title=Ara]")!.ClickAsync(new());
-        Assert.Equal("05334445566", dialer.Find(".number-input").GetAttribute("value"));
 
         await dialer.Find(".contacts-btn").ClickAsync(new());
         Assert.Equal(["Ali Veli"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent));
@@ -85,6 +84,9 @@ public class ContactsTests : AppTestBase
         Assert.Equal(["Hasan Celik"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent));
         await dialer.Find(".contact-pick-item").ClickAsync(new());
         Assert.Equal("02125556677", dialer.Find(".number-input").GetAttribute("value"));
+
+        await dialer.FindAll(".contacts-panel-inner .list-group-item")[1].QuerySelector("button[title=Ara]")!.ClickAsync(new());
+        Assert.Equal("05334445566", dialer.Find(".number-input").GetAttribute("value"));
     }
 
     [Fact]
