@@ -112,7 +112,7 @@ public static class CallEndpoints
             return Results.Ok();
         });
 
-        app.MapPost("/stub/queue-call", async (QueueCallRequest request, StubState state, IHubContext<CallCenterHub> hub) =>
+        app.MapPost("/stub/queue-call", async (QueueCallRequest request, StubState state, IHubContext<CallCenterHub> hub, SipServer sip) =>
         {
             StubUser? agent = null;
             CallNotification notification;
@@ -139,7 +139,12 @@ public static class CallEndpoints
                 notification = ToNotification(state, call);
             }
             if (agent is not null)
+            {
                 await hub.Clients.SendToUserAsync(state, agent.Id, "IncomingCall", notification);
+                // The call also rings the agent's registered line, so answering it is a SIP answer.
+                var sipCall = await sip.RingUserAsync(agent.Id, request.CallerNumber);
+                lock (state.Lock) state.Calls.Single(c => c.Id == notification.CallId).SipCallId = sipCall?.Id;
+            }
             return Results.Ok(notification);
         });
 
@@ -168,8 +173,15 @@ public static class CallEndpoints
             return Results.Ok(callback);
         });
 
-        app.MapPost("/stub/calls/{id:int}/end", async (int id, StubState state, IHubContext<CallCenterHub> hub) =>
-            await hub.Clients.EndCallAsync(state, id, null) ? Results.Ok() : Results.NotFound());
+        app.MapPost("/stub/calls/{id:int}/end", async (int id, StubState state, IHubContext<CallCenterHub> hub, SipServer sip) =>
+        {
+            StubSipCall? sipCall;
+            lock (state.Lock)
+                sipCall = state.SipCalls.FirstOrDefault(s => s.Id == state.Calls.FirstOrDefault(c => c.Id == id)?.SipCallId);
+            if (!await hub.Clients.EndCallAsync(state, id, null)) return Results.NotFound();
+            if (sipCall is not null) await sip.HangUpAsync(sipCall);
+            return Results.Ok();
+        });
     }
 
     /// <summary>

@@ -87,4 +87,5 @@ public class StubCall
     public int CallbackStatusId { get; set; }
     public string? CallbackNote { get; set; }
     public int? CallbackAgentUserId { get; set; }
+    public int? SipCallId { get; set; }
 }

@@ -58,7 +58,9 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
     async Task IAsyncLifetime.DisposeAsync()
     {
         await DisposeAsync();
-        await Server.StopAsync();
+        // Connections still open (a hub client, a SIP call) are cut rather than waited for.
+        using var stopping = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await Server.StopAsync(stopping.Token);
         await Server.DisposeAsync();
         try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { }
     }

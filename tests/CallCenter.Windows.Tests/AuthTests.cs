@@ -12,11 +12,13 @@ public class AuthTests : AppTestBase
 {
     private NavigationManager Nav => Services.GetRequiredService<NavigationManager>();
 
-    private static void Submit<T>(IRenderedComponent<T> page, params (string Id, string Value)[] fields) where T : IComponent
-    {
-        foreach (var (id, value) in fields) page.Find("#" + id).Change(value);
-        page.Find("form").Submit();
-    }
+    /// <summary>Fills and submits inside the renderer, so a re-render from a finished load cannot come in between.</summary>
+    private static void Submit<T>(IRenderedComponent<T> page, params (string Id, string Value)[] fields) where T : IComponent =>
+        page.InvokeAsync(() =>
+        {
+            foreach (var (id, value) in fields) page.Find("#" + id).Change(value);
+            page.Find("form").Submit();
+        }).GetAwaiter().GetResult();
 
     [Fact]
     public async Task Login_page_warns_while_the_server_is_down_and_retry_clears_it()

@@ -34,10 +34,4 @@ public abstract class SipTestBase : AppTestBase
         response.EnsureSuccessStatusCode();
         return LastCall()!;
     }
-
-    protected static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
 }

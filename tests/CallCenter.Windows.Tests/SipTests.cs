@@ -1,5 +1,8 @@
 using Bunit;
+using System.Net.Http.Json;
 using CallCenter.Server;
+using CallCenter.Shared.DTOs;
+using CallCenter.Windows.Pages.Calls;
 using CallCenter.Windows.Models;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
@@ -96,7 +99,7 @@ public class SipTests : SipTestBase
         var page = Render<Dialer>();
         page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup), TimeSpan.FromSeconds(5));
 
-        page.Find("input.number-input").Input("05551110486");
+        await page.InvokeAsync(() => page.Find("input.number-input").Input("05551110486"));
         await page.Find("button.call-start").ClickAsync(new());
 
         page.WaitForAssertion(() => Assert.Contains("Kapat", page.Markup), TimeSpan.FromSeconds(5));
@@ -105,7 +108,8 @@ public class SipTests : SipTestBase
         lock (State.Lock) Assert.Equal([2], State.SipLines.Where(l => l.AssignedUserId == 1).Select(l => l.Id));
 
         await page.Find("button.call-end").ClickAsync(new());
-        page.Find("input.number-input").Input("05550000486");
+        page.WaitForAssertion(() => Assert.Contains("Kayit tamamlandi", page.Markup), TimeSpan.FromSeconds(5));
+        await page.InvokeAsync(() => page.Find("input.number-input").Input("05550000486"));
         await page.Find("button.call-start").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("Hat mesgul", page.Markup), TimeSpan.FromSeconds(5));
     }
@@ -189,5 +193,31 @@ public class SipTests : SipTestBase
         Assert.True(await Sip.BlindTransferAsync("1002"));
         await WaitUntilAsync(() => ended && !Sip.IsInCall);
         Assert.Equal(("Transferred", "1002"), (LastCall()!.State, LastCall()!.TransferTarget));
+    }
+
+    [Fact]
+    public async Task Active_calls_page_answers_holds_and_ends_a_queue_call_on_the_sip_line()
+    {
+        await SignInAsync("lider", "Lider123!");
+        var http = Services.GetRequiredService<HttpClient>();
+        await Sip.InitializeAsync((await http.GetFromJsonAsync<SipConnectionInfoDto>("api/sipaccounts/my/connection"))!);
+        await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
+        await Services.GetRequiredService<WindowsHubService>().ConnectAsync();
+        var page = Render<Active>();
+
+        (await new HttpClient().PostAsJsonAsync($"{ApiUrl}stub/queue-call",
+            new { callerNumber = "05321112233", queueName = "Satis", userName = "lider", customerId = 1 })).EnsureSuccessStatusCode();
+        await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Any(l => l.State == LineState.Ringing));
+        page.WaitForElement(".call-card-actions .btn-success");
+
+        async Task ClickAsync(string button) => await page.InvokeAsync(() => page.Find(".call-card-actions " + button).Click());
+        await ClickAsync(".btn-success");
+        await WaitUntilAsync(() => LastCall()!.State == "Answered" && Sip.IsInCall);
+        await ClickAsync(".btn-warning");
+        await WaitUntilAsync(() => Sip.IsOnHold);
+        await ClickAsync(".btn-success");
+        await WaitUntilAsync(() => !Sip.IsOnHold);
+        await ClickAsync(".btn-danger");
+        await WaitUntilAsync(() => LastCall()!.State == "Ended" && !Sip.IsInCall);
     }
 }
