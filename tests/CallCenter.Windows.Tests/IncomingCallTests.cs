@@ -32,12 +32,12 @@ public class IncomingCallTests : AppTestBase
         lock (State.Lock) return State.SipCalls[^1];
     }
 
-    /// <summary>The seeded IVR of 'lider' (digit 1 → 2101, 2 → 2102) with other times.</summary>
+    /// <summary>The seeded IVR of 'ivr' (digit 1 → 2101, 2 → 2102) with other times.</summary>
     private void SetIvr(int delaySeconds, int timeoutSeconds)
     {
         lock (State.Lock)
         {
-            var settings = State.IvrSettings.Single(s => s.UserId == 2);
+            var settings = State.IvrSettings.Single(s => s.UserId == 5);
             (settings.DelaySeconds, settings.DtmfTimeoutSeconds) = (delaySeconds, timeoutSeconds);
         }
     }
@@ -71,9 +71,9 @@ public class IncomingCallTests : AppTestBase
     public async Task With_ivr_the_call_rings_then_the_callers_digit_transfers_it_to_the_options_extension()
     {
         SetIvr(delaySeconds: 1, timeoutSeconds: 30);
-        var popup = await RegisterAsync("lider", "Lider123!");
+        var popup = await RegisterAsync("ivr", "Ivr12345!");
 
-        var call = await RingAsync("lider");
+        var call = await RingAsync("ivr");
         await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Count == 1);
         Assert.Equal("Ringing", call.State);
         popup.WaitForAssertion(() => Assert.Contains("IVR Aktif", popup.Markup), Wait);
@@ -89,10 +89,10 @@ public class IncomingCallTests : AppTestBase
     public async Task Ivr_leaves_the_call_with_the_agent_on_an_unknown_digit_or_none_in_time_and_ends_when_the_caller_hangs_up()
     {
         SetIvr(delaySeconds: 0, timeoutSeconds: 30);
-        var popup = await RegisterAsync("lider", "Lider123!");
+        var popup = await RegisterAsync("ivr", "Ivr12345!");
         var pipeline = Services.GetRequiredService<IncomingCallPipelineService>();
 
-        var unknown = await RingAsync("lider");
+        var unknown = await RingAsync("ivr");
         popup.WaitForAssertion(() => Assert.Contains("IVR Aktif", popup.Markup), Wait);
         await WaitUntilAsync(() => unknown.State == "Answered");
         await SipServer.SendDtmfAsync(unknown, "9");
@@ -100,7 +100,7 @@ public class IncomingCallTests : AppTestBase
         Assert.True(unknown.State == "Answered" && Sip.IsInCall && !pipeline.IsIvrActive);
         await Sip.HangupAsync();
 
-        var hungUp = await RingAsync("lider");
+        var hungUp = await RingAsync("ivr");
         popup.WaitForAssertion(() => Assert.Contains("IVR Aktif", popup.Markup), Wait);
         await WaitUntilAsync(() => hungUp.State == "Answered");
         await SipServer.HangUpAsync(hungUp);
@@ -108,7 +108,7 @@ public class IncomingCallTests : AppTestBase
         await WaitUntilAsync(() => !pipeline.IsIvrActive);
 
         SetIvr(delaySeconds: 0, timeoutSeconds: 1);
-        var silent = await RingAsync("lider");
+        var silent = await RingAsync("ivr");
         popup.WaitForAssertion(() => Assert.Contains("IVR Aktif", popup.Markup), Wait);
         popup.WaitForAssertion(() => Assert.DoesNotContain("IVR Aktif", popup.Markup), Wait);
         Assert.True(silent.State == "Answered" && Sip.IsInCall);
