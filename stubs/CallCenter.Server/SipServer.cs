@@ -41,11 +41,16 @@ public sealed class SipServer : IHostedService
     public Task StartAsync(CancellationToken cancellationToken)
     {
         var address = IPAddress.Parse(Host);
-        _udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        _udp.Bind(new IPEndPoint(address, _configuredPort));
-        Port = ((IPEndPoint)_udp.LocalEndPoint!).Port;
-        _tcp = new TcpListener(address, Port);
-        _tcp.Start();
+        // With port 0 the UDP port is free but may be taken for TCP: then both try another.
+        for (var attempt = 1; ; attempt++)
+        {
+            _udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            _udp.Bind(new IPEndPoint(address, _configuredPort));
+            Port = ((IPEndPoint)_udp.LocalEndPoint!).Port;
+            _tcp = new TcpListener(address, Port);
+            try { _tcp.Start(); break; }
+            catch (SocketException) when (_configuredPort == 0 && attempt < 10) { _udp.Dispose(); }
+        }
         _ = UdpLoopAsync();
         _ = TcpAcceptLoopAsync();
         _logger.LogInformation("SIP stand-in on {Host}:{Port} (UDP, TCP)", Host, Port);
