@@ -110,6 +110,8 @@ public class CrmContactService
             };
             using var response = await _http.SendAsync(request);
             if (response.StatusCode is HttpStatusCode.ServiceUnavailable or HttpStatusCode.Unauthorized) return false;
+            // A contact that is already gone counts as deleted: the pages do not catch a refused delete.
+            if (response.StatusCode == HttpStatusCode.NotFound && request.Method == HttpMethod.Delete) return true;
             response.EnsureSuccessStatusCode();
             return true;
         }

@@ -57,8 +57,6 @@ public static class HubMessages
     public static void MapHubEndpoints(this WebApplication app)
     {
         app.MapHub<CallCenterHub>("/hubs/callcenter");
-        app.MapCallEndpoints();
-        app.MapCampaignEndpoints();
     }
 
     /// <summary>Sends a hub message to every live connection of one user.</summary>

@@ -26,6 +26,8 @@ public static class StubServerHost
         app.MapUpdateEndpoints();
         app.MapContactEndpoints();
         app.MapHubEndpoints();
+        app.MapCallEndpoints();
+        app.MapCampaignEndpoints();
         app.MapSipConnectionEndpoints();
         app.MapSipControlEndpoints();
         app.MapIvrEndpoints();

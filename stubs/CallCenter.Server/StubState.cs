@@ -24,7 +24,10 @@ public partial class StubState
     /// <summary>Live tokens and the user each belongs to.</summary>
     private readonly Dictionary<string, int> _tokens = new();
 
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    {
+        ReadCommentHandling = JsonCommentHandling.Skip
+    };
 
     public static StubState Load(string seedPath) =>
         JsonSerializer.Deserialize<StubState>(File.ReadAllText(seedPath), JsonOptions) ?? new StubState();
