@@ -140,13 +140,7 @@ internal sealed class SipClient : IAsyncDisposable
             var response = await transaction.Final.Task;
             if (request.Method == "INVITE" && response.StatusCode >= 300)
             {
-                var ack = SipMessage.Request("ACK", request.RequestUri!);
-                ack["Via"] = request["Via"];
-                foreach (var name in new[] { "From", "Call-ID", "Max-Forwards", "Proxy-Authorization", "Authorization" })
-                    ack[name] = request[name];
-                ack["To"] = response["To"];
-                ack["CSeq"] = $"{request.CSeq} ACK";
-                await _transport.SendAsync(ack);
+                await _transport.SendAsync(request.CreateErrorAck(response));
             }
             return response;
         }

@@ -48,6 +48,27 @@ internal sealed class SipMessage
 
     public static SipMessage Request(string method, string uri) => new() { Method = method, RequestUri = uri };
 
+    /// <summary>The CANCEL of this pending INVITE: its Via, From, To, Call-ID and CSeq number.</summary>
+    public SipMessage CreateCancel()
+    {
+        var cancel = Request("CANCEL", RequestUri!);
+        foreach (var name in new[] { "Via", "From", "To", "Call-ID", "Max-Forwards" })
+            cancel[name] = this[name];
+        cancel["CSeq"] = $"{CSeq} CANCEL";
+        return cancel;
+    }
+
+    /// <summary>The ACK of a final response of 300 or more to this INVITE (the To of the response).</summary>
+    public SipMessage CreateErrorAck(SipMessage response)
+    {
+        var ack = Request("ACK", RequestUri!);
+        foreach (var name in new[] { "Via", "From", "Call-ID", "Max-Forwards", "Proxy-Authorization", "Authorization" })
+            ack[name] = this[name];
+        ack["To"] = response["To"];
+        ack["CSeq"] = $"{CSeq} ACK";
+        return ack;
+    }
+
     /// <summary>A response carrying the request's Via, From, To, Call-ID and CSeq.</summary>
     public SipMessage CreateResponse(int code, string reason)
     {

@@ -358,11 +358,7 @@ public sealed class SipServer : IHostedService
         lock (_state.Lock) call.RemoteHeader = response["To"]!;
         if (response.StatusCode >= 300)
         {
-            var ack = SipMessage.Request("ACK", call.Invite.RequestUri!);
-            foreach (var name in new[] { "Via", "From", "Call-ID", "Max-Forwards" }) ack[name] = call.Invite[name];
-            ack["To"] = response["To"];
-            ack["CSeq"] = $"{call.Invite.CSeq} ACK";
-            await flow.SendAsync(ack);
+            await flow.SendAsync(call.Invite.CreateErrorAck(response));
             lock (_state.Lock)
             {
                 if (call.State == "Ringing")
@@ -450,11 +446,8 @@ public sealed class SipServer : IHostedService
             return true;
         }
         if (state != "Ringing" || call.Direction != "Inbound") return false;
-        var cancel = SipMessage.Request("CANCEL", call.Invite.RequestUri!);
-        foreach (var name in new[] { "Via", "From", "To", "Call-ID", "Max-Forwards" }) cancel[name] = call.Invite[name];
-        cancel["CSeq"] = $"{call.Invite.CSeq} CANCEL";
         lock (_state.Lock) call.State = "Cancelled";
-        await call.Flow.SendAsync(cancel);
+        await call.Flow.SendAsync(call.Invite.CreateCancel());
         return true;
     }
 
