@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Bunit;
 using Microsoft.AspNetCore.Authorization;
 using CallCenter.Server;
@@ -65,15 +66,22 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
         try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { }
     }
 
-    /// <summary>Polls until the condition holds, for effects that reach no render of the component under test.</summary>
-    protected static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 5000)
+    /// <summary>Polls until the condition holds (as long as bUnit's waits), for effects that reach no render of the component under test.</summary>
+    protected async Task WaitUntilAsync(Func<bool> condition)
     {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        var deadline = DateTime.UtcNow + DefaultWaitTimeout;
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
             await Task.Delay(25);
         }
+    }
+
+    /// <summary>Posts to the stand-in without the app's token, as a control route or another device would.</summary>
+    protected async Task<HttpResponseMessage> StubPostAsync(string path, object? body = null)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(ApiUrl) };
+        return await http.PostAsJsonAsync(path, body);
     }
 
     /// <summary>Signs in through the app's own auth service, as the login page does.</summary>

@@ -65,8 +65,10 @@ public class CallRecordTests : AppTestBase
     }
 
     [Fact]
-    public async Task Call_made_offline_stays_unsynced_until_the_background_sync_sends_it()
+    public async Task Call_made_offline_stays_unsynced_until_the_background_sync_sends_only_what_the_server_has_not_taken()
     {
+        var synced = await MakeCallAsync("05321112233");
+        lock (State.Lock) State.Calls.Single(c => c.Id == synced.BackendCallId).Notes = "sunucuda";
         State.Offline = true;
         var call = await MakeCallAsync("05551234567");
         Assert.Null(call.BackendCallId);
@@ -76,50 +78,44 @@ public class CallRecordTests : AppTestBase
 
         State.Offline = false;
         await Sync.FlushOnceAsync(CancellationToken.None);
+        await Sync.FlushOnceAsync(CancellationToken.None);
 
         page.Find("button.btn-primary").Click();
-        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody .bi-cloud-check-fill")));
-        lock (State.Lock)
-            Assert.Equal(CallStatuses.Completed.Id, State.Calls.Single(c => c.CalleeNumber == "05551234567").StatusId);
-    }
-
-    [Fact]
-    public async Task Notes_are_kept_locally_and_sent_on_save_which_fails_loudly_offline()
-    {
-        var call = await Calls.StartCallAsync("1001", "05321112233");
-        await Calls.AnswerCallAsync(call.Uid, call.BackendCallId);
-
-        await Calls.SaveNotesLocalAsync(call.Uid, "Fatura sorusu");
-        Assert.Equal("Fatura sorusu", Assert.Single(await Repository.GetUnsyncedCallRecordsAsync()).Notes);
-        Assert.Null(ServerCall(call.BackendCallId!.Value).Notes);
-
-        await Calls.SaveNotesToServerAsync(call.Uid, call.BackendCallId, "Fatura sorusu");
-        Assert.Equal("Fatura sorusu", ServerCall(call.BackendCallId.Value).Notes);
-        Assert.Empty(await Repository.GetUnsyncedCallRecordsAsync());
-
-        State.Offline = true;
-        await Assert.ThrowsAsync<HttpRequestException>(() => Calls.SaveNotesToServerAsync(call.Uid, call.BackendCallId, "Geri aranacak"));
-        Assert.Single(await Repository.GetUnsyncedCallRecordsAsync());
-    }
-
-    [Fact]
-    public async Task Sync_sends_only_what_the_server_has_not_taken()
-    {
-        var synced = await MakeCallAsync("05321112233");
-        State.Offline = true;
-        await MakeCallAsync("05334445566");
-        State.Offline = false;
-        lock (State.Lock) State.Calls.Single(c => c.Id == synced.BackendCallId).Notes = "sunucuda";
-
-        await Sync.FlushOnceAsync(CancellationToken.None);
-        await Sync.FlushOnceAsync(CancellationToken.None);
-
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody .bi-cloud-check-fill").Count));
         lock (State.Lock)
         {
-            Assert.Single(State.Calls, c => c.CalleeNumber == "05334445566");
+            Assert.Equal(CallStatuses.Completed.Id, State.Calls.Single(c => c.CalleeNumber == "05551234567").StatusId);
             Assert.Equal("sunucuda", State.Calls.Single(c => c.Id == synced.BackendCallId).Notes);
         }
         Assert.Empty(await Repository.GetUnsyncedCallRecordsAsync());
+    }
+
+    [Fact]
+    public async Task Dialer_keeps_typed_notes_locally_and_Kaydet_sends_them_which_fails_loudly_offline()
+    {
+        var toasts = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += t => toasts.Add(t.Message);
+        var page = Render<Dialer>();
+        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup));
+        await page.InvokeAsync(() => page.Find("input.number-input").Input("05447778899"));
+        await page.InvokeAsync(() => page.Find("button.call-start").Click());
+        page.WaitForElement("button.call-hold");
+        Server.StubCall call;
+        lock (State.Lock) call = State.Calls.Single(c => c.CalleeNumber == "05447778899");
+
+        await page.InvokeAsync(() => page.Find("textarea.notes-textarea").Input("Fatura sorusu"));
+        await WaitUntilAsync(() => Repository.GetUnsyncedCallRecordsAsync().Result.SingleOrDefault()?.Notes == "Fatura sorusu");
+        Assert.Null(call.Notes);
+
+        await page.InvokeAsync(() => page.Find("button.notes-save-btn").ClickAsync(new()));
+        Assert.Equal("Fatura sorusu", call.Notes);
+        Assert.Empty(await Repository.GetUnsyncedCallRecordsAsync());
+
+        State.Offline = true;
+        await page.InvokeAsync(() => page.Find("textarea.notes-textarea").Input("Geri aranacak"));
+        await page.InvokeAsync(() => page.Find("button.notes-save-btn").ClickAsync(new()));
+        Assert.Contains("Not kaydedilemedi", toasts);
+        Assert.Single(await Repository.GetUnsyncedCallRecordsAsync());
     }
 
     private string WriteRecording(string name)

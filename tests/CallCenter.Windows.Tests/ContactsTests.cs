@@ -3,12 +3,13 @@ using Bunit;
 using CallCenter.Windows.LocalData;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CallCenter.Windows.Tests;
 
-public class ContactsTests : AppTestBase
+public class ContactsTests : SipTestBase
 {
     private static string[] Names(IRenderedComponent<Contacts> page) =>
         page.FindAll(".list-group-item .fw-bold").Select(e => e.TextContent).ToArray();
@@ -90,11 +91,26 @@ public class ContactsTests : AppTestBase
     }
 
     [Fact]
-    public async Task Contact_added_while_the_server_is_offline_is_queued_and_synced_later()
+    public async Task Call_button_opens_the_dialer_with_the_contacts_number()
+    {
+        await RegisterAsync();
+        var page = Render<Contacts>();
+        page.WaitForAssertion(() => Assert.Equal(3, Names(page).Length));
+
+        await page.InvokeAsync(() => Row(page, "Fatma Sahin").QuerySelector("button[title=Ara]")!.Click());
+
+        Assert.EndsWith("/dialer?number=05334445566", Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public async Task Changes_made_offline_are_queued_then_sent_in_order_once_the_server_is_back_and_a_refused_one_is_dropped()
     {
         await SignInAsync("lider", "Lider123!");
         var toasts = new List<string>();
         Services.GetRequiredService<ToastService>().OnShow += toast => toasts.Add(toast.Message);
+        var contacts = Services.GetRequiredService<CrmContactService>();
+        var sync = Services.GetRequiredService<BackgroundSyncService>();
+        var queue = Services.GetRequiredService<ILocalRepository>();
         var page = Render<Contacts>();
         page.WaitForAssertion(() => Assert.Equal(3, Names(page).Length));
 
@@ -104,30 +120,15 @@ public class ContactsTests : AppTestBase
         page.FindAll(".modal-body input")[1].Change("05447778899");
         await page.Find(".modal-footer .btn-primary").ClickAsync(new());
         Assert.Contains("Kisi eklendi (cevrimdisi kuyruga eklendi)", toasts);
-
-        State.Offline = false;
-        await Services.GetRequiredService<BackgroundSyncService>().FlushOnceAsync(CancellationToken.None);
-        Assert.Contains(State.Contacts, c => c.FullName == "Deniz Ak");
-    }
-
-    [Fact]
-    public async Task Queued_changes_wait_for_the_server_then_go_in_order_and_a_refused_one_is_dropped()
-    {
-        await SignInAsync("lider", "Lider123!");
-        var contacts = Services.GetRequiredService<CrmContactService>();
-        var sync = Services.GetRequiredService<BackgroundSyncService>();
-        var queue = Services.GetRequiredService<ILocalRepository>();
-
-        State.Offline = true;
         Assert.False(await contacts.UpdateAsync(2, "Fatma Kaya", "05334445566", null, null, false));
         Assert.False(await contacts.DeleteAsync(99));
         Assert.False(await contacts.DeleteAsync(3));
         await sync.FlushOnceAsync(CancellationToken.None);
-        Assert.Equal(3, (await queue.GetContactChangesAsync()).Count);
+        Assert.Equal(4, (await queue.GetContactChangesAsync()).Count);
 
         State.Offline = false;
         await sync.FlushOnceAsync(CancellationToken.None);
-        Assert.Equal(["Ali Veli", "Fatma Kaya"], State.Contacts.Select(c => c.FullName));
+        Assert.Equal(["Ali Veli", "Fatma Kaya", "Deniz Ak"], State.Contacts.Select(c => c.FullName));
         Assert.Empty(await queue.GetContactChangesAsync());
 
         await Server.StopAsync();

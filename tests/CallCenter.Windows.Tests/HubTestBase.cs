@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using CallCenter.Windows.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -13,11 +12,4 @@ public abstract class HubTestBase : AppTestBase
 {
     protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     protected WindowsHubService Hub => Services.GetRequiredService<WindowsHubService>();
-
-    /// <summary>Posts to the stand-in without the app's token, as a control route or another device would.</summary>
-    protected async Task<HttpResponseMessage> StubPostAsync(string path, object? body = null)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(ApiUrl) };
-        return await http.PostAsJsonAsync(path, body);
-    }
 }

@@ -42,77 +42,105 @@ public class SipAccountTests : AppTestBase
             Assert.Empty(page.FindAll(".modal-body button[disabled]"));
         });
 
-    private static void OpenEdit(IRenderedComponent<SipAccounts> page, string name)
+    private static async Task OpenEditAsync(IRenderedComponent<SipAccounts> page, string name)
     {
-        Row(page, name).QuerySelector("button[title=Duzenle]")!.Click();
+        await Row(page, name).QuerySelector("button[title=Duzenle]")!.ClickAsync(new());
         WaitForLines(page, text => text.Contains("Kanal 1"));
     }
 
+    /// <summary>Gives the open form "Sube Gateway" the server 127.0.0.1 and a line 3001, and saves it.</summary>
+    private static async Task SaveWithLine3001Async(IRenderedComponent<SipAccounts> page)
+    {
+        await page.Find("input[placeholder='sip.example.com']").ChangeAsync(new() { Value = "127.0.0.1" });
+        await Button(page, "Hat Ekle").ClickAsync(new());
+        await page.FindAll(".modal-body .border.rounded.p-2 input")[1].ChangeAsync(new() { Value = "3001" });
+        await page.FindAll(".modal-body .border.rounded.p-2 input")[2].ChangeAsync(new() { Value = "sip3001" });
+        await page.Find("form").SubmitAsync();
+        page.WaitForAssertion(() => Assert.Contains("1 / 1", Row(page, "Sube Gateway").TextContent));
+    }
+
     [Fact]
-    public void List_shows_gateways_with_line_counts_and_Yenile_reloads()
+    public async Task List_shows_gateways_with_line_counts_and_Yenile_reloads()
     {
         var page = RenderList();
         Assert.Contains("3 / 3", Row(page, "GoIP Merkez").TextContent);
         Assert.Contains("2 / 2", Row(page, "GoIP Yedek").TextContent);
 
         lock (State.Lock) State.SipAccounts.Add(new StubSipAccount { Id = 9, CustomerId = 1, Name = "Sube", Server = "127.0.0.1" });
-        Button(page, "Yenile").Click();
+        await Button(page, "Yenile").ClickAsync(new());
 
         page.WaitForAssertion(() => Assert.Contains("0 / 0", Row(page, "Sube").TextContent));
     }
 
     [Fact]
-    public void New_gateway_needs_name_and_server_keeps_codec_order_and_its_lines()
+    public async Task New_gateway_needs_name_and_server_keeps_codec_order_and_its_lines()
     {
         var page = RenderList();
-        Button(page, "Yeni Gateway").Click();
-        page.Find("form").Submit();
+        await Button(page, "Yeni Gateway").ClickAsync(new());
+        await page.Find("form").SubmitAsync();
         Assert.Equal("Gateway adi zorunludur.", page.Find(".alert-danger").TextContent);
-        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("Sube Gateway");
-        page.Find("form").Submit();
+        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" });
+        await page.Find("form").SubmitAsync();
         Assert.Equal("Sunucu adresi zorunludur.", page.Find(".alert-danger").TextContent);
 
-        page.Find("input[placeholder='sip.example.com']").Change("127.0.0.1");
-        page.Find("#codecPcma").Change(true);
-        page.Find("#codecOpus").Change(true);
-        Button(page, "Hat Ekle").Click();
-        page.FindAll(".modal-body .border.rounded.p-2 input")[1].Change("3001");
-        page.FindAll(".modal-body .border.rounded.p-2 input")[2].Change("sip3001");
-        page.Find("form").Submit();
+        await page.Find("#codecPcma").ChangeAsync(new() { Value = true });
+        await page.Find("#codecOpus").ChangeAsync(new() { Value = true });
+        await SaveWithLine3001Async(page);
 
-        page.WaitForAssertion(() => Assert.Contains("1 / 1", Row(page, "Sube Gateway").TextContent));
         Assert.Equal("[\"pcma\",\"opus\"]", Gateway("Sube Gateway")!.PreferredCodecs);
         lock (State.Lock) Assert.Single(State.SipLines, l => l.SipAccountId == Gateway("Sube Gateway")!.Id && l.Username == "3001");
     }
 
     [Fact]
-    public void Edit_loads_fields_and_lines_adds_and_deletes_a_line_and_saves()
+    public async Task Gateway_added_here_is_in_the_dialers_list_and_registers_on_its_line()
     {
         var page = RenderList();
-        OpenEdit(page, "GoIP Merkez");
+        await Button(page, "Yeni Gateway").ClickAsync(new());
+        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" });
+        await SaveWithLine3001Async(page);
+
+        await SignInAsync("operator", "Operator1!");
+        var dialer = Render<Dialer>();
+        dialer.WaitForAssertion(() => Assert.Contains("SIP Kayitli", dialer.Markup));
+        var gateway = Gateway("Sube Gateway")!;
+        Assert.Contains("Sube Gateway", dialer.Find(".dialer-header select").TextContent);
+        await dialer.InvokeAsync(() => dialer.Find(".dialer-header select").Change(gateway.Id.ToString()));
+
+        await WaitUntilAsync(() =>
+        {
+            lock (State.Lock) return State.SipRegistrations.Any(r => State.SipLines.Single(l => l.Id == r.LineId).SipAccountId == gateway.Id);
+        });
+        dialer.WaitForAssertion(() => Assert.Contains("SIP Kayitli", dialer.Markup));
+    }
+
+    [Fact]
+    public async Task Edit_loads_fields_and_lines_adds_and_deletes_a_line_and_saves()
+    {
+        var page = RenderList();
+        await OpenEditAsync(page, "GoIP Merkez");
         Assert.Equal("GoIP Merkez", page.Find("input[placeholder='Ornek: Ofis Gateway']").GetAttribute("value"));
         Assert.True(page.Find("#codecPcmu").HasAttribute("checked"));
 
-        Button(page, "Hat Ekle").Click();
-        page.FindAll(".border-primary input")[0].Change("7");
-        page.FindAll(".border-primary button")[0].Click();
+        await Button(page, "Hat Ekle").ClickAsync(new());
+        await page.FindAll(".border-primary input")[0].ChangeAsync(new() { Value = "7" });
+        await page.FindAll(".border-primary button")[0].ClickAsync(new());
         Assert.Equal("Hat kullanici adi zorunludur.", page.Find(".alert-danger").TextContent);
-        page.FindAll(".border-primary input")[1].Change("1007");
-        page.FindAll(".border-primary input")[2].Change("sip1007");
-        page.FindAll(".border-primary button")[0].Click();
+        await page.FindAll(".border-primary input")[1].ChangeAsync(new() { Value = "1007" });
+        await page.FindAll(".border-primary input")[2].ChangeAsync(new() { Value = "sip1007" });
+        await page.FindAll(".border-primary button")[0].ClickAsync(new());
         WaitForLines(page, text => text.Contains("Kanal 7 — 1007"));
 
-        page.FindAll(".modal-body .btn-outline-danger")[0].Click();
+        await page.FindAll(".modal-body .btn-outline-danger")[0].ClickAsync(new());
         WaitForLines(page, text => !text.Contains("Kanal 1 — 1001"));
 
-        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("GoIP Merkez 2");
-        page.Find("form").Submit();
+        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "GoIP Merkez 2" });
+        await page.Find("form").SubmitAsync();
         page.WaitForAssertion(() => Assert.Contains("3 / 3", Row(page, "GoIP Merkez 2").TextContent));
         Assert.Equal("127.0.0.1", Gateway("GoIP Merkez 2")!.Domain);
     }
 
     [Fact]
-    public void Gateway_is_deleted_from_the_form_and_the_list_but_not_while_a_line_serves_a_signed_in_agent()
+    public async Task Gateway_is_deleted_from_the_form_and_the_list_but_not_while_a_line_serves_a_signed_in_agent()
     {
         StubUser agent;
         lock (State.Lock)
@@ -123,18 +151,18 @@ public class SipAccountTests : AppTestBase
         State.IssueToken(agent);
         var page = RenderList();
 
-        Row(page, "GoIP Yedek").QuerySelector("button[title=Sil]")!.Click();
+        await Row(page, "GoIP Yedek").QuerySelector("button[title=Sil]")!.ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("Silme islemi basarisiz.", _toasts));
         Assert.NotNull(Gateway("GoIP Yedek"));
 
-        OpenEdit(page, "GoIP Merkez");
-        Button(page, "Sil").Click();
-        Button(page, "Evet, Sil").Click();
+        await OpenEditAsync(page, "GoIP Merkez");
+        await Button(page, "Sil").ClickAsync(new());
+        await Button(page, "Evet, Sil").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody tr")));
         Assert.Null(Gateway("GoIP Merkez"));
 
         State.RevokeTokensOf(agent.Id);
-        Row(page, "GoIP Yedek").QuerySelector("button[title=Sil]")!.Click();
+        await Row(page, "GoIP Yedek").QuerySelector("button[title=Sil]")!.ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("SIP gateway bulunamadi", page.Markup));
         lock (State.Lock) Assert.Empty(State.SipLines);
     }
@@ -143,11 +171,11 @@ public class SipAccountTests : AppTestBase
     public async Task Gateway_saved_offline_is_queued_and_reaches_the_server_once_it_is_back()
     {
         var page = RenderList();
-        Button(page, "Yeni Gateway").Click();
-        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("Sube Gateway");
-        page.Find("input[placeholder='sip.example.com']").Change("127.0.0.1");
+        await Button(page, "Yeni Gateway").ClickAsync(new());
+        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" });
+        await page.Find("input[placeholder='sip.example.com']").ChangeAsync(new() { Value = "127.0.0.1" });
         State.Offline = true;
-        page.Find("form").Submit();
+        await page.Find("form").SubmitAsync();
         page.WaitForAssertion(() => Assert.Contains("Gateway eklendi (cevrimdisi kuyruga eklendi).", _toasts));
 
         State.Offline = false;
@@ -160,10 +188,10 @@ public class SipAccountTests : AppTestBase
     public async Task Buffered_edit_updates_the_gateway_it_came_from_and_is_sent_once()
     {
         var page = RenderList();
-        OpenEdit(page, "GoIP Yedek");
-        page.Find("input[placeholder='Ornek: Ofis Gateway']").Change("GoIP Yedek 2");
+        await OpenEditAsync(page, "GoIP Yedek");
+        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "GoIP Yedek 2" });
         State.Offline = true;
-        page.Find("form").Submit();
+        await page.Find("form").SubmitAsync();
         page.WaitForAssertion(() => Assert.Contains("Gateway guncellendi (cevrimdisi kuyruga eklendi).", _toasts));
         State.Offline = false;
         var sync = Services.GetRequiredService<BackgroundSyncService>();

@@ -6,16 +6,16 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace CallCenter.Windows.Tests;
 
-/// <summary>What the SIP tests share: the app's SIP service registered as the operator, and the stand-in's calls.</summary>
+/// <summary>What the SIP tests share: the app's SIP service registered as an agent, and the stand-in's calls.</summary>
 public abstract class SipTestBase : AppTestBase
 {
     protected ISipService Sip => Services.GetRequiredService<ISipService>();
     protected SipServer SipServer => Server.Services.GetRequiredService<SipServer>();
 
-    /// <summary>Signs in as the operator and registers the line the server assigns.</summary>
-    protected async Task<SipConnectionInfoDto> RegisterAsync()
+    /// <summary>Signs in and registers the line the server assigns.</summary>
+    protected async Task<SipConnectionInfoDto> RegisterAsync(string user = "operator", string password = "Operator1!")
     {
-        await SignInAsync("operator", "Operator1!");
+        await SignInAsync(user, password);
         var info = (await Services.GetRequiredService<HttpClient>().GetFromJsonAsync<SipConnectionInfoDto>("api/sipaccounts/my/connection"))!;
         await Sip.InitializeAsync(info);
         Assert.True(Sip.IsRegistered);
@@ -27,11 +27,10 @@ public abstract class SipTestBase : AppTestBase
         lock (State.Lock) return State.SipCalls.LastOrDefault();
     }
 
-    /// <summary>Rings the operator's line from a number through the control route.</summary>
-    protected async Task<StubSipCall> RingAsync(string from = "05334445566")
+    /// <summary>Rings the agent's line from 05334445566 through the control route.</summary>
+    protected async Task<StubSipCall> RingAsync(string user = "operator")
     {
-        var response = await new HttpClient().PostAsync($"{ApiUrl}stub/sip/ring?user=operator&from={from}", null);
-        response.EnsureSuccessStatusCode();
+        (await StubPostAsync($"stub/sip/ring?user={user}&from=05334445566")).EnsureSuccessStatusCode();
         return LastCall()!;
     }
 }

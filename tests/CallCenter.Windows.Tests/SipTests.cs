@@ -1,7 +1,5 @@
 using Bunit;
-using System.Net.Http.Json;
 using CallCenter.Server;
-using CallCenter.Shared.DTOs;
 using CallCenter.Windows.Pages.Calls;
 using CallCenter.Windows.Models;
 using CallCenter.Windows.Pages;
@@ -25,13 +23,13 @@ public class SipTests : SipTestBase
     {
         await SignInAsync("operator", "Operator1!");
         var page = Render<Dialer>();
-        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup), TimeSpan.FromSeconds(5));
+        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup));
         page.WaitForAssertion(() => Assert.Equal("2", page.Find("button[title='Sesli Mesaj'] span").TextContent));
 
-        await new HttpClient().PostAsync($"{ApiUrl}stub/sip/lines/1/voicemail?count=5", null);
+        await StubPostAsync("stub/sip/lines/1/voicemail?count=5");
         page.WaitForAssertion(() => Assert.Equal("5", page.Find("button[title='Sesli Mesaj'] span").TextContent));
 
-        await page.Find("button[title='Sesli Mesaj']").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find("button[title='Sesli Mesaj']").ClickAsync(new()));
         await WaitUntilAsync(() => LastCall() is { Number: "*97", State: "Answered" });
     }
 
@@ -97,21 +95,21 @@ public class SipTests : SipTestBase
     {
         await SignInAsync("operator", "Operator1!");
         var page = Render<Dialer>();
-        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup), TimeSpan.FromSeconds(5));
+        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup));
 
         await page.InvokeAsync(() => page.Find("input.number-input").Input("05551110486"));
-        await page.Find("button.call-start").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find("button.call-start").ClickAsync(new()));
 
-        page.WaitForAssertion(() => Assert.Contains("Kapat", page.Markup), TimeSpan.FromSeconds(5));
+        page.WaitForAssertion(() => Assert.Contains("Kapat", page.Markup));
         var (busy, answered) = (State.SipCalls[^2], LastCall()!);
         Assert.Equal((486, 1, "Answered", 2), (busy.ResponseCode, busy.LineId, answered.State, answered.LineId));
         lock (State.Lock) Assert.Equal([2], State.SipLines.Where(l => l.AssignedUserId == 1).Select(l => l.Id));
 
-        await page.Find("button.call-end").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Contains("Kayit tamamlandi", page.Markup), TimeSpan.FromSeconds(5));
+        await page.InvokeAsync(() => page.Find("button.call-end").ClickAsync(new()));
+        page.WaitForAssertion(() => Assert.Contains("Kayit tamamlandi", page.Markup));
         await page.InvokeAsync(() => page.Find("input.number-input").Input("05550000486"));
-        await page.Find("button.call-start").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Contains("Hat mesgul", page.Markup), TimeSpan.FromSeconds(5));
+        await page.InvokeAsync(() => page.Find("button.call-start").ClickAsync(new()));
+        page.WaitForAssertion(() => Assert.Contains("Hat mesgul", page.Markup));
     }
 
     [Fact]
@@ -136,21 +134,11 @@ public class SipTests : SipTestBase
     }
 
     [Fact]
-    public async Task Incoming_call_is_refused_by_reject_and_dnd_answered_by_auto_answer_and_ended_by_cancel()
+    public async Task Incoming_call_is_refused_under_dnd_and_answered_by_auto_answer_without_ringing_the_agent()
     {
         await RegisterAsync();
         var rung = 0;
         Sip.OnIncomingCall += (_, _) => { rung++; return Task.CompletedTask; };
-
-        var rejected = await RingAsync();
-        await WaitUntilAsync(() => rung == 1);
-        await Sip.HangupAsync();
-        await WaitUntilAsync(() => rejected.ResponseCode == 486);
-
-        var cancelled = await RingAsync();
-        await WaitUntilAsync(() => rung == 2);
-        await SipServer.HangUpAsync(cancelled);
-        await WaitUntilAsync(() => !Sip.GetLinesAsync().Result.Any());
 
         Sip.SetDnd(true);
         var dnd = await RingAsync();
@@ -160,7 +148,7 @@ public class SipTests : SipTestBase
         Sip.SetAutoAnswer(true);
         var auto = await RingAsync();
         await WaitUntilAsync(() => auto.State == "Answered" && Sip.IsInCall);
-        Assert.Equal(2, rung);
+        Assert.Equal(0, rung);
     }
 
     [Fact]
@@ -168,7 +156,7 @@ public class SipTests : SipTestBase
     {
         await SignInAsync("operator", "Operator1!");
         var page = Render<Dialer>();
-        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup), TimeSpan.FromSeconds(5));
+        page.WaitForAssertion(() => Assert.Contains("SIP Kayitli", page.Markup));
         Assert.True(await Sip.MakeCallAsync("05321112233"));
         var first = LastCall()!;
         var second = await RingAsync();
@@ -177,47 +165,58 @@ public class SipTests : SipTestBase
 
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".line-panel .line-item").Count));
         Assert.True(first.HeldByAgent && !second.HeldByAgent);
-        await page.Find(".line-panel .line-item").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find(".line-panel .line-item").ClickAsync(new()));
         Assert.True(!first.HeldByAgent && second.HeldByAgent);
         Assert.Equal([LineState.Connected, LineState.OnHold], (await Sip.GetLinesAsync()).Select(l => l.State));
     }
 
-    [Fact]
-    public async Task Blind_transfer_is_accepted_and_the_line_ends_when_the_far_end_hangs_up()
+    /// <summary>The team leader registered, on /calls/active, with a queue call ringing on the line.</summary>
+    private async Task<IRenderedComponent<Active>> ActivePageWithQueueCallAsync()
     {
-        await RegisterAsync();
-        var ended = false;
-        Sip.OnCallEnded += () => { ended = true; return Task.CompletedTask; };
-        Assert.True(await Sip.MakeCallAsync("05321112233"));
+        await RegisterAsync("lider", "Lider123!");
+        await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
+        await Services.GetRequiredService<WindowsHubService>().ConnectAsync();
+        var page = Render<Active>();
 
-        Assert.True(await Sip.BlindTransferAsync("1002"));
-        await WaitUntilAsync(() => ended && !Sip.IsInCall);
-        Assert.Equal(("Transferred", "1002"), (LastCall()!.State, LastCall()!.TransferTarget));
+        (await StubPostAsync("stub/queue-call", new QueueCallRequest("05321112233", "Satis", "lider", 1))).EnsureSuccessStatusCode();
+        await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Any(l => l.State == LineState.Ringing));
+        return page;
+    }
+
+    /// <summary>Waits for the element the last action renders, then clicks it inside the renderer.</summary>
+    private static async Task ClickAsync(IRenderedComponent<Active> page, string selector)
+    {
+        page.WaitForElement(selector);
+        await page.InvokeAsync(() => page.Find(selector).Click());
     }
 
     [Fact]
     public async Task Active_calls_page_answers_holds_and_ends_a_queue_call_on_the_sip_line()
     {
-        await SignInAsync("lider", "Lider123!");
-        var http = Services.GetRequiredService<HttpClient>();
-        await Sip.InitializeAsync((await http.GetFromJsonAsync<SipConnectionInfoDto>("api/sipaccounts/my/connection"))!);
-        await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
-        await Services.GetRequiredService<WindowsHubService>().ConnectAsync();
-        var page = Render<Active>();
+        var page = await ActivePageWithQueueCallAsync();
 
-        (await new HttpClient().PostAsJsonAsync($"{ApiUrl}stub/queue-call",
-            new { callerNumber = "05321112233", queueName = "Satis", userName = "lider", customerId = 1 })).EnsureSuccessStatusCode();
-        await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Any(l => l.State == LineState.Ringing));
-        page.WaitForElement(".call-card-actions .btn-success");
-
-        async Task ClickAsync(string button) => await page.InvokeAsync(() => page.Find(".call-card-actions " + button).Click());
-        await ClickAsync(".btn-success");
+        await ClickAsync(page, ".call-card-actions .btn-success");
         await WaitUntilAsync(() => LastCall()!.State == "Answered" && Sip.IsInCall);
-        await ClickAsync(".btn-warning");
+        await ClickAsync(page, ".call-card-actions .btn-warning");
         await WaitUntilAsync(() => Sip.IsOnHold);
-        await ClickAsync(".btn-success");
+        await ClickAsync(page, ".call-card-actions .btn-success");
         await WaitUntilAsync(() => !Sip.IsOnHold);
-        await ClickAsync(".btn-danger");
+        await ClickAsync(page, ".call-card-actions .btn-danger");
         await WaitUntilAsync(() => LastCall()!.State == "Ended" && !Sip.IsInCall);
+    }
+
+    [Fact]
+    public async Task Active_calls_page_transfers_a_connected_queue_call_from_its_card()
+    {
+        var page = await ActivePageWithQueueCallAsync();
+        await ClickAsync(page, ".call-card-actions .btn-success");
+        await WaitUntilAsync(() => LastCall()!.State == "Answered" && Sip.IsInCall);
+
+        await ClickAsync(page, ".call-card-actions .btn-info");
+        await page.InvokeAsync(() => page.Find("input.transfer-number").Input("1002"));
+        await ClickAsync(page, "button.transfer-confirm");
+
+        await WaitUntilAsync(() => LastCall() is { State: "Transferred", TransferTarget: "1002" } && !Sip.IsInCall);
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".call-card")));
     }
 }

@@ -21,10 +21,10 @@ public class TasksTests : HubTestBase
         return Render<TasksPanel>(p => p.Add(x => x.OnCallRequested, n => _requested.Add(n)));
     }
 
-    /// <summary>A call as the call-record routes store it, started <paramref name="minutesAgo"/> ago.</summary>
-    private void StoreCall(int direction, int status, string number, int answeredSeconds, int minutesAgo = 5)
+    /// <summary>A call as the call-record routes store it, started five minutes ago.</summary>
+    private void StoreCall(int direction, int status, string number, int answeredSeconds)
     {
-        var started = DateTime.UtcNow.AddMinutes(-minutesAgo);
+        var started = DateTime.UtcNow.AddMinutes(-5);
         lock (State.Lock)
             State.Calls.Add(new StubCall
             {
@@ -53,30 +53,34 @@ public class TasksTests : HubTestBase
     }
 
     [Fact]
-    public async Task Callbacks_are_taken_reverted_completed_and_new_ones_arrive_by_hub()
+    public async Task Callbacks_taken_in_the_dialer_revert_unanswered_complete_when_reached_and_new_ones_arrive_by_hub()
     {
-        var panel = await SignedInPanelAsync();
+        // The number rings unanswered until the agent hangs up.
+        lock (State.Lock) State.SipNumbers.Add(new StubSipNumber { Number = "05334445566", RingMs = 60000 });
+        await SignInAsync("operator", "Operator1!");
+        _toasts = Render<ToastNotification>();
         await Hub.ConnectAsync();
+        var dialer = Render<Dialer>();
+        dialer.WaitForAssertion(() => Assert.Contains("SIP Kayitli", dialer.Markup), Wait);
+        var panel = dialer.FindComponent<TasksPanel>();
         await panel.InvokeAsync(() => panel.FindAll(".nav-link")[1].Click());
         panel.WaitForAssertion(() => Assert.Equal("1", panel.Find(".badge.bg-danger").TextContent), Wait);
 
         await panel.InvokeAsync(() => panel.Find("button[title='Geri Ara']").Click());
         panel.WaitForAssertion(() => Assert.Contains("ARANIYOR", panel.Markup), Wait);
-        Assert.Equal(["05334445566"], _requested);
-
-        // The Dialer's revert after an unanswered callback.
-        await Services.GetRequiredService<HttpClient>().PostAsync("api/calls/2/revert-callback", null);
+        await WaitUntilAsync(() => { lock (State.Lock) return State.SipCalls.LastOrDefault() is { Number: "05334445566", State: "Ringing" }; });
+        await dialer.InvokeAsync(() => dialer.Find("button.call-end").Click());
         panel.WaitForAssertion(() => Assert.Contains("BEKLIYOR", panel.Markup), Wait);
 
         await StubPostAsync("stub/missed-call", new MissedCallRequest("05551234567", 1, "Iade"));
         _toasts.WaitForAssertion(() => Assert.Contains("Yeni bir geri arama gorevi atandi.", _toasts.Markup), Wait);
         Assert.Contains("05551234567", panel.Markup);
 
-        // Reached: an answered call to the number, then after-call work.
+        // Reached: answered, then ended into after-call work.
+        lock (State.Lock) State.SipNumbers.RemoveAll(n => n.Number == "05334445566");
         await panel.InvokeAsync(() => panel.Find("button[title='Geri Ara']").Click());
-        await WaitUntilAsync(() => State.Calls.Single(c => c.Id == 2).CallbackStatusId == 2);
-        StoreCall(2, 6, "05334445566", 30, minutesAgo: 0);
-        await Hub.UpdateStatusAsync(6);
+        dialer.WaitForElement("button.call-hold", Wait);
+        await dialer.InvokeAsync(() => dialer.Find("button.call-end").Click());
         panel.WaitForAssertion(() => Assert.DoesNotContain("05334445566", panel.Markup), Wait);
     }
 

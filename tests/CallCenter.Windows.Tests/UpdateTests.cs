@@ -6,8 +6,23 @@ using Microsoft.Extensions.Hosting;
 
 namespace CallCenter.Windows.Tests;
 
-public class UpdateTests : AppTestBase
+public class UpdateTests : SipTestBase
 {
+    private readonly string? _tempFolder = Environment.GetEnvironmentVariable("TMPDIR");
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        // The installer is downloaded to the temp folder: this test's own one.
+        Environment.SetEnvironmentVariable("TMPDIR", DataHome);
+    }
+
+    protected override ValueTask DisposeAsyncCore()
+    {
+        Environment.SetEnvironmentVariable("TMPDIR", _tempFolder);
+        return base.DisposeAsyncCore();
+    }
+
     private async Task<IRenderedComponent<MainLayout>> RenderWithOfferAsync(string version, bool mandatory = false)
     {
         State.AppVersion = new() { LatestVersion = version, ReleaseNotes = "Hata duzeltmeleri", IsMandatory = mandatory };
@@ -28,8 +43,7 @@ public class UpdateTests : AppTestBase
     public async Task Guncelle_downloads_with_progress_and_Kur_runs_the_installer_and_closes_the_app()
     {
         var layout = await RenderWithOfferAsync("99.2");
-        var installer = Path.Combine(Path.GetTempPath(), "CallCenter-Setup-99.2.sh");
-        File.Delete(installer + ".installed");
+        var installer = Path.Combine(DataHome, "CallCenter-Setup-99.2.sh");
         var progress = new List<int>();
         Services.GetRequiredService<UpdateService>().DownloadProgressChanged += progress.Add;
 
@@ -39,8 +53,22 @@ public class UpdateTests : AppTestBase
 
         Assert.True(Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
         await WaitUntilAsync(() => File.Exists(installer + ".installed"));
-        File.Delete(installer);
-        File.Delete(installer + ".installed");
+    }
+
+    [Fact]
+    public async Task Kur_is_refused_while_a_call_is_in_progress()
+    {
+        State.AppVersion = new() { LatestVersion = "99.4" };
+        await RegisterAsync();
+        var layout = Render<MainLayout>();
+        Assert.True(await Sip.MakeCallAsync("05321112233"));
+
+        layout.WaitForElement(".update-banner .btn-primary");
+        await layout.InvokeAsync(() => layout.Find(".update-banner .btn-primary").ClickAsync(new()));
+        await layout.InvokeAsync(() => layout.Find(".update-banner .btn-success").ClickAsync(new()));
+
+        layout.WaitForAssertion(() => Assert.Contains("Aktif gorusme veya ses kaydi tamamlanmadan cikis yapilamaz.", layout.Markup));
+        Assert.False(Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
     }
 
     [Fact]
