@@ -1503,6 +1503,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
 
                 // Backend'e durum bildir (basarisiz arama)
                 await HubService.UpdateStatusAsync(2);
+                // HandleCallFailed was held back during the attempts, so its callback revert runs here.
+                await RevertCallbackIfUnansweredAsync();
                 return;
             }
 

@@ -55,8 +55,6 @@ public class TasksTests : HubTestBase
     [Fact]
     public async Task Callbacks_taken_in_the_dialer_revert_unanswered_complete_when_reached_and_new_ones_arrive_by_hub()
     {
-        // The number rings unanswered until the agent hangs up.
-        lock (State.Lock) State.SipNumbers.Add(new StubSipNumber { Number = "05334445566", RingMs = 60000 });
         await SignInAsync("operator", "Operator1!");
         _toasts = Render<ToastNotification>();
         await Hub.ConnectAsync();
@@ -65,6 +63,14 @@ public class TasksTests : HubTestBase
         var panel = dialer.FindComponent<TasksPanel>();
         await panel.InvokeAsync(() => panel.FindAll(".nav-link")[1].Click());
         panel.WaitForAssertion(() => Assert.Equal("1", panel.Find(".badge.bg-danger").TextContent), Wait);
+
+        // Busy on every line: the Dialer's failed attempts end in the revert.
+        lock (State.Lock) State.SipNumbers.Insert(0, new StubSipNumber { Number = "05334445566", ResponseCode = 486 });
+        await panel.InvokeAsync(() => panel.Find("button[title='Geri Ara']").Click());
+        dialer.WaitForAssertion(() => Assert.Contains("Hat mesgul", dialer.Markup), Wait);
+        panel.WaitForAssertion(() => Assert.Contains("BEKLIYOR", panel.Markup), Wait);
+        // Then it rings unanswered until the agent hangs up.
+        lock (State.Lock) State.SipNumbers[0] = new StubSipNumber { Number = "05334445566", RingMs = 60000 };
 
         await panel.InvokeAsync(() => panel.Find("button[title='Geri Ara']").Click());
         panel.WaitForAssertion(() => Assert.Contains("ARANIYOR", panel.Markup), Wait);
