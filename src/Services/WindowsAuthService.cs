@@ -44,10 +44,10 @@ public class WindowsAuthService
         if (result is not { Success: true } || string.IsNullOrEmpty(result.Token))
             return result ?? new LoginResponse { ErrorMessage = UnreachableMessage };
 
-        _permissions.Reset();
         await _storage.SetAsync(AppAuthenticationStateProvider.TokenKey, result.Token);
         await _storage.SetAsync(AppAuthenticationStateProvider.FullNameKey, result.FullName);
         await _storage.SetAsync(MustChangePasswordKey, result.MustChangePassword ? "true" : "false");
+        _permissions.Reset();
         _authState.NotifyChanged();
         return result;
     }

@@ -9,6 +9,7 @@ public class WindowsPermissionService
     private readonly HttpClient _http;
     private readonly SemaphoreSlim _lock = new(1, 1);
     private CurrentUserDto? _user;
+    private int _generation;
 
     public WindowsPermissionService(HttpClient http) => _http = http;
 
@@ -27,11 +28,20 @@ public class WindowsPermissionService
         try
         {
             if (_user is null)
-                _user = await _http.GetFromJsonAsync<CurrentUserDto>("api/auth/me");
+            {
+                var generation = _generation;
+                var user = await _http.GetFromJsonAsync<CurrentUserDto>("api/auth/me");
+                // A sign-in or sign-out while this load ran makes its answer someone else's.
+                if (generation == _generation) _user = user;
+            }
         }
         catch (HttpRequestException) { }
         finally { _lock.Release(); }
     }
 
-    public void Reset() => _user = null;
+    public void Reset()
+    {
+        _generation++;
+        _user = null;
+    }
 }

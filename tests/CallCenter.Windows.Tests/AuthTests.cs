@@ -29,7 +29,7 @@ public class AuthTests : AppTestBase
 
         await using var restarted = StubServerHost.Create(["--urls", ApiUrl.TrimEnd('/'), "--Sip:Port", "0"]);
         await restarted.StartAsync();
-        page.Find(".alert-warning button").Click();
+        await page.InvokeAsync(() => page.Find(".alert-warning button").Click());
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".alert-warning")));
         await restarted.StopAsync();
     }
@@ -72,7 +72,7 @@ public class AuthTests : AppTestBase
         var token = await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync();
         var layout = Render<MainLayout>();
 
-        layout.Find(".btn-logout").Click();
+        await layout.InvokeAsync(() => layout.Find(".btn-logout").Click());
 
         layout.WaitForAssertion(() => Assert.EndsWith("/login", Nav.Uri));
         Assert.Null(State.UserForToken(token));

@@ -80,7 +80,7 @@ public class CallRecordTests : AppTestBase
         await Sync.FlushOnceAsync(CancellationToken.None);
         await Sync.FlushOnceAsync(CancellationToken.None);
 
-        page.Find("button.btn-primary").Click();
+        await page.InvokeAsync(() => page.Find("button.btn-primary").Click());
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody .bi-cloud-check-fill").Count));
         lock (State.Lock)
         {
@@ -136,12 +136,12 @@ public class CallRecordTests : AppTestBase
         var layout = Render<MainLayout>();
         layout.WaitForAssertion(() => Assert.Contains("Ayse Yilmaz", layout.Markup));
 
-        layout.Find(".btn-logout").Click();
+        await layout.InvokeAsync(() => layout.Find(".btn-logout").Click());
         layout.WaitForAssertion(() => Assert.Contains("Bekleyen ses kaydi uploadlari var. Kayitlar kaybolmasin diye cikis yapilmadi.", warnings));
         Assert.False(nav.Uri.EndsWith("/login"));
 
         State.Offline = false;
-        layout.Find(".btn-logout").Click();
+        await layout.InvokeAsync(() => layout.Find(".btn-logout").Click());
         layout.WaitForAssertion(() => Assert.EndsWith("/login", nav.Uri));
         var id = Assert.Single(State.Calls, c => c.CalleeNumber == "05551234567").Id;
         Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(Path.Combine(DataHome, "stub-data", "recordings", "1", $"{id}-kayit.enc")));
@@ -189,12 +189,12 @@ public class CallRecordTests : AppTestBase
         var page = Render<LocalReports>();
         page.WaitForAssertion(() => Assert.Equal(25, page.FindAll("tbody tr").Count));
 
-        page.FindAll(".btn-group button")[2].Click();
+        await page.InvokeAsync(() => page.FindAll(".btn-group button")[2].Click());
         page.WaitForAssertion(() => Assert.Contains("26", page.Find(".fs-3").TextContent));
-        page.Find(".card-footer button:last-child").Click();
+        await page.InvokeAsync(() => page.Find(".card-footer button:last-child").Click());
         page.WaitForAssertion(() => Assert.Contains("Cevapsiz", Assert.Single(page.FindAll("tbody tr")).TextContent));
 
-        page.FindAll(".btn-group button")[0].Click();
+        await page.InvokeAsync(() => page.FindAll(".btn-group button")[0].Click());
         page.WaitForAssertion(() => Assert.Contains("25", page.Find(".fs-3").TextContent));
     }
 
@@ -226,8 +226,8 @@ public class LocalReportsWithoutDatabaseTests : AppTestBase
 
         lock (State.Lock) State.Users.Single(u => u.UserName == "lider").ModuleIds.Remove((int)AppModule.LocalReports);
         await SignInAsync("lider", "Lider123!");
-        var other = Render<LocalReports>();
+        Render<LocalReports>();
         var nav = Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
-        other.WaitForAssertion(() => Assert.EndsWith("/dashboard", nav.Uri));
+        await WaitUntilAsync(() => nav.Uri.EndsWith("/dashboard"));
     }
 }

@@ -24,10 +24,10 @@ public class ContactsTests : SipTestBase
         var page = Render<Contacts>();
         page.WaitForAssertion(() => Assert.Equal(["Ali Veli", "Fatma Sahin", "Hasan Celik"], Names(page)));
 
-        await page.Find("input").InputAsync(new() { Value = "LOJISTIK" });
+        await page.InvokeAsync(() => page.Find("input").InputAsync(new() { Value = "LOJISTIK" }));
         Assert.Equal(["Fatma Sahin"], Names(page));
         await Row(page, "Fatma Sahin").QuerySelector("button[title=Favori]")!.ClickAsync(new());
-        await page.Find(".mb-2 > .btn").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find(".mb-2 > .btn").ClickAsync(new()));
 
         Assert.Equal(["Ali Veli", "Fatma Sahin"], Names(page));
     }
@@ -39,17 +39,17 @@ public class ContactsTests : SipTestBase
         var page = Render<Contacts>();
         page.WaitForAssertion(() => Assert.Equal(3, Names(page).Length));
 
-        await page.Find(".page-header .btn-primary").ClickAsync(new());
-        page.FindAll(".modal-body input")[1].Change("0 (544) 777-88-99");
-        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find(".page-header .btn-primary").ClickAsync(new()));
+        await page.InvokeAsync(() => page.FindAll(".modal-body input")[1].Change("0 (544) 777-88-99"));
+        await page.InvokeAsync(() => page.Find(".modal-footer .btn-primary").ClickAsync(new()));
         Assert.Equal(3, State.Contacts.Count);
-        page.FindAll(".modal-body input")[0].Change("Deniz Ak");
-        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
+        await page.InvokeAsync(() => page.FindAll(".modal-body input")[0].Change("Deniz Ak"));
+        await page.InvokeAsync(() => page.Find(".modal-footer .btn-primary").ClickAsync(new()));
         Assert.Equal("05447778899", State.Contacts.Single(c => c.FullName == "Deniz Ak").PhoneNumber);
 
         await Row(page, "Deniz Ak").QuerySelector("button[title=Duzenle]")!.ClickAsync(new());
-        page.FindAll(".modal-body input")[2].Change("Ak Ltd");
-        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
+        await page.InvokeAsync(() => page.FindAll(".modal-body input")[2].Change("Ak Ltd"));
+        await page.InvokeAsync(() => page.Find(".modal-footer .btn-primary").ClickAsync(new()));
         Assert.Contains("Ak Ltd", Row(page, "Deniz Ak").TextContent);
 
         await Row(page, "Deniz Ak").QuerySelector("button[title=Sil]")!.ClickAsync(new());
@@ -78,15 +78,15 @@ public class ContactsTests : SipTestBase
         dialer.WaitForAssertion(() => Assert.Contains("SIP Kayitli", dialer.Markup));
         dialer.WaitForAssertion(() => Assert.Equal(3, dialer.FindAll(".contacts-panel-inner .list-group-item").Count));
 
-        await dialer.Find(".contacts-btn").ClickAsync(new());
+        await dialer.InvokeAsync(() => dialer.Find(".contacts-btn").ClickAsync(new()));
         Assert.Equal(["Ali Veli"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent));
-        dialer.Find(".contact-picker-search input").Input("celik");
-        await dialer.Find(".contact-picker-search input").KeyUpAsync(new KeyboardEventArgs { Key = "k" });
+        await dialer.InvokeAsync(() => dialer.Find(".contact-picker-search input").Input("celik"));
+        await dialer.InvokeAsync(() => dialer.Find(".contact-picker-search input").KeyUpAsync(new KeyboardEventArgs { Key = "k" }));
         Assert.Equal(["Hasan Celik"], dialer.FindAll(".contact-pick-item .fw-medium").Select(e => e.TextContent));
-        await dialer.Find(".contact-pick-item").ClickAsync(new());
+        await dialer.InvokeAsync(() => dialer.Find(".contact-pick-item").ClickAsync(new()));
         Assert.Equal("02125556677", dialer.Find(".number-input").GetAttribute("value"));
 
-        await dialer.FindAll(".contacts-panel-inner .list-group-item")[1].QuerySelector("button[title=Ara]")!.ClickAsync(new());
+        await dialer.InvokeAsync(() => dialer.FindAll(".contacts-panel-inner .list-group-item")[1].QuerySelector("button[title=Ara]")!.ClickAsync(new()));
         Assert.Equal("05334445566", dialer.Find(".number-input").GetAttribute("value"));
     }
 
@@ -115,10 +115,10 @@ public class ContactsTests : SipTestBase
         page.WaitForAssertion(() => Assert.Equal(3, Names(page).Length));
 
         State.Offline = true;
-        await page.Find(".page-header .btn-primary").ClickAsync(new());
-        page.FindAll(".modal-body input")[0].Change("Deniz Ak");
-        page.FindAll(".modal-body input")[1].Change("05447778899");
-        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find(".page-header .btn-primary").ClickAsync(new()));
+        await page.InvokeAsync(() => page.FindAll(".modal-body input")[0].Change("Deniz Ak"));
+        await page.InvokeAsync(() => page.FindAll(".modal-body input")[1].Change("05447778899"));
+        await page.InvokeAsync(() => page.Find(".modal-footer .btn-primary").ClickAsync(new()));
         Assert.Contains("Kisi eklendi (cevrimdisi kuyruga eklendi)", toasts);
         Assert.False(await contacts.UpdateAsync(2, "Fatma Kaya", "05334445566", null, null, false));
         Assert.False(await contacts.DeleteAsync(99));

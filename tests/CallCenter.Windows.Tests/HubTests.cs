@@ -64,11 +64,13 @@ public class HubTests : HubTestBase
     {
         var layout = await SignedInLayoutAsync();
         var firstToken = await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync();
+        var warnings = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += m => warnings.Add(m.Message);
 
         Assert.True((await SecondSignInAsync()).Success);
 
-        layout.WaitForAssertion(() => Assert.Contains("baska bir cihazda oturum acti", layout.Markup), Wait);
         await WaitUntilAsync(() => Nav.Uri.EndsWith("/login"));
+        Assert.Contains(warnings, w => w.Contains("baska bir cihazda oturum acti"));
         Assert.Null(State.UserForToken(firstToken));
     }
 

@@ -22,18 +22,19 @@ public class MediaTests : SipTestBase
     {
         await RegisterAsync();
         var menu = Render<AudioSettings>();
-        await menu.Find(".btn-audio-settings").ClickAsync(new());
-        Assert.Equal(4, menu.FindAll(".audio-device").Count);
+        // Acts inside the renderer: the menu re-renders when its saved choices have loaded.
+        await menu.InvokeAsync(() => menu.Find(".btn-audio-settings").ClickAsync(new()));
+        menu.WaitForAssertion(() => Assert.Equal(4, menu.FindAll(".audio-device").Count));
 
-        await menu.FindAll(".audio-device")[1].ClickAsync(new());
-        await menu.Find(".audio-switch input").ChangeAsync(new() { Value = false });
+        await menu.InvokeAsync(() => menu.FindAll(".audio-device")[1].ClickAsync(new()));
+        await menu.InvokeAsync(() => menu.Find(".audio-switch input").ChangeAsync(new() { Value = false }));
         Assert.Equal(("1", "False"), (await Storage.GetAsync("audio_input_device"), await Storage.GetAsync("audio_echo_guard")));
-        Assert.Contains("selected", menu.FindAll(".audio-device")[1].ClassName);
+        menu.WaitForAssertion(() => Assert.Contains("selected", menu.FindAll(".audio-device")[1].ClassName));
 
         await Sip.SetAudioInputDeviceAsync(0);
         Render<AudioSettings>().WaitForAssertion(() => Assert.Equal((1, 0), Service.Devices));
 
-        await menu.Find(".audio-reset-section button").ClickAsync(new());
+        await menu.InvokeAsync(() => menu.Find(".audio-reset-section button").ClickAsync(new()));
         Assert.True(Sip.IsRegistered);
         lock (State.Lock) Assert.Null(State.SipLines[0].AssignedUserId);
     }
@@ -43,8 +44,8 @@ public class MediaTests : SipTestBase
     {
         await SignInAsync("operator", "Operator1!");
         var page = Render<Dialer>();
-        await page.FindAll("input[type=range]")[0].InputAsync(new() { Value = "40" });
-        await page.FindAll("input[type=range]")[1].InputAsync(new() { Value = "70" });
+        await page.InvokeAsync(() => page.FindAll("input[type=range]")[0].InputAsync(new() { Value = "40" }));
+        await page.InvokeAsync(() => page.FindAll("input[type=range]")[1].InputAsync(new() { Value = "70" }));
         Assert.Equal((0.4f, 0.7f), (Sip.MicrophoneVolume, Sip.SpeakerVolume));
 
         Sip.SetMicrophoneVolume(1);
@@ -63,10 +64,10 @@ public class MediaTests : SipTestBase
         var page = Render<SipSettings>();
         page.WaitForElement("#codec_PCMU");
 
-        await page.Find("#codec_PCMU").ChangeAsync(new() { Value = false });
-        await page.Find("#srtpSwitch").ChangeAsync(new() { Value = true });
-        await page.Find("input[placeholder^='stun']").ChangeAsync(new() { Value = $"127.0.0.1:{((IPEndPoint)stun.LocalEndPoint!).Port}" });
-        await page.Find("input[placeholder$='ringtone.wav']").ChangeAsync(new() { Value = ringtone });
+        await page.InvokeAsync(() => page.Find("#codec_PCMU").ChangeAsync(new() { Value = false }));
+        await page.InvokeAsync(() => page.Find("#srtpSwitch").ChangeAsync(new() { Value = true }));
+        await page.InvokeAsync(() => page.Find("input[placeholder^='stun']").ChangeAsync(new() { Value = $"127.0.0.1:{((IPEndPoint)stun.LocalEndPoint!).Port}" }));
+        await page.InvokeAsync(() => page.Find("input[placeholder$='ringtone.wav']").ChangeAsync(new() { Value = ringtone }));
         foreach (var button in page.FindAll("button.btn-primary")) await button.ClickAsync(new());
 
         await RegisterAsync();
@@ -90,7 +91,7 @@ public class MediaTests : SipTestBase
         var page = Render<SipSettings>();
         page.WaitForElement("#codec_PCMU");
         foreach (var codec in Sip.GetAvailableCodecs()) await page.Find($"#codec_{codec.Name}").ChangeAsync(new() { Value = false });
-        await page.Find("button.btn-primary").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find("button.btn-primary").ClickAsync(new()));
 
         Assert.Equal(["En az bir codec secili olmali"], warnings);
         Assert.All(Sip.GetAvailableCodecs(), c => Assert.True(c.IsEnabled));

@@ -51,11 +51,11 @@ public class SipAccountTests : AppTestBase
     /// <summary>Gives the open form "Sube Gateway" the server 127.0.0.1 and a line 3001, and saves it.</summary>
     private static async Task SaveWithLine3001Async(IRenderedComponent<SipAccounts> page)
     {
-        await page.Find("input[placeholder='sip.example.com']").ChangeAsync(new() { Value = "127.0.0.1" });
+        await page.InvokeAsync(() => page.Find("input[placeholder='sip.example.com']").ChangeAsync(new() { Value = "127.0.0.1" }));
         await Button(page, "Hat Ekle").ClickAsync(new());
-        await page.FindAll(".modal-body .border.rounded.p-2 input")[1].ChangeAsync(new() { Value = "3001" });
-        await page.FindAll(".modal-body .border.rounded.p-2 input")[2].ChangeAsync(new() { Value = "sip3001" });
-        await page.Find("form").SubmitAsync();
+        await page.InvokeAsync(() => page.FindAll(".modal-body .border.rounded.p-2 input")[1].ChangeAsync(new() { Value = "3001" }));
+        await page.InvokeAsync(() => page.FindAll(".modal-body .border.rounded.p-2 input")[2].ChangeAsync(new() { Value = "sip3001" }));
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("1 / 1", Row(page, "Sube Gateway").TextContent));
     }
 
@@ -77,14 +77,14 @@ public class SipAccountTests : AppTestBase
     {
         var page = RenderList();
         await Button(page, "Yeni Gateway").ClickAsync(new());
-        await page.Find("form").SubmitAsync();
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         Assert.Equal("Gateway adi zorunludur.", page.Find(".alert-danger").TextContent);
-        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" });
-        await page.Find("form").SubmitAsync();
+        await page.InvokeAsync(() => page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" }));
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         Assert.Equal("Sunucu adresi zorunludur.", page.Find(".alert-danger").TextContent);
 
-        await page.Find("#codecPcma").ChangeAsync(new() { Value = true });
-        await page.Find("#codecOpus").ChangeAsync(new() { Value = true });
+        await page.InvokeAsync(() => page.Find("#codecPcma").ChangeAsync(new() { Value = true }));
+        await page.InvokeAsync(() => page.Find("#codecOpus").ChangeAsync(new() { Value = true }));
         await SaveWithLine3001Async(page);
 
         Assert.Equal("[\"pcma\",\"opus\"]", Gateway("Sube Gateway")!.PreferredCodecs);
@@ -96,7 +96,7 @@ public class SipAccountTests : AppTestBase
     {
         var page = RenderList();
         await Button(page, "Yeni Gateway").ClickAsync(new());
-        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" });
+        await page.InvokeAsync(() => page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" }));
         await SaveWithLine3001Async(page);
 
         await SignInAsync("operator", "Operator1!");
@@ -122,19 +122,19 @@ public class SipAccountTests : AppTestBase
         Assert.True(page.Find("#codecPcmu").HasAttribute("checked"));
 
         await Button(page, "Hat Ekle").ClickAsync(new());
-        await page.FindAll(".border-primary input")[0].ChangeAsync(new() { Value = "7" });
-        await page.FindAll(".border-primary button")[0].ClickAsync(new());
+        await page.InvokeAsync(() => page.FindAll(".border-primary input")[0].ChangeAsync(new() { Value = "7" }));
+        await page.InvokeAsync(() => page.FindAll(".border-primary button")[0].ClickAsync(new()));
         Assert.Equal("Hat kullanici adi zorunludur.", page.Find(".alert-danger").TextContent);
-        await page.FindAll(".border-primary input")[1].ChangeAsync(new() { Value = "1007" });
-        await page.FindAll(".border-primary input")[2].ChangeAsync(new() { Value = "sip1007" });
-        await page.FindAll(".border-primary button")[0].ClickAsync(new());
+        await page.InvokeAsync(() => page.FindAll(".border-primary input")[1].ChangeAsync(new() { Value = "1007" }));
+        await page.InvokeAsync(() => page.FindAll(".border-primary input")[2].ChangeAsync(new() { Value = "sip1007" }));
+        await page.InvokeAsync(() => page.FindAll(".border-primary button")[0].ClickAsync(new()));
         WaitForLines(page, text => text.Contains("Kanal 7 — 1007"));
 
-        await page.FindAll(".modal-body .btn-outline-danger")[0].ClickAsync(new());
+        await page.InvokeAsync(() => page.FindAll(".modal-body .btn-outline-danger")[0].ClickAsync(new()));
         WaitForLines(page, text => !text.Contains("Kanal 1 — 1001"));
 
-        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "GoIP Merkez 2" });
-        await page.Find("form").SubmitAsync();
+        await page.InvokeAsync(() => page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "GoIP Merkez 2" }));
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("3 / 3", Row(page, "GoIP Merkez 2").TextContent));
         Assert.Equal("127.0.0.1", Gateway("GoIP Merkez 2")!.Domain);
     }
@@ -172,10 +172,10 @@ public class SipAccountTests : AppTestBase
     {
         var page = RenderList();
         await Button(page, "Yeni Gateway").ClickAsync(new());
-        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" });
-        await page.Find("input[placeholder='sip.example.com']").ChangeAsync(new() { Value = "127.0.0.1" });
+        await page.InvokeAsync(() => page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" }));
+        await page.InvokeAsync(() => page.Find("input[placeholder='sip.example.com']").ChangeAsync(new() { Value = "127.0.0.1" }));
         State.Offline = true;
-        await page.Find("form").SubmitAsync();
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Gateway eklendi (cevrimdisi kuyruga eklendi).", _toasts));
 
         State.Offline = false;
@@ -189,9 +189,9 @@ public class SipAccountTests : AppTestBase
     {
         var page = RenderList();
         await OpenEditAsync(page, "GoIP Yedek");
-        await page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "GoIP Yedek 2" });
+        await page.InvokeAsync(() => page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "GoIP Yedek 2" }));
         State.Offline = true;
-        await page.Find("form").SubmitAsync();
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Gateway guncellendi (cevrimdisi kuyruga eklendi).", _toasts));
         State.Offline = false;
         var sync = Services.GetRequiredService<BackgroundSyncService>();

@@ -68,7 +68,8 @@ public class SipTests : SipTestBase
         await WaitUntilAsync(() => call.EchoedPackets > 5);
 
         await Sip.HangupAsync();
-        Assert.Equal(("42", "Ended", 1), (call.Digits, call.State, ended));
+        await WaitUntilAsync(() => call.State == "Ended");
+        Assert.Equal(("42", 1), (call.Digits, ended));
         Assert.False(Sip.IsInCall);
     }
 

@@ -49,7 +49,7 @@ public class UpdateTests : SipTestBase
 
         await layout.WaitForElement(".update-banner .btn-primary").ClickAsync(new());
         Assert.Equal(100, progress.Last());
-        await layout.Find(".update-banner .btn-success").ClickAsync(new());
+        await layout.InvokeAsync(() => layout.Find(".update-banner .btn-success").ClickAsync(new()));
 
         Assert.True(Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
         await WaitUntilAsync(() => File.Exists(installer + ".installed"));
