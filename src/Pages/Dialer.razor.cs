@@ -1231,7 +1231,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
             DiagLog($"HandleCallEnded: endCallUid={endCallUid}, endCallId={endCallId}, wasRecording={wasRecording}");
 
             // Kaydi durdur, sonra EndCallAsync ile API'ye bildir (kayit dosya yolu ile)
-            if (endCallUid != null)
+            // An incoming call has no call record, but a recording it started must still be finalised.
+            if (endCallUid != null || wasRecording)
             {
                 // This work is fire-and-forget so the UI thread is not held while recording
                 // finalisation waits, which can take longer than 15 seconds. UI updates inside it
@@ -1245,8 +1246,9 @@ public class Dialer : ComponentBase, IAsyncDisposable
                         // Kayit durdurma - 15. saniyeden sonra gecici path'i backend'e gondermemek icin beklenir
                         var recPath = await StopRecordingForSyncAsync("HandleCallEnded", wasRecording);
 
-                        DiagLog($"HandleCallEnded: EndCallAsync cagriliyor. uid={endCallUid.Value}, recPath={recPath}");
-                        await CallSync.EndCallAsync(endCallUid.Value, endCallId, recPath);
+                        DiagLog($"HandleCallEnded: EndCallAsync cagriliyor. uid={endCallUid}, recPath={recPath}");
+                        if (endCallUid != null)
+                            await CallSync.EndCallAsync(endCallUid.Value, endCallId, recPath);
                         DiagLog("HandleCallEnded: EndCallAsync TAMAMLANDI.");
 
                         // Callback revert: cevaplanmayan geri arama varsa pending'e dondur

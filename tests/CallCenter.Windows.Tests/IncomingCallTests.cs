@@ -1,5 +1,6 @@
 using Bunit;
 using CallCenter.Windows.Components;
+using CallCenter.Windows.Models;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Components;
@@ -119,5 +120,23 @@ public class IncomingCallTests : SipTestBase
         await WaitUntilAsync(() => call.State == "Transferred" && !Sip.IsInCall);
         Assert.Equal("1002", call.TransferTarget);
         Assert.Empty(page.FindAll(".modal"));
+    }
+
+    [Fact]
+    public async Task Incoming_call_recorded_by_auto_record_is_finalised_when_the_caller_hangs_up()
+    {
+        // The Dialer registers itself, so once it shows the registration its handlers are attached.
+        await SignInAsync("operator", "Operator1!");
+        var dialer = Render<Dialer>();
+        dialer.WaitForAssertion(() => Assert.Contains("SIP Kayitli", dialer.Markup));
+        var call = await RingAsync();
+        await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Any(l => l.State == LineState.Ringing));
+
+        await Sip.AnswerCallAsync();
+        await WaitUntilAsync(() => Sip.IsRecording);
+        await StubPostAsync($"stub/sip/calls/{call.Id}/hangup");
+
+        await WaitUntilAsync(() => !Sip.IsRecording && Sip.LastRecordingPath?.EndsWith(".enc") == true);
+        Assert.True(File.Exists(Sip.LastRecordingPath));
     }
 }
