@@ -13,6 +13,9 @@ public class SipConnectionInfoDto
     public int Port { get; set; } = 5060;
     public string? Domain { get; set; }
     public string Transport { get; set; } = "UDP";
+
+    /// <summary>The gateway's WebSocket URI for WSS; empty means wss://Server:8089/ws.</summary>
+    public string? WsUri { get; set; }
     public int ExpirySeconds { get; set; } = 300;
     public string? DisplayName { get; set; }
     public string? GatewayName { get; set; }

@@ -8,7 +8,7 @@ using CallCenter.Windows.LocalData.Entities;
 
 namespace CallCenter.Windows.Services;
 
-/// <summary>The customer's address book on the server (issue 7).</summary>
+/// <summary>The customer's address book on the server.</summary>
 public class CrmContactService
 {
     private readonly HttpClient _http;

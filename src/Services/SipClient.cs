@@ -30,10 +30,11 @@ internal sealed class SipClient : IAsyncDisposable
         _onRequest = onRequest;
     }
 
-    public static async Task<SipClient> ConnectAsync(SipConnectionInfoDto info, string? stunServer, Func<SipClient, SipMessage, Task> onRequest)
+    public static async Task<SipClient> ConnectAsync(SipConnectionInfoDto info, string? stunServer, string? trustedCertificate,
+        Func<SipClient, SipMessage, Task> onRequest)
     {
         var client = new SipClient(info, onRequest);
-        client._transport = await SipTransport.ConnectAsync(info.Transport, info.Server, info.Port, stunServer, client.OnMessageAsync);
+        client._transport = await SipTransport.ConnectAsync(info, stunServer, trustedCertificate, client.OnMessageAsync);
         return client;
     }
 

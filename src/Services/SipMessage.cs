@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using System.Text;
 
 namespace CallCenter.Windows.Services;
@@ -146,6 +147,24 @@ internal sealed class SipMessage
             message.Body = Encoding.UTF8.GetString(body);
         }
         return message;
+    }
+
+    /// <summary>Reads one message from a WebSocket transport (one message a WebSocket message); null once it closes.</summary>
+    public static async Task<SipMessage?> ReadAsync(WebSocket socket, CancellationToken cancellationToken)
+    {
+        var buffer = new byte[65535];
+        while (true)
+        {
+            var count = 0;
+            ValueWebSocketReceiveResult result;
+            do
+            {
+                result = await socket.ReceiveAsync(buffer.AsMemory(count), cancellationToken);
+                count += result.Count;
+            } while (!result.EndOfMessage && count < buffer.Length);
+            if (result.MessageType == WebSocketMessageType.Close) return null;
+            if (Parse(buffer.AsSpan(0, count)) is { } message) return message;
+        }
     }
 
     /// <summary>A parameter of a header value, e.g. Param("&lt;sip:a@b&gt;;tag=x", "tag") is "x".</summary>

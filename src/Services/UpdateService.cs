@@ -4,7 +4,7 @@ using CallCenter.Shared.DTOs;
 
 namespace CallCenter.Windows.Services;
 
-/// <summary>Finds, downloads and starts a newer installer of this app (issue 11).</summary>
+/// <summary>Finds, downloads and starts a newer installer of this app.</summary>
 public class UpdateService
 {
     private readonly HttpClient _http;

@@ -15,14 +15,16 @@ public class WindowsAuthService
     private readonly SecureStorage _storage;
     private readonly AppAuthenticationStateProvider _authState;
     private readonly WindowsPermissionService _permissions;
+    private readonly WindowsSessionEvents _sessionEvents;
 
     public WindowsAuthService(HttpClient http, SecureStorage storage, AuthenticationStateProvider authState,
-        WindowsPermissionService permissions)
+        WindowsPermissionService permissions, WindowsSessionEvents sessionEvents)
     {
         _http = http;
         _storage = storage;
         _authState = (AppAuthenticationStateProvider)authState;
         _permissions = permissions;
+        _sessionEvents = sessionEvents;
     }
 
     public async Task<LoginResponse> LoginAsync(LoginRequest request)
@@ -48,6 +50,7 @@ public class WindowsAuthService
         await _storage.SetAsync(AppAuthenticationStateProvider.FullNameKey, result.FullName);
         await _storage.SetAsync(MustChangePasswordKey, result.MustChangePassword ? "true" : "false");
         _permissions.Reset();
+        _sessionEvents.ClearKept();
         _authState.NotifyChanged();
         return result;
     }

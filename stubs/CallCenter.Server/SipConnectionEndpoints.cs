@@ -1,5 +1,6 @@
 // Stand-in back end: the agent's SIP gateways and line (assigning a free line of a gateway,
-// releasing it); the connection info points at the SIP server stand-in on this machine.
+// releasing it); the connection info points at the SIP server stand-in on this machine (its TLS
+// port for a TLS gateway, its WebSocket URI for a WSS one).
 using CallCenter.Shared.DTOs;
 
 namespace CallCenter.Server;
@@ -58,9 +59,10 @@ public static class SipConnectionEndpoints
                     Password = line.Password,
                     SipUri = $"sip:{line.Username}@{domain}",
                     Server = sip.Host,
-                    Port = sip.Port,
+                    Port = account.Transport.Equals("TLS", StringComparison.OrdinalIgnoreCase) ? sip.TlsPort : sip.Port,
                     Domain = domain,
                     Transport = account.Transport,
+                    WsUri = account.Transport.Equals("WSS", StringComparison.OrdinalIgnoreCase) ? sip.WsUri : null,
                     DisplayName = $"{account.Name} - {line.Description ?? "Kanal " + line.ChannelNumber}",
                     GatewayName = account.Name,
                     OutboundDialPrefix = account.OutboundDialPrefix,

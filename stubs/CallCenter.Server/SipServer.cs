@@ -1,10 +1,18 @@
-// Stand-in back end: the SIP server (gateway) stand-in on loopback UDP and TCP. A registrar with
+// Stand-in back end: the SIP server (gateway) stand-in on loopback UDP and TCP, TLS on its own
+// port and WSS (SIP over WebSocket at wss://host:port/ws), the last two with a self-signed
+// certificate made at start and written to the data folder as sip-tls.crt. A registrar with
 // digest authentication against the seeded lines; it answers the agents' calls with the first
 // offered codec it knows and an SRTP offer with the same key (or refuses the numbers the seed
 // marks), echoes their RTP, keeps INFO digits, takes hold re-INVITEs, CANCEL,
-// BYE and REFER, sends message-summary NOTIFYs, and rings agents' lines for the control routes.
+// BYE and REFER (refusing a transfer to a number the seed refuses), sends message-summary
+// NOTIFYs, and rings agents' lines for the control routes.
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using CallCenter.Windows.Services;
 
 namespace CallCenter.Server;
@@ -16,18 +24,27 @@ public sealed class SipServer : IHostedService
     private readonly StubState _state;
     private readonly ILogger<SipServer> _logger;
     private readonly int _configuredPort;
+    private readonly int _configuredTlsPort;
+    private readonly int _configuredWssPort;
+    private readonly string _certificatePath;
     private readonly int _ringMs;
     private readonly HashSet<string> _nonces = new();
     private readonly CancellationTokenSource _stop = new();
     private Socket _udp = null!;
     private TcpListener _tcp = null!;
+    private TcpListener _tls = null!;
+    private TcpListener _wss = null!;
+    private X509Certificate2 _certificate = null!;
 
-    public SipServer(StubState state, IConfiguration configuration, ILogger<SipServer> logger)
+    public SipServer(StubState state, IConfiguration configuration, IWebHostEnvironment environment, ILogger<SipServer> logger)
     {
         _state = state;
         _logger = logger;
         Host = configuration["Sip:Host"] ?? "127.0.0.1";
         _configuredPort = configuration.GetValue("Sip:Port", 5070);
+        _configuredTlsPort = configuration.GetValue("Sip:TlsPort", 5071);
+        _configuredWssPort = configuration.GetValue("Sip:WssPort", 8089);
+        _certificatePath = Path.Combine(StubState.DataFolder(configuration, environment), "sip-tls.crt");
         _ringMs = configuration.GetValue("Sip:RingMs", 300);
     }
 
@@ -35,6 +52,11 @@ public sealed class SipServer : IHostedService
 
     /// <summary>The port both transports listen on (the real one when Sip:Port is 0).</summary>
     public int Port { get; private set; }
+
+    public int TlsPort { get; private set; }
+
+    /// <summary>Where SIP over WebSocket is served.</summary>
+    public string WsUri => $"wss://{Host}:{((IPEndPoint)_wss.LocalEndpoint).Port}/ws";
 
     private string ServerContact => $"<sip:{Host}:{Port}>";
 
@@ -51,9 +73,18 @@ public sealed class SipServer : IHostedService
             try { _tcp.Start(); break; }
             catch (SocketException) when (_configuredPort == 0 && attempt < 10) { _udp.Dispose(); }
         }
+        _certificate = CreateCertificate();
+        _tls = new TcpListener(address, _configuredTlsPort);
+        _tls.Start();
+        TlsPort = ((IPEndPoint)_tls.LocalEndpoint).Port;
+        _wss = new TcpListener(address, _configuredWssPort);
+        _wss.Start();
         _ = UdpLoopAsync();
-        _ = TcpAcceptLoopAsync();
-        _logger.LogInformation("SIP stand-in on {Host}:{Port} (UDP, TCP)", Host, Port);
+        _ = AcceptLoopAsync(_tcp, client => StreamReadLoopAsync(client, "TCP"));
+        _ = AcceptLoopAsync(_tls, client => StreamReadLoopAsync(client, "TLS"));
+        _ = AcceptLoopAsync(_wss, WebSocketReadLoopAsync);
+        _logger.LogInformation("SIP stand-in on {Host}:{Port} (UDP, TCP), TLS port {TlsPort}, {WsUri}; certificate {Path}",
+            Host, Port, TlsPort, WsUri, _certificatePath);
         return Task.CompletedTask;
     }
 
@@ -62,6 +93,8 @@ public sealed class SipServer : IHostedService
         _stop.Cancel();
         _udp.Dispose();
         _tcp.Stop();
+        _tls.Stop();
+        _wss.Stop();
         lock (_state.Lock)
             foreach (var call in _state.SipCalls) call.Rtp?.Dispose();
         return Task.CompletedTask;
@@ -84,14 +117,32 @@ public sealed class SipServer : IHostedService
         }
     }
 
-    private async Task TcpAcceptLoopAsync()
+    /// <summary>
+    /// A self-signed certificate for this server's address and localhost, its public part written
+    /// to the data folder for the app's Sip:TrustedCertificate setting.
+    /// </summary>
+    private X509Certificate2 CreateCertificate()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest($"CN={Host}", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Parse(Host));
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        Directory.CreateDirectory(Path.GetDirectoryName(_certificatePath)!);
+        File.WriteAllText(_certificatePath, created.ExportCertificatePem());
+        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pkcs12), null);
+    }
+
+    private async Task AcceptLoopAsync(TcpListener listener, Func<TcpClient, Task> serve)
     {
         try
         {
             while (!_stop.IsCancellationRequested)
             {
-                var client = await _tcp.AcceptTcpClientAsync(_stop.Token);
-                _ = TcpReadLoopAsync(client);
+                var client = await listener.AcceptTcpClientAsync(_stop.Token);
+                _ = serve(client);
             }
         }
         catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException)
@@ -99,17 +150,66 @@ public sealed class SipServer : IHostedService
         }
     }
 
-    private async Task TcpReadLoopAsync(TcpClient client)
+    /// <summary>A TCP connection, or over TLS once this server's certificate is presented.</summary>
+    private async Task StreamReadLoopAsync(TcpClient client, string transport)
     {
         using var _ = client;
-        var stream = client.GetStream();
-        var flow = new SipServerFlow(stream, (IPEndPoint)client.Client.RemoteEndPoint!);
+        Stream stream = client.GetStream();
         try
         {
+            if (transport == "TLS")
+            {
+                var tls = new SslStream(stream);
+                await tls.AuthenticateAsServerAsync(_certificate);
+                stream = tls;
+            }
+            var flow = new SipServerFlow(stream, (IPEndPoint)client.Client.RemoteEndPoint!, transport);
             while (await SipMessage.ReadAsync(stream, _stop.Token) is { } message)
                 await HandleAsync(message, flow);
         }
-        catch (Exception ex) when (ex is OperationCanceledException or IOException or ObjectDisposedException)
+        catch (Exception ex) when (ex is OperationCanceledException or IOException or ObjectDisposedException
+                                       or System.Security.Authentication.AuthenticationException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// SIP over WebSocket: TLS, then the HTTP upgrade of GET /ws (RFC 6455, subprotocol "sip"),
+    /// then one SIP message a WebSocket message; any other request gets 404.
+    /// </summary>
+    private async Task WebSocketReadLoopAsync(TcpClient client)
+    {
+        using var _ = client;
+        try
+        {
+            var tls = new SslStream(client.GetStream());
+            await tls.AuthenticateAsServerAsync(_certificate);
+            var head = new List<byte>();
+            var one = new byte[1];
+            while (!(head.Count >= 4 && head[^4] == '\r' && head[^3] == '\n' && head[^2] == '\r' && head[^1] == '\n'))
+            {
+                if (await tls.ReadAsync(one, _stop.Token) == 0) return;
+                head.Add(one[0]);
+            }
+            var lines = Encoding.ASCII.GetString(head.ToArray()).Split("\r\n");
+            var key = lines.Select(l => l.Split(':', 2))
+                .FirstOrDefault(h => h.Length == 2 && h[0].Trim().Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))?[1].Trim();
+            if (!lines[0].StartsWith("GET /ws ", StringComparison.Ordinal) || key is null)
+            {
+                await tls.WriteAsync("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+                return;
+            }
+            var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            await tls.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+                $"Sec-WebSocket-Accept: {accept}\r\nSec-WebSocket-Protocol: sip\r\n\r\n"));
+
+            using var webSocket = WebSocket.CreateFromStream(tls, new WebSocketCreationOptions { IsServer = true, SubProtocol = "sip" });
+            var flow = new SipServerFlow(webSocket, (IPEndPoint)client.Client.RemoteEndPoint!);
+            while (await SipMessage.ReadAsync(webSocket, _stop.Token) is { } message)
+                await HandleAsync(message, flow);
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or IOException or ObjectDisposedException or WebSocketException
+                                       or System.Security.Authentication.AuthenticationException)
         {
         }
     }
@@ -268,9 +368,9 @@ public sealed class SipServer : IHostedService
         call.LocalHeader += ";tag=" + call.LocalTag;
         AddCall(call);
 
-        if (rule?.ResponseCode is { } code && (rule.Channels is null || rule.Channels.Contains(line.ChannelNumber)))
+        if (RefusalOf(rule, line) is { } code)
         {
-            await RefuseAsync(call, code, code == 486 ? "Busy Here" : code == 503 ? "Service Unavailable" : "Declined");
+            await RefuseAsync(call, code, ReasonOf(code));
             return;
         }
         var offer = SdpMessage.Parse(invite.Body);
@@ -299,6 +399,12 @@ public sealed class SipServer : IHostedService
             await flow.SendAsync(ok);
         });
     }
+
+    /// <summary>The code the seed refuses a number with on the line's channel; null when it goes through.</summary>
+    private static int? RefusalOf(StubSipNumber? rule, StubSipLine line) =>
+        rule?.ResponseCode is { } code && (rule.Channels is null || rule.Channels.Contains(line.ChannelNumber)) ? code : null;
+
+    private static string ReasonOf(int code) => code == 486 ? "Busy Here" : code == 503 ? "Service Unavailable" : "Declined";
 
     private async Task RefuseAsync(StubSipCall call, int code, string reason)
     {
@@ -335,18 +441,26 @@ public sealed class SipServer : IHostedService
         EndCall(call, "Cancelled");
     }
 
-    /// <summary>REFER: 202, a NOTIFY that the transfer went through, then BYE to the agent.</summary>
+    /// <summary>
+    /// REFER: 202 and a NOTIFY of how the transfer went. A target the seed refuses gets its code in
+    /// the NOTIFY and the call stays with the agent; any other takes the call, and the agent a BYE.
+    /// </summary>
     private async Task OnReferAsync(StubSipCall call, SipMessage refer, SipServerFlow flow)
     {
+        var target = SipMessage.UserOf(SipMessage.UriOf(refer["Refer-To"]));
+        int? refusal;
+        lock (_state.Lock)
+            refusal = RefusalOf(_state.SipNumbers.FirstOrDefault(n => n.Number == target), _state.SipLines.First(l => l.Id == call.LineId));
         await flow.SendAsync(Response(call, refer, 202, "Accepted"));
         var notify = CreateRequest(call, "NOTIFY");
         notify["Event"] = "refer";
         notify["Subscription-State"] = "terminated;reason=noresource";
         notify["Content-Type"] = "message/sipfrag;version=2.0";
-        notify.Body = "SIP/2.0 200 OK\r\n";
+        notify.Body = refusal is { } code ? $"SIP/2.0 {code} {ReasonOf(code)}\r\n" : "SIP/2.0 200 OK\r\n";
         await flow.SendAsync(notify);
+        if (refusal is not null) return;
         await flow.SendAsync(CreateRequest(call, "BYE"));
-        lock (_state.Lock) call.TransferTarget = SipMessage.UserOf(SipMessage.UriOf(refer["Refer-To"]));
+        lock (_state.Lock) call.TransferTarget = target;
         EndCall(call, "Transferred");
     }
 

@@ -45,6 +45,9 @@ public class StubSipCall
     public bool Srtp { get; set; }
     public int EchoedPackets { get; set; }
 
+    /// <summary>The transport of the agent's flow: UDP, TCP, TLS or WSS.</summary>
+    public string Transport => Flow.Transport;
+
     internal SipServerFlow Flow { get; set; } = null!;
     internal SipMessage Invite { get; set; } = null!;
     internal string LocalTag { get; } = SipMessage.NewTag();

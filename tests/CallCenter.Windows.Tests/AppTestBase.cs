@@ -31,7 +31,7 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
     {
         // LocalApplicationData follows XDG_DATA_HOME here, so storage and databases stay per test.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
-        Server = StubServerHost.Create(["--urls", "http://127.0.0.1:0", "--Sip:Port", "0",
+        Server = StubServerHost.Create(["--urls", "http://127.0.0.1:0", "--Sip:Port", "0", "--Sip:TlsPort", "0", "--Sip:WssPort", "0",
             "--Stub:DataFolder", Path.Combine(DataHome, "stub-data")]);
         await Server.StartAsync();
         ApiUrl = Server.Urls.First() + "/";

@@ -5,6 +5,7 @@ using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace CallCenter.Windows.Tests;
 
@@ -27,7 +28,8 @@ public class AuthTests : AppTestBase
         var page = Render<Login>();
         page.WaitForAssertion(() => Assert.Contains("Sunucuya baglan", page.Find(".alert-warning").TextContent));
 
-        await using var restarted = StubServerHost.Create(["--urls", ApiUrl.TrimEnd('/'), "--Sip:Port", "0"]);
+        await using var restarted = StubServerHost.Create(["--urls", ApiUrl.TrimEnd('/'), "--Sip:Port", "0",
+            "--Sip:TlsPort", "0", "--Sip:WssPort", "0", "--Stub:DataFolder", Path.Combine(DataHome, "stub-data")]);
         await restarted.StartAsync();
         await page.InvokeAsync(() => page.Find(".alert-warning button").Click());
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".alert-warning")));
@@ -101,6 +103,25 @@ public class AuthTests : AppTestBase
 
         await WaitUntilAsync(() => Nav.Uri.EndsWith("/login"));
         Assert.Contains(warnings, w => w.Contains("Oturum"));
+        Assert.Null(await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync());
+    }
+
+    [Fact]
+    public async Task A_stored_session_the_server_refuses_ends_at_start_with_a_warning()
+    {
+        // The update check asks without a token here, so only the layout's first call (the
+        // permissions, made before it listens) meets the refused token.
+        Services.AddSingleton(sp => new UpdateService(new HttpClient { BaseAddress = new Uri(ApiUrl) },
+            sp.GetRequiredService<IHostApplicationLifetime>()));
+        await SignInAsync("operator", "Operator1!");
+        State.RevokeTokensOf(1);
+        var warnings = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += m => { if (m.Type == ToastType.Warning) warnings.Add(m.Message); };
+
+        Render<MainLayout>();
+
+        await WaitUntilAsync(() => Nav.Uri.EndsWith("/login"));
+        Assert.Contains("Oturumunuz sonlandirildi. Lutfen tekrar giris yapin.", warnings);
         Assert.Null(await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync());
     }
 }

@@ -28,7 +28,7 @@ public class SipAccountTests : AppTestBase
     private IRenderedComponent<SipAccounts> RenderList()
     {
         var page = Render<SipAccounts>();
-        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody tr").Count));
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("tbody tr").Count));
         return page;
     }
 
@@ -158,13 +158,13 @@ public class SipAccountTests : AppTestBase
         await OpenEditAsync(page, "GoIP Merkez");
         await Button(page, "Sil").ClickAsync(new());
         await Button(page, "Evet, Sil").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody tr")));
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("tbody tr").Count));
         Assert.Null(Gateway("GoIP Merkez"));
 
         State.RevokeTokensOf(agent.Id);
         await Row(page, "GoIP Yedek").QuerySelector("button[title=Sil]")!.ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Contains("SIP gateway bulunamadi", page.Markup));
-        lock (State.Lock) Assert.Empty(State.SipLines);
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody tr").Count));
+        lock (State.Lock) Assert.DoesNotContain(State.SipLines, l => l.SipAccountId is 1 or 2);
     }
 
     [Fact]
@@ -200,7 +200,7 @@ public class SipAccountTests : AppTestBase
         lock (State.Lock) State.SipAccounts.Single(a => a.Id == 2).Name = "Sunucuda degisti";
         await sync.FlushOnceAsync(CancellationToken.None);
 
-        lock (State.Lock) Assert.Equal(["GoIP Merkez", "Sunucuda degisti"], State.SipAccounts.Select(a => a.Name));
+        lock (State.Lock) Assert.Equal(["GoIP Merkez", "Sunucuda degisti"], State.SipAccounts.Take(2).Select(a => a.Name));
         Assert.Empty(await Services.GetRequiredService<ILocalRepository>().GetUnsyncedSipAccountsAsync());
     }
 }

@@ -1,9 +1,12 @@
+using System.Net.Http.Json;
 using Bunit;
 using CallCenter.Server;
+using CallCenter.Shared.DTOs;
 using CallCenter.Windows.Pages.Calls;
 using CallCenter.Windows.Models;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CallCenter.Windows.Tests;
@@ -42,11 +45,50 @@ public class SipTests : SipTestBase
 
         info.Password = "yanlis";
         await Sip.InitializeAsync(info);
-        info.Transport = "TLS";
+        info.Transport = "SCTP";
         await Sip.InitializeAsync(info);
 
         Assert.False(Sip.IsRegistered);
-        Assert.Equal(["403 Forbidden", "Desteklenmeyen SIP transport: TLS"], failures);
+        Assert.Equal(["403 Forbidden", "Desteklenmeyen SIP transport: SCTP"], failures);
+    }
+
+    [Theory]
+    [InlineData(3, "TLS")]
+    [InlineData(4, "WSS")]
+    public async Task Secure_transport_needs_the_trusted_certificate_then_registers_and_carries_a_call(int gatewayId, string transport)
+    {
+        await SignInAsync("operator", "Operator1!");
+        var info = (await Services.GetRequiredService<HttpClient>()
+            .GetFromJsonAsync<SipConnectionInfoDto>($"api/sipaccounts/my/connection?gatewayId={gatewayId}"))!;
+        var failures = new List<string>();
+        Sip.OnRegistrationFailed += reason => { failures.Add(reason); return Task.CompletedTask; };
+
+        await Sip.InitializeAsync(info);
+        Assert.Contains("certificate", Assert.Single(failures));
+        Assert.False(Sip.IsRegistered);
+
+        Services.GetRequiredService<IConfiguration>()["Sip:TrustedCertificate"] = Path.Combine(DataHome, "stub-data", "sip-tls.crt");
+        await Sip.InitializeAsync(info);
+        Assert.True(Sip.IsRegistered);
+        Assert.True(await Sip.MakeCallAsync("05321112233"));
+        var call = LastCall()!;
+        Assert.Equal(transport, call.Transport);
+        await WaitUntilAsync(() => call.EchoedPackets > 5);
+        await Sip.HangupAsync();
+        await WaitUntilAsync(() => call.State == "Ended" && !Sip.IsInCall);
+    }
+
+    [Fact]
+    public async Task Transfer_the_far_end_refuses_leaves_the_call_connected_and_holdable()
+    {
+        await RegisterAsync();
+        Assert.True(await Sip.MakeCallAsync("05321112233"));
+        var call = LastCall()!;
+
+        Assert.True(await Sip.BlindTransferAsync("05550000486"));
+        await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Single().State == LineState.Connected);
+        Assert.True(await Sip.HoldAsync());
+        Assert.Equal(("Answered", null), (call.State, call.TransferTarget));
     }
 
     [Fact]
