@@ -22,19 +22,17 @@ public class ToastNotification : ComponentBase, IDisposable
 
     private void HandleShow(ToastMessage message)
     {
-        // ToastService may raise OnShow from any thread, so the re-render is marshalled through
-        // InvokeAsync.
-        toasts.Add(message);
-        InvokeAsync(StateHasChanged);
+        // ToastService may raise OnShow from any thread, so the change and the re-render are
+        // marshalled through InvokeAsync.
+        InvokeAsync(() => { toasts.Add(message); StateHasChanged(); });
 
         // Otomatik kapat
         var captured = message;
-        // The continuation runs on the thread pool, which is why the render after removal also
-        // goes through InvokeAsync.
+        // The continuation runs on the thread pool, which is why the removal and its render also
+        // go through InvokeAsync.
         Task.Delay(4000).ContinueWith(_ =>
         {
-            toasts.Remove(captured);
-            InvokeAsync(StateHasChanged);
+            InvokeAsync(() => { toasts.Remove(captured); StateHasChanged(); });
         });
     }
 

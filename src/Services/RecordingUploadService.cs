@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using CallCenter.Shared.DTOs;
 using CallCenter.Windows.LocalData;
 using CallCenter.Windows.LocalData.Entities;
@@ -14,17 +15,20 @@ public class RecordingUploadService
 {
     private readonly HttpClient _http;
     private readonly ILocalRepository _repository;
+    private readonly SecureStorage _storage;
     private RecordingUploadTargetsDto? _targets;
 
-    public RecordingUploadService(HttpClient http, ILocalRepository repository)
+    public RecordingUploadService(HttpClient http, ILocalRepository repository, SecureStorage storage)
     {
         _http = http;
         _repository = repository;
+        _storage = storage;
     }
 
     /// <summary>
     /// True while a recording waits for a target that is on. The server's targets are read each
-    /// time; off line the last ones read count, and before any was read every target counts as on.
+    /// time; when it cannot give them the last ones read count, also after a restart, and before
+    /// any was read every target counts as on.
     /// </summary>
     public async Task<bool> HasAnyPendingRequiredUploadsAsync() =>
         (await GetWaitingAsync(await GetTargetsAsync(CancellationToken.None))).Count > 0;
@@ -53,15 +57,21 @@ public class RecordingUploadService
         (await _repository.GetRecordingsAwaitingUploadAsync(targets?.UploadToPlatform ?? true, targets?.UploadToCustomerStorage ?? true))
             .Where(r => File.Exists(r.RecordingPath)).ToList();
 
-    /// <summary>The server's targets, or the last ones read (null before any) when it cannot be reached.</summary>
+    /// <summary>
+    /// The server's targets, kept in SecureStorage; when it cannot give them (off line or refused),
+    /// the last ones read, or null before any.
+    /// </summary>
     private async Task<RecordingUploadTargetsDto?> GetTargetsAsync(CancellationToken cancellationToken)
     {
         try
         {
             _targets = await _http.GetFromJsonAsync<RecordingUploadTargetsDto>("api/recordings/upload-targets", cancellationToken);
+            await _storage.SetAsync("recording_upload_targets", JsonSerializer.Serialize(_targets));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
+            if (_targets is null && await _storage.GetAsync("recording_upload_targets") is { } saved)
+                _targets = JsonSerializer.Deserialize<RecordingUploadTargetsDto>(saved);
         }
         return _targets;
     }

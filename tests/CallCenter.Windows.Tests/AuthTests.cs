@@ -4,6 +4,7 @@ using CallCenter.Windows.Layout;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -123,5 +124,34 @@ public class AuthTests : AppTestBase
         await WaitUntilAsync(() => Nav.Uri.EndsWith("/login"));
         Assert.Contains("Oturumunuz sonlandirildi. Lutfen tekrar giris yapin.", warnings);
         Assert.Null(await Services.GetRequiredService<WindowsAuthService>().GetTokenAsync());
+    }
+
+    [Fact]
+    public async Task After_a_restart_a_recording_that_reached_its_only_target_lets_a_refused_session_end()
+    {
+        // The app before the restart: the company's only target is the platform, and the call's recording reaches it.
+        var configuration = Services.GetRequiredService<IConfiguration>();
+        await using (var before = new ServiceCollection().AddLogging().AddSingleton(configuration)
+            .AddCallCenterServices(configuration).BuildServiceProvider())
+        {
+            Assert.True((await before.GetRequiredService<WindowsAuthService>()
+                .LoginAsync(new Shared.DTOs.LoginRequest { UserName = "operator", Password = "Operator1!" })).Success);
+            var calls = before.GetRequiredService<CallSyncService>();
+            var call = await calls.StartCallAsync("1001", "05321112233");
+            await calls.AnswerCallAsync(call.Uid, call.BackendCallId);
+            var recording = Path.Combine(DataHome, "kayit.enc");
+            File.WriteAllBytes(recording, [1, 2, 3, 4]);
+            await calls.EndCallAsync(call.Uid, call.BackendCallId, recording);
+            await before.GetRequiredService<RecordingUploadService>().UploadPendingAsync(CancellationToken.None);
+        }
+        // The restarted stand-in forgets its tokens; this context is the restarted app.
+        State.RevokeTokensOf(1);
+        var warnings = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += m => { if (m.Type == ToastType.Warning) warnings.Add(m.Message); };
+
+        Render<MainLayout>();
+
+        await WaitUntilAsync(() => Nav.Uri.EndsWith("/login"));
+        Assert.Equal(["Oturumunuz sonlandirildi. Lutfen tekrar giris yapin."], warnings);
     }
 }
