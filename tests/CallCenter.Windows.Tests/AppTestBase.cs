@@ -77,6 +77,13 @@ public abstract class AppTestBase : BunitContext, IAsyncLifetime
         }
     }
 
+    /// <summary>Connects the app's hub and waits until the stand-in lists the connection, which it does only after the handshake.</summary>
+    protected async Task ConnectHubAsync()
+    {
+        await Services.GetRequiredService<WindowsHubService>().ConnectAsync();
+        await WaitUntilAsync(() => State.HubConnectionsOf(_ => true).Count > 0);
+    }
+
     /// <summary>Posts to the stand-in without the app's token, as a control route or another device would.</summary>
     protected async Task<HttpResponseMessage> StubPostAsync(string path, object? body = null)
     {

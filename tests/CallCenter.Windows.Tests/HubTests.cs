@@ -92,7 +92,7 @@ public class HubTests : HubTestBase
     public async Task Queue_call_pops_up_and_accept_sets_busy_and_opens_the_dialer_with_its_number()
     {
         await SignInAsync("operator", "Operator1!");
-        await Hub.ConnectAsync();
+        await ConnectHubAsync();
         var popup = Render<IncomingCallNotification>();
 
         await QueueCallAsync("operator");
@@ -114,7 +114,7 @@ public class HubTests : HubTestBase
     public async Task Reject_ends_the_call_on_the_server_and_a_server_end_closes_the_popup()
     {
         await SignInAsync("operator", "Operator1!");
-        await Hub.ConnectAsync();
+        await ConnectHubAsync();
         var popup = Render<IncomingCallNotification>();
 
         var rejected = await QueueCallAsync("operator");
@@ -136,7 +136,7 @@ public class HubTests : HubTestBase
         await QueueCallAsync(null);
         await SignInAsync("lider", "Lider123!");
         await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
-        await Hub.ConnectAsync();
+        await ConnectHubAsync();
         var page = Render<Active>();
         page.WaitForAssertion(() => Assert.Single(page.FindAll(".call-card-actions")), Wait);
         Assert.Contains("Kuyrukta Bekleyen Aramalar", page.Markup);

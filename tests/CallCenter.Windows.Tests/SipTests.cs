@@ -218,7 +218,7 @@ public class SipTests : SipTestBase
     {
         await RegisterAsync("lider", "Lider123!");
         await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
-        await Services.GetRequiredService<WindowsHubService>().ConnectAsync();
+        await ConnectHubAsync();
         var page = Render<Active>();
 
         (await StubPostAsync("stub/queue-call", new QueueCallRequest("05321112233", "Satis", "lider", 1))).EnsureSuccessStatusCode();

@@ -57,7 +57,7 @@ public class TasksTests : HubTestBase
     {
         await SignInAsync("operator", "Operator1!");
         _toasts = Render<ToastNotification>();
-        await Hub.ConnectAsync();
+        await ConnectHubAsync();
         var dialer = Render<Dialer>();
         dialer.WaitForAssertion(() => Assert.Contains("SIP Kayitli", dialer.Markup), Wait);
         var panel = dialer.FindComponent<TasksPanel>();
