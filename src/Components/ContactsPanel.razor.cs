@@ -25,6 +25,7 @@ public class ContactsPanel : ComponentBase
     private string searchQuery = "";
     private bool showFavoritesOnly;
     private bool isLoading;
+    private int refreshRequest;
 
     private bool showDialog;
     private bool isEditing;
@@ -326,27 +327,31 @@ public class ContactsPanel : ComponentBase
         // list shows a spinner during the request.
         isLoading = true;
         StateHasChanged();
+        // Only the latest request may fill the list and end the loading state.
+        var request = ++refreshRequest;
         try
         {
             // In favourites mode the search text is ignored; only the full list is filtered by
             // searchQuery.
-            filteredContacts = showFavoritesOnly
+            var contacts = showFavoritesOnly
                 ? await CrmContactService.GetFavoritesAsync()
                 : await CrmContactService.GetAllAsync(searchQuery);
+            if (request == refreshRequest) filteredContacts = contacts;
         }
-        catch
+        catch (Exception ex)
         {
-            filteredContacts = new();
+            if (request == refreshRequest) filteredContacts = new();
+            Toast.ShowError($"Kisiler yuklenemedi: {ex.Message}");
         }
         finally
         {
-            isLoading = false;
+            if (request == refreshRequest) isLoading = false;
         }
     }
 
     /// <summary>
-    /// Each keystroke triggers a separate reload with the current text, so results can arrive out
-    /// of order with no cancellation of earlier requests.
+    /// Each keystroke triggers a separate reload with the current text; RefreshListAsync keeps only
+    /// the latest one's results.
     /// </summary>
     private async Task OnSearch(ChangeEventArgs e)
     {

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using CallCenter.Shared.Enums;
+using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -19,6 +20,8 @@ namespace CallCenter.Windows.Components
     {
         [Inject]
         private HttpClient Http { get; set; } = default!;
+        [Inject]
+        private ToastService Toast { get; set; } = default!;
 
         /// <summary>
         /// Starts true so the first render, which runs before the fetch completes, shows the
@@ -245,11 +248,14 @@ namespace CallCenter.Windows.Components
             StateHasChanged();
             try
             {
-                // A null body and any failure both leave an empty list, so a network error looks
-                // the same as having no history.
+                // A null body leaves an empty list; a failure does too, and says so.
                 callRecords = await Http.GetFromJsonAsync<List<CallHistoryItem>>("api/calls/history") ?? new();
             }
-            catch { callRecords = new(); }
+            catch (Exception ex)
+            {
+                callRecords = new();
+                Toast.ShowError($"Gecmis yuklenemedi: {ex.Message}");
+            }
             finally { isLoading = false; }
         }
 

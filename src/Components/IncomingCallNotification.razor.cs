@@ -265,6 +265,8 @@ public class IncomingCallNotification : ComponentBase, IDisposable
     {
         // Guards against a second click after the popup was already handled.
         if (incomingCall == null) return;
+        // Read before the awaits: a hang-up meanwhile clears incomingCall from another thread.
+        var callerNumber = incomingCall.CallerNumber;
 
         // SIP uzerinden cevapla
         if (isSipCall)
@@ -277,7 +279,6 @@ public class IncomingCallNotification : ComponentBase, IDisposable
         // Durumu Busy'ye cek
         await HubService.UpdateStatusAsync(5); // Busy = 5
 
-        var callerNumber = incomingCall.CallerNumber;
         // No explicit StateHasChanged is needed here: the component re-renders after the
         // EventCallback handler completes, which hides the popup.
         incomingCall = null;

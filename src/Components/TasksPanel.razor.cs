@@ -103,12 +103,13 @@ public class TasksPanel : ComponentBase, IDisposable
                 callbackItems = result ?? new();
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Any failure clears both lists. The callback badge therefore also disappears after a
-            // failed campaign load.
+            // Any failure clears both lists and says so. The callback badge therefore also
+            // disappears after a failed campaign load.
             items = new();
             callbackItems = new();
+            Toast.ShowError($"Liste yuklenemedi: {ex.Message}");
         }
         finally
         {
@@ -199,7 +200,9 @@ public class TasksPanel : ComponentBase, IDisposable
         try
         {
             var request = new UpdateCampaignContactStatusRequest { StatusId = statusId, ResultNotes = notes };
-            await Http.PutAsJsonAsync($"api/campaigns/my-list/{campaignContactId}", request);
+            var response = await Http.PutAsJsonAsync($"api/campaigns/my-list/{campaignContactId}", request);
+            if (!response.IsSuccessStatusCode)
+                Toast.ShowError("Durum guncellenemedi.");
         }
         catch (Exception ex)
         {

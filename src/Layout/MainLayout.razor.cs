@@ -325,6 +325,9 @@ namespace CallCenter.Windows.Layout
 
     private void HandleAgentStatusChanged(AgentStatusUpdate update)
     {
+        // The hub sends every agent's change; only this agent's moves the badge.
+        if (update.UserId == PermService.UserId)
+            currentStatusId = update.StatusId;
         // Events can arrive off the renderer's context; InvokeAsync moves the re-render onto it.
         InvokeAsync(StateHasChanged);
     }

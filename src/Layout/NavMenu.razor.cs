@@ -146,12 +146,13 @@ public class NavMenu : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// async void is required by the event signature; an exception thrown by RefreshUserInfo here
-    /// cannot be awaited by the caller.
+    /// async void is required by the event signature; nothing awaits it, so a failed lookup is
+    /// caught here and the labels stay as they were.
     /// </summary>
     private async void OnAuthStateChanged(Task<AuthenticationState> task)
     {
-        await RefreshUserInfo();
+        try { await RefreshUserInfo(); }
+        catch (Exception) { }
     }
 
     /// <summary>

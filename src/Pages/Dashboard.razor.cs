@@ -21,6 +21,7 @@ public class Dashboard : ComponentBase, IDisposable
 
     private MyStatsResponse? stats;
     private System.Threading.Timer? refreshTimer;
+    private bool disposed;
 
     /// <summary>
     /// Permissions are loaded in OnInitializedAsync. Until that finishes, this depends on whatever
@@ -275,6 +276,8 @@ public class Dashboard : ComponentBase, IDisposable
         if (IsOperator)
         {
             await LoadStats();
+            // A page left during that load was disposed before any timer existed.
+            if (disposed) return;
             // The first tick comes 60 seconds after the initial load, because that load has
             // already run above. The callback runs on a thread-pool thread, so the re-render has
             // to go through InvokeAsync rather than calling StateHasChanged directly.
@@ -341,7 +344,11 @@ public class Dashboard : ComponentBase, IDisposable
 
     /// <summary>
     /// This stops the refresh timer when the page is left, so no further loads or re-renders reach
-    /// a disposed component.
+    /// a disposed component; one not made yet is never made.
     /// </summary>
-    public void Dispose() => refreshTimer?.Dispose();
+    public void Dispose()
+    {
+        disposed = true;
+        refreshTimer?.Dispose();
+    }
 }

@@ -766,7 +766,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
         isAdminRole = PermService.CustomerRoleId != 3;
         if (!PermService.HasModule(2))
         {
-            NavigationManager.NavigateTo("/dashboard", replace: false);
+            // "/dashboard" is a route of this page; the Dashboard page is at "/dashboard-old".
+            NavigationManager.NavigateTo("/dashboard-old", replace: false);
             return;
         }
 
@@ -1074,6 +1075,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
             }
 
             callStartTime = DateTime.Now;
+            // A second answered line restarts the one timer instead of leaving the first running.
+            StopTimer();
             callTimer = new System.Timers.Timer(1000);
             callTimer.Elapsed += (_, _) =>
             {
@@ -1661,16 +1664,15 @@ public class Dialer : ComponentBase, IAsyncDisposable
 
         StopTimer();
         StopNotesTimer();
+        currentCallId = null;
+        currentCallUid = null;
+        _callEndProcessing = true;
 
         // Son notu yerel kaydet
         if (endUid != null && !string.IsNullOrWhiteSpace(callNotes))
         {
             try { await CallSync.SaveNotesLocalAsync(endUid.Value, callNotes); } catch { }
         }
-
-        currentCallId = null;
-        currentCallUid = null;
-        _callEndProcessing = true;
 
         statusMessage = wasRec ? "Ses kaydi isleniyor..." : "Kapatiliyor...";
         statusClass = "text-info";

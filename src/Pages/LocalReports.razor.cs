@@ -347,23 +347,21 @@ public class LocalReports : ComponentBase
         }
     }
 
-    private void SetQuickRange(int days)
+    private async Task SetQuickRange(int days)
     {
         dateTo = DateTime.Today;
         // Zero means today only; dateFrom and dateTo are then the same day, and the end-of-day
         // bound still covers the whole day.
         dateFrom = days == 0 ? DateTime.Today : DateTime.Today.AddDays(-days);
-        // The task is discarded, so errors are handled only by the try/catch inside LoadReport.
-        // The render that follows this handler may still show the loading state; the load itself
-        // renders once through StateHasChanged.
-        _ = LoadReport();
+        // Awaited, so the render that follows this handler shows the loaded report; errors are
+        // handled by the try/catch inside LoadReport.
+        await LoadReport();
     }
 
     private async Task PrevPage()
     {
         if (currentPage <= 1) return;
-        currentPage--;
-        await LoadCallRecords();
+        await LoadCallRecords(currentPage - 1);
     }
 
     private async Task NextPage()
@@ -371,17 +369,25 @@ public class LocalReports : ComponentBase
         // No upper limit is checked here. The Next button is disabled when the last fetch returned
         // fewer than pageSize rows, so a page that comes back empty is only possible when the
         // total is an exact multiple of pageSize.
-        currentPage++;
-        await LoadCallRecords();
+        await LoadCallRecords(currentPage + 1);
     }
 
-    private async Task LoadCallRecords()
+    /// <summary>The page changes only once its records have loaded; a failure keeps the shown page.</summary>
+    private async Task LoadCallRecords(int page)
     {
         // Same end-of-day bound as LoadReport, so paging keeps the range the stats were computed
         // for. Stats are not reloaded when the page changes.
         var toEnd = dateTo.Date.AddDays(1).AddSeconds(-1);
-        callRecords = await ReportService.GetCallRecordsAsync(
-            dateFrom.Date, toEnd, currentPage, pageSize);
+        try
+        {
+            callRecords = await ReportService.GetCallRecordsAsync(
+                dateFrom.Date, toEnd, page, pageSize);
+            currentPage = page;
+        }
+        catch (Exception ex)
+        {
+            Toast.ShowError($"Rapor yukleme hatasi: {ex.Message}");
+        }
     }
 
     /// <summary>

@@ -414,15 +414,15 @@ public class SipAccountForm : ComponentBase
     #region Line Methods
 
     /// <summary>
-    /// The channel number defaults to position + 1 at the moment of adding. Removing a line does
-    /// not renumber the others. For example, with lines 1, 2, 3, removing the first leaves channels
-    /// 2 and 3, and the next line added gets 3 again (count 2 + 1).
+    /// The channel number defaults to the highest one so far + 1. Removing a line does not
+    /// renumber the others. For example, with lines 1, 2, 3, removing the first leaves channels
+    /// 2 and 3, and the next line added gets 4.
     /// </summary>
     private void AddCreateLine()
     {
         createLines.Add(new SipLineCreateDto
         {
-            ChannelNumber = createLines.Count + 1,
+            ChannelNumber = createLines.Select(l => l.ChannelNumber).DefaultIfEmpty().Max() + 1,
             Username = string.Empty,
             Password = string.Empty
         });
@@ -467,14 +467,14 @@ public class SipAccountForm : ComponentBase
     }
 
     /// <summary>
-    /// Suggests the next channel as the loaded line count + 1. With 3 lines loaded it suggests 4,
-    /// even if existing channel numbers are not contiguous.
+    /// Suggests the next channel as the highest loaded channel + 1. With channels 2 and 3 loaded
+    /// it suggests 4.
     /// </summary>
     private void ShowAddLineForm()
     {
         newLine = new SipLineCreateDto
         {
-            ChannelNumber = editLines.Count + 1,
+            ChannelNumber = editLines.Select(l => l.ChannelNumber).DefaultIfEmpty().Max() + 1,
             Username = string.Empty,
             Password = string.Empty
         };
@@ -568,7 +568,7 @@ public class SipAccountForm : ComponentBase
     /// <summary>
     /// A new Uid is generated on every call, so each failed save adds a separate queued record.
     /// Username and Password are stored empty because the form has no account-level credentials.
-    /// For a create, BackendSipAccountId is null.
+    /// For a create, BackendSipAccountId is null and the form's lines are kept with it.
     /// </summary>
     private async Task SaveToLocalBuffer(string operation)
     {
@@ -595,6 +595,7 @@ public class SipAccountForm : ComponentBase
             IsActive = model.IsActive,
             IsSyncedToBackend = false,
             BackendSipAccountId = editingBackendId,
+            Lines = editingBackendId is null && createLines.Count > 0 ? JsonSerializer.Serialize(createLines) : null,
             CreatedAt = DateTime.UtcNow
         };
 

@@ -16,6 +16,7 @@ public class WindowsPermissionService
     public int CustomerRoleId => _user?.CustomerRoleId ?? 0;
     public bool IsAdmin => _user?.IsAdmin ?? false;
     public int? CustomerId => _user?.CustomerId;
+    public int? UserId => _user?.UserId;
 
     public bool HasModule(int moduleId) => _user?.ModuleIds.Contains(moduleId) ?? false;
     public bool HasModule(AppModule module) => HasModule((int)module);

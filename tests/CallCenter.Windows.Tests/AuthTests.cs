@@ -38,7 +38,7 @@ public class AuthTests : AppTestBase
     }
 
     [Fact]
-    public void Login_signs_in_refuses_a_wrong_password_and_empty_fields()
+    public async Task Login_signs_in_refuses_a_wrong_password_and_empty_fields_and_the_dialer_sends_a_user_without_it_on()
     {
         var page = Render<Login>();
         Submit(page, ("username", ""), ("password", ""));
@@ -49,6 +49,11 @@ public class AuthTests : AppTestBase
 
         Submit(page, ("username", "operator"), ("password", "Operator1!"));
         page.WaitForAssertion(() => Assert.EndsWith("/dashboard", Nav.Uri));
+
+        // "/dashboard" is the Dialer's own route; without the dialer module it sends on to the Dashboard page.
+        lock (State.Lock) State.Users.Single(u => u.UserName == "operator").ModuleIds.Remove(2);
+        Render<Dialer>();
+        await WaitUntilAsync(() => Nav.Uri.EndsWith("/dashboard-old"));
     }
 
     [Fact]

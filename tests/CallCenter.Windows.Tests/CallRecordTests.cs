@@ -5,6 +5,7 @@ using CallCenter.Windows.LocalData.Entities;
 using CallCenter.Windows.Layout;
 using CallCenter.Windows.Pages;
 using CallCenter.Windows.Services;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CallCenter.Windows.Tests;
@@ -196,6 +197,19 @@ public class CallRecordTests : AppTestBase
 
         await page.InvokeAsync(() => page.FindAll(".btn-group button")[0].Click());
         page.WaitForAssertion(() => Assert.Contains("25", page.Find(".fs-3").TextContent));
+
+        // A page that cannot be read says so, and the shown page stays.
+        var errors = new List<string>();
+        Services.GetRequiredService<ToastService>().OnShow += t => errors.Add(t.Message);
+        await using (var db = new SqliteConnection($"Data Source={Path.Combine(DataHome, "local.db")}"))
+        {
+            await db.OpenAsync();
+            await new SqliteCommand("ALTER TABLE CallRecords RENAME TO Gone", db).ExecuteNonQueryAsync();
+        }
+        await page.InvokeAsync(() => page.Find(".card-footer button:last-child").ClickAsync(new()));
+        Assert.Contains(errors, e => e.StartsWith("Rapor yukleme hatasi"));
+        Assert.Equal(25, page.FindAll("tbody tr").Count);
+        Assert.True(page.Find(".card-footer button:first-child").HasAttribute("disabled"));
     }
 
     [Fact]

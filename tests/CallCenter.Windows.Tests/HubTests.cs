@@ -8,6 +8,7 @@ using CallCenter.Windows.Pages;
 using CallCenter.Windows.Pages.Calls;
 using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CallCenter.Windows.Tests;
@@ -28,6 +29,8 @@ public class HubTests : HubTestBase
         (await (await StubPostAsync("api/auth/login", new LoginRequest { UserName = "operator", Password = "Operator1!" }))
             .Content.ReadFromJsonAsync<LoginResponse>())!;
 
+    private IHubClients ServerHub => Server.Services.GetRequiredService<IHubContext<CallCenterHub>>().Clients;
+
     private async Task<CallNotification> QueueCallAsync(string? userName) =>
         (await (await StubPostAsync("stub/queue-call", new QueueCallRequest("05321112233", "Satis", userName, 1)))
             .Content.ReadFromJsonAsync<CallNotification>())!;
@@ -43,6 +46,16 @@ public class HubTests : HubTestBase
 
         await WaitUntilAsync(() => State.AgentStatusIds[1] == 3);
         layout.WaitForAssertion(() => Assert.Contains("Mola", layout.Find(".status-badge").TextContent), Wait);
+
+        // The server's change of this agent's status (the Dialer's after-call work) moves the badge; another agent's does not.
+        await Hub.UpdateStatusAsync(6);
+        layout.WaitForAssertion(() => Assert.Contains("Arama Sonrasi", layout.Find(".status-badge").TextContent), Wait);
+        var otherAgent = new TaskCompletionSource();
+        Hub.OnAgentStatusChanged += u => { if (u.UserId == 2) otherAgent.TrySetResult(); };
+        await ServerHub.All.SendAsync("AgentStatusChanged", new AgentStatusUpdate { UserId = 2, StatusId = 3 });
+        await otherAgent.Task.WaitAsync(Wait);
+        await layout.InvokeAsync(() => { });
+        Assert.Contains("Arama Sonrasi", layout.Find(".status-badge").TextContent);
     }
 
     [Fact]
@@ -108,6 +121,31 @@ public class HubTests : HubTestBase
 
         var dialer = Render<Dialer>();
         dialer.WaitForAssertion(() => Assert.Equal("05321112233", dialer.Find(".number-input").GetAttribute("value")), Wait);
+    }
+
+    [Fact]
+    public async Task Accept_opens_the_dialer_when_the_call_ends_while_busy_is_being_set()
+    {
+        await SignInAsync("operator", "Operator1!");
+        await ConnectHubAsync();
+        var popup = Render<IncomingCallNotification>();
+        var call = await QueueCallAsync("operator");
+        popup.WaitForElement(".call-action-btn.accept", Wait);
+
+        // The stand-in's status change waits for its state, held here, while the caller hangs up.
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var holder = Task.Factory.StartNew(() => { lock (State.Lock) { held.Set(); release.Wait(); } }, TaskCreationOptions.LongRunning);
+        held.Wait();
+        var accept = Task.CompletedTask;
+        await popup.InvokeAsync(() => { accept = popup.Find(".call-action-btn.accept").ClickAsync(new()); });
+        await ServerHub.All.SendAsync("CallEnded", call.CallId);
+        popup.WaitForAssertion(() => Assert.Empty(popup.FindAll(".incoming-call-popup")), Wait);
+        release.Set();
+        await holder;
+
+        await accept;
+        Assert.EndsWith("/dialer?number=05321112233", Nav.Uri);
     }
 
     [Fact]

@@ -174,6 +174,9 @@ public class SipAccountTests : AppTestBase
         await Button(page, "Yeni Gateway").ClickAsync(new());
         await page.InvokeAsync(() => page.Find("input[placeholder='Ornek: Ofis Gateway']").ChangeAsync(new() { Value = "Sube Gateway" }));
         await page.InvokeAsync(() => page.Find("input[placeholder='sip.example.com']").ChangeAsync(new() { Value = "127.0.0.1" }));
+        await Button(page, "Hat Ekle").ClickAsync(new());
+        await page.InvokeAsync(() => page.FindAll(".modal-body .border.rounded.p-2 input")[1].ChangeAsync(new() { Value = "3001" }));
+        await page.InvokeAsync(() => page.FindAll(".modal-body .border.rounded.p-2 input")[2].ChangeAsync(new() { Value = "sip3001" }));
         State.Offline = true;
         await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         page.WaitForAssertion(() => Assert.Contains("Gateway eklendi (cevrimdisi kuyruga eklendi).", _toasts));
@@ -182,6 +185,7 @@ public class SipAccountTests : AppTestBase
         await Services.GetRequiredService<BackgroundSyncService>().FlushOnceAsync(CancellationToken.None);
 
         Assert.NotNull(Gateway("Sube Gateway"));
+        lock (State.Lock) Assert.Single(State.SipLines, l => l.SipAccountId == Gateway("Sube Gateway")!.Id && l.Username == "3001");
     }
 
     [Fact]

@@ -50,6 +50,12 @@ public class TasksTests : HubTestBase
 
         panel.WaitForAssertion(() => Assert.Contains("0 bekliyor / 3 toplam", panel.Markup), Wait);
         Assert.Equal((3, "Teklif kabul edildi"), (State.CampaignContacts[1].StatusId, State.CampaignContacts[1].ResultNotes));
+
+        // A result the server refuses (the contact went to another agent) says so.
+        lock (State.Lock) State.CampaignContacts[0].AssignedUserId = 2;
+        await panel.InvokeAsync(() => panel.FindAll(".task-item")[0].QuerySelectorAll("button").Single(b => b.TextContent == "Ulasildi").Click());
+        await panel.InvokeAsync(() => panel.FindAll(".modal-footer button").Single(b => b.TextContent == "Kaydet").Click());
+        _toasts.WaitForAssertion(() => Assert.Contains("Durum guncellenemedi.", _toasts.Markup), Wait);
     }
 
     [Fact]

@@ -25,5 +25,7 @@ public class LocalSipAccount
     public bool IsActive { get; set; }
     public bool IsSyncedToBackend { get; set; }
     public int? BackendSipAccountId { get; set; }
+    /// <summary>The lines of a new gateway, as a JSON list of SipLineCreateDto; null for an update.</summary>
+    public string? Lines { get; set; }
     public DateTime CreatedAt { get; set; }
 }

@@ -76,26 +76,28 @@ public partial class Active : ComponentBase, IDisposable
 
     private void HandleIncomingCall(CallNotification notification)
     {
-        // A repeated notification for a known CallId only updates its status, so the same call
-        // never appears twice in the list.
-        var existing = activeCalls.FirstOrDefault(c => c.CallId == notification.CallId);
-        if (existing != null)
+        // Hub events may arrive off the renderer's thread, so the list change and the re-render
+        // are marshalled through InvokeAsync, never running beside a render of the list.
+        InvokeAsync(() =>
         {
-            existing.StatusId = notification.StatusId;
-        }
-        else
-        {
-            activeCalls.Add(notification);
-        }
-        // Hub events may arrive off the renderer's thread, so the re-render is marshalled through
-        // InvokeAsync rather than calling StateHasChanged directly.
-        InvokeAsync(StateHasChanged);
+            // A repeated notification for a known CallId only updates its status, so the same call
+            // never appears twice in the list.
+            var existing = activeCalls.FirstOrDefault(c => c.CallId == notification.CallId);
+            if (existing != null)
+            {
+                existing.StatusId = notification.StatusId;
+            }
+            else
+            {
+                activeCalls.Add(notification);
+            }
+            StateHasChanged();
+        });
     }
 
     private void HandleCallEnded(int callId)
     {
-        activeCalls.RemoveAll(c => c.CallId == callId);
-        InvokeAsync(StateHasChanged);
+        InvokeAsync(() => { activeCalls.RemoveAll(c => c.CallId == callId); StateHasChanged(); });
     }
 
     private async Task AnswerCall(int callId)
