@@ -25,6 +25,14 @@ public class HubTests : HubTestBase
         return layout;
     }
 
+    /// <summary>The operator signed in with the hub connected, and the incoming-call popup.</summary>
+    private async Task<IRenderedComponent<IncomingCallNotification>> SignedInPopupAsync()
+    {
+        await SignInAsync("operator", "Operator1!");
+        await ConnectHubAsync();
+        return Render<IncomingCallNotification>();
+    }
+
     private async Task<LoginResponse> SecondSignInAsync() =>
         (await (await StubPostAsync("api/auth/login", new LoginRequest { UserName = "operator", Password = "Operator1!" }))
             .Content.ReadFromJsonAsync<LoginResponse>())!;
@@ -104,9 +112,7 @@ public class HubTests : HubTestBase
     [Fact]
     public async Task Queue_call_pops_up_and_accept_sets_busy_and_opens_the_dialer_with_its_number()
     {
-        await SignInAsync("operator", "Operator1!");
-        await ConnectHubAsync();
-        var popup = Render<IncomingCallNotification>();
+        var popup = await SignedInPopupAsync();
 
         await QueueCallAsync("operator");
         popup.WaitForAssertion(() => Assert.Contains("Veli Ticaret", popup.Markup), Wait);
@@ -126,9 +132,7 @@ public class HubTests : HubTestBase
     [Fact]
     public async Task Accept_opens_the_dialer_when_the_call_ends_while_busy_is_being_set()
     {
-        await SignInAsync("operator", "Operator1!");
-        await ConnectHubAsync();
-        var popup = Render<IncomingCallNotification>();
+        var popup = await SignedInPopupAsync();
         var call = await QueueCallAsync("operator");
         popup.WaitForElement(".call-action-btn.accept", Wait);
 
@@ -151,9 +155,7 @@ public class HubTests : HubTestBase
     [Fact]
     public async Task Reject_ends_the_call_on_the_server_and_a_server_end_closes_the_popup()
     {
-        await SignInAsync("operator", "Operator1!");
-        await ConnectHubAsync();
-        var popup = Render<IncomingCallNotification>();
+        var popup = await SignedInPopupAsync();
 
         var rejected = await QueueCallAsync("operator");
         popup.WaitForElement(".call-action-btn.reject", Wait);

@@ -220,6 +220,8 @@ public class SipTests : SipTestBase
         await Services.GetRequiredService<WindowsPermissionService>().LoadAsync();
         await ConnectHubAsync();
         var page = Render<Active>();
+        // The queue call comes once the page has loaded its lists, which would replace a call added during the load.
+        page.WaitForAssertion(() => Assert.Contains("Aktif arama yok", page.Markup));
 
         (await StubPostAsync("stub/queue-call", new QueueCallRequest("05321112233", "Satis", "lider", 1))).EnsureSuccessStatusCode();
         await WaitUntilAsync(() => Sip.GetLinesAsync().Result.Any(l => l.State == LineState.Ringing));
