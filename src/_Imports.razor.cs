@@ -19,4 +19,3 @@ namespace CallCenter.Windows
         }
     }
 }
-#pragma warning restore 1591

@@ -5,18 +5,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.AspNetCore.Components.Forms;
-using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.JSInterop;
 using CallCenter.Shared.DTOs;
 using CallCenter.Shared.Enums;
-using CallCenter.Windows;
 using CallCenter.Windows.Components;
 using CallCenter.Windows.Services;
-using CallCenter.Windows.Layout;
 namespace CallCenter.Windows.Layout
 {
     /// <summary>
@@ -26,216 +21,214 @@ namespace CallCenter.Windows.Layout
     /// </summary>
     public class MainLayout : LayoutComponentBase, IAsyncDisposable
     {
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "app-layout no-sidebar");
-            __builder.AddAttribute(2, "b-8hn4bji4t0");
-            __builder.OpenElement(3, "div");
-            __builder.AddAttribute(4, "class", "main-wrapper");
-            __builder.AddAttribute(5, "b-8hn4bji4t0");
-            __builder.OpenElement(6, "header");
-            __builder.AddAttribute(7, "class", "top-bar");
-            __builder.AddAttribute(8, "b-8hn4bji4t0");
-            __builder.OpenElement(9, "div");
-            __builder.AddAttribute(10, "class", "top-bar-content");
-            __builder.AddAttribute(11, "b-8hn4bji4t0");
-            __builder.OpenElement(12, "div");
-            __builder.AddAttribute(13, "class", "d-flex align-items-center gap-2");
-            __builder.AddAttribute(14, "b-8hn4bji4t0");
-            __builder.AddMarkupContent(15, "<span class=\"brand-mini\" b-8hn4bji4t0><i class=\"bi bi-headset text-primary me-1\" b-8hn4bji4t0></i>\n                        <strong b-8hn4bji4t0>CybeNor</strong></span>\n                    ");
-            __builder.OpenElement(16, "span");
-            __builder.AddAttribute(17, "class", "agent-info-bar text-muted small");
-            __builder.AddAttribute(18, "b-8hn4bji4t0");
-            __builder.AddMarkupContent(19, "<i class=\"bi bi-person-circle me-1\" b-8hn4bji4t0></i>");
-            __builder.AddContent(20, agentName);
-            __builder.AddMarkupContent(21, "\n                        ");
-            __builder.OpenElement(22, "span");
-            __builder.AddAttribute(23, "class", "badge bg-light text-dark ms-1");
-            __builder.AddAttribute(24, "style", "font-size:0.65rem;");
-            __builder.AddAttribute(25, "b-8hn4bji4t0");
-            __builder.AddContent(26, agentRole);
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(27, "\n                ");
-            __builder.OpenElement(28, "div");
-            __builder.AddAttribute(29, "class", "d-flex align-items-center gap-2 ms-auto");
-            __builder.AddAttribute(30, "b-8hn4bji4t0");
-            __builder.OpenElement(31, "div");
-            __builder.AddAttribute(32, "class", "status-dropdown-wrapper");
-            __builder.AddAttribute(33, "b-8hn4bji4t0");
-            __builder.OpenElement(34, "button");
-            __builder.AddAttribute(35, "class", "status-badge " + currentStatusCss);
-            __builder.AddAttribute<MouseEventArgs>(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleStatusDropdown));
-            __builder.AddAttribute(37, "b-8hn4bji4t0");
-            __builder.OpenElement(38, "i");
-            __builder.AddAttribute(39, "class", "bi " + currentStatusIcon);
-            __builder.AddAttribute(40, "b-8hn4bji4t0");
-            __builder.CloseElement();
-            __builder.AddMarkupContent(41, "\n                            ");
-            __builder.OpenElement(42, "span");
-            __builder.AddAttribute(43, "b-8hn4bji4t0");
-            __builder.AddContent(44, currentStatusText);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(45, "\n                            <i class=\"bi bi-chevron-down status-chevron\" b-8hn4bji4t0></i>");
-            __builder.CloseElement();
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "app-layout no-sidebar");
+            builder.AddAttribute(2, "b-8hn4bji4t0");
+            builder.OpenElement(3, "div");
+            builder.AddAttribute(4, "class", "main-wrapper");
+            builder.AddAttribute(5, "b-8hn4bji4t0");
+            builder.OpenElement(6, "header");
+            builder.AddAttribute(7, "class", "top-bar");
+            builder.AddAttribute(8, "b-8hn4bji4t0");
+            builder.OpenElement(9, "div");
+            builder.AddAttribute(10, "class", "top-bar-content");
+            builder.AddAttribute(11, "b-8hn4bji4t0");
+            builder.OpenElement(12, "div");
+            builder.AddAttribute(13, "class", "d-flex align-items-center gap-2");
+            builder.AddAttribute(14, "b-8hn4bji4t0");
+            builder.AddMarkupContent(15, "<span class=\"brand-mini\" b-8hn4bji4t0><i class=\"bi bi-headset text-primary me-1\" b-8hn4bji4t0></i>\n                        <strong b-8hn4bji4t0>CybeNor</strong></span>\n                    ");
+            builder.OpenElement(16, "span");
+            builder.AddAttribute(17, "class", "agent-info-bar text-muted small");
+            builder.AddAttribute(18, "b-8hn4bji4t0");
+            builder.AddMarkupContent(19, "<i class=\"bi bi-person-circle me-1\" b-8hn4bji4t0></i>");
+            builder.AddContent(20, agentName);
+            builder.AddMarkupContent(21, "\n                        ");
+            builder.OpenElement(22, "span");
+            builder.AddAttribute(23, "class", "badge bg-light text-dark ms-1");
+            builder.AddAttribute(24, "style", "font-size:0.65rem;");
+            builder.AddAttribute(25, "b-8hn4bji4t0");
+            builder.AddContent(26, agentRole);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(27, "\n                ");
+            builder.OpenElement(28, "div");
+            builder.AddAttribute(29, "class", "d-flex align-items-center gap-2 ms-auto");
+            builder.AddAttribute(30, "b-8hn4bji4t0");
+            builder.OpenElement(31, "div");
+            builder.AddAttribute(32, "class", "status-dropdown-wrapper");
+            builder.AddAttribute(33, "b-8hn4bji4t0");
+            builder.OpenElement(34, "button");
+            builder.AddAttribute(35, "class", "status-badge " + currentStatusCss);
+            builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleStatusDropdown));
+            builder.AddAttribute(37, "b-8hn4bji4t0");
+            builder.OpenElement(38, "i");
+            builder.AddAttribute(39, "class", "bi " + currentStatusIcon);
+            builder.AddAttribute(40, "b-8hn4bji4t0");
+            builder.CloseElement();
+            builder.AddMarkupContent(41, "\n                            ");
+            builder.OpenElement(42, "span");
+            builder.AddAttribute(43, "b-8hn4bji4t0");
+            builder.AddContent(44, currentStatusText);
+            builder.CloseElement();
+            builder.AddMarkupContent(45, "\n                            <i class=\"bi bi-chevron-down status-chevron\" b-8hn4bji4t0></i>");
+            builder.CloseElement();
             // The full-screen backdrop catches clicks outside the menu and closes it.
             if (statusDropdownOpen)
             {
-                __builder.OpenElement(46, "div");
-                __builder.AddAttribute(47, "class", "status-dropdown-backdrop");
-                __builder.AddAttribute<MouseEventArgs>(48, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseStatusDropdown));
-                __builder.AddAttribute(49, "b-8hn4bji4t0");
-                __builder.CloseElement();
-                __builder.AddMarkupContent(50, "\n                            ");
-                __builder.OpenElement(51, "div");
-                __builder.AddAttribute(52, "class", "status-dropdown");
-                __builder.AddAttribute(53, "b-8hn4bji4t0");
+                builder.OpenElement(46, "div");
+                builder.AddAttribute(47, "class", "status-dropdown-backdrop");
+                builder.AddAttribute(48, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseStatusDropdown));
+                builder.AddAttribute(49, "b-8hn4bji4t0");
+                builder.CloseElement();
+                builder.AddMarkupContent(50, "\n                            ");
+                builder.OpenElement(51, "div");
+                builder.AddAttribute(52, "class", "status-dropdown");
+                builder.AddAttribute(53, "b-8hn4bji4t0");
                 foreach (var status in AgentStatuses.Selectable)
                 {
-                    __builder.OpenElement(54, "button");
-                    __builder.AddAttribute(55, "class", "status-option " + (status.Id == currentStatusId ? "active" : ""));
+                    builder.OpenElement(54, "button");
+                    builder.AddAttribute(55, "class", "status-option " + (status.Id == currentStatusId ? "active" : ""));
                     // Each loop iteration gets its own status variable, so every button sends its
                     // own id rather than the last one.
-                    __builder.AddAttribute<MouseEventArgs>(56, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ChangeStatus(status.Id)));
-                    __builder.AddAttribute(57, "b-8hn4bji4t0");
-                    __builder.OpenElement(58, "i");
-                    __builder.AddAttribute(59, "class", "bi " + status.Icon + " status-dot " + status.CssClass);
-                    __builder.AddAttribute(60, "b-8hn4bji4t0");
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(61, "\n                                        ");
-                    __builder.OpenElement(62, "span");
-                    __builder.AddAttribute(63, "b-8hn4bji4t0");
+                    builder.AddAttribute(56, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ChangeStatus(status.Id)));
+                    builder.AddAttribute(57, "b-8hn4bji4t0");
+                    builder.OpenElement(58, "i");
+                    builder.AddAttribute(59, "class", "bi " + status.Icon + " status-dot " + status.CssClass);
+                    builder.AddAttribute(60, "b-8hn4bji4t0");
+                    builder.CloseElement();
+                    builder.AddMarkupContent(61, "\n                                        ");
+                    builder.OpenElement(62, "span");
+                    builder.AddAttribute(63, "b-8hn4bji4t0");
                     // Statuses without a display name show their SystemName as is.
-                    __builder.AddContent(64, StatusDisplayNames.TryGetValue(status.SystemName, out var displayName) ? displayName : status.SystemName);
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.AddContent(64, StatusDisplayNames.TryGetValue(status.SystemName, out var displayName) ? displayName : status.SystemName);
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
             // Read on every render; HandleConnectionStateChanged triggers the re-render that adds
             // or removes the indicator.
             if (!HubService.IsConnected)
             {
-                __builder.AddMarkupContent(65, "<span class=\"connection-indicator\" title=\"Sunucuya baglaniyor...\" b-8hn4bji4t0><i class=\"bi bi-wifi-off text-warning\" b-8hn4bji4t0></i></span>");
+                builder.AddMarkupContent(65, "<span class=\"connection-indicator\" title=\"Sunucuya baglaniyor...\" b-8hn4bji4t0><i class=\"bi bi-wifi-off text-warning\" b-8hn4bji4t0></i></span>");
             }
-            __builder.OpenComponent<AudioSettings>(66);
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(67, "\n\n                    ");
-            __builder.OpenElement(68, "button");
-            __builder.AddAttribute(69, "class", "btn btn-link text-muted btn-logout");
-            __builder.AddAttribute(70, "title", "Cikis Yap");
-            __builder.AddAttribute<MouseEventArgs>(71, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleLogout));
+            builder.OpenComponent<AudioSettings>(66);
+            builder.CloseComponent();
+            builder.AddMarkupContent(67, "\n\n                    ");
+            builder.OpenElement(68, "button");
+            builder.AddAttribute(69, "class", "btn btn-link text-muted btn-logout");
+            builder.AddAttribute(70, "title", "Cikis Yap");
+            builder.AddAttribute(71, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleLogout));
             // Blocks a second logout click while EndAuthenticatedSessionAsync runs; the flag also
             // guards the method itself.
-            __builder.AddAttribute(72, "disabled", isEndingSession);
-            __builder.AddAttribute(73, "b-8hn4bji4t0");
-            __builder.AddMarkupContent(74, "<i class=\"bi bi-box-arrow-right\" b-8hn4bji4t0></i>");
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.AddAttribute(72, "disabled", isEndingSession);
+            builder.AddAttribute(73, "b-8hn4bji4t0");
+            builder.AddMarkupContent(74, "<i class=\"bi bi-box-arrow-right\" b-8hn4bji4t0></i>");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
             if (updateInfo is not null)
             {
-                __builder.OpenElement(75, "div");
-                __builder.AddAttribute(76, "class", "update-banner alert alert-info alert-dismissible mb-0 rounded-0 py-2 px-3 d-flex align-items-center");
-                __builder.AddAttribute(77, "b-8hn4bji4t0");
-                __builder.AddMarkupContent(78, "<i class=\"bi bi-arrow-repeat me-2\" b-8hn4bji4t0></i>\n                ");
-                __builder.OpenElement(79, "span");
-                __builder.AddAttribute(80, "class", "flex-grow-1");
-                __builder.AddAttribute(81, "b-8hn4bji4t0");
-                __builder.AddMarkupContent(82, "\n                    Yeni versiyon mevcut: ");
-                __builder.OpenElement(83, "strong");
-                __builder.AddAttribute(84, "b-8hn4bji4t0");
-                __builder.AddContent(85, "v");
-                __builder.AddContent(86, updateInfo.LatestVersion);
-                __builder.CloseElement();
+                builder.OpenElement(75, "div");
+                builder.AddAttribute(76, "class", "update-banner alert alert-info alert-dismissible mb-0 rounded-0 py-2 px-3 d-flex align-items-center");
+                builder.AddAttribute(77, "b-8hn4bji4t0");
+                builder.AddMarkupContent(78, "<i class=\"bi bi-arrow-repeat me-2\" b-8hn4bji4t0></i>\n                ");
+                builder.OpenElement(79, "span");
+                builder.AddAttribute(80, "class", "flex-grow-1");
+                builder.AddAttribute(81, "b-8hn4bji4t0");
+                builder.AddMarkupContent(82, "\n                    Yeni versiyon mevcut: ");
+                builder.OpenElement(83, "strong");
+                builder.AddAttribute(84, "b-8hn4bji4t0");
+                builder.AddContent(85, "v");
+                builder.AddContent(86, updateInfo.LatestVersion);
+                builder.CloseElement();
                 if (!string.IsNullOrEmpty(updateInfo.ReleaseNotes))
                 {
-                    __builder.OpenElement(87, "small");
-                    __builder.AddAttribute(88, "class", "text-muted ms-2");
-                    __builder.AddAttribute(89, "b-8hn4bji4t0");
-                    __builder.AddMarkupContent(90, "— ");
-                    __builder.AddContent(91, updateInfo.ReleaseNotes);
-                    __builder.CloseElement();
+                    builder.OpenElement(87, "small");
+                    builder.AddAttribute(88, "class", "text-muted ms-2");
+                    builder.AddAttribute(89, "b-8hn4bji4t0");
+                    builder.AddMarkupContent(90, "— ");
+                    builder.AddContent(91, updateInfo.ReleaseNotes);
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
                 if (isDownloading)
                 {
-                    __builder.OpenElement(92, "div");
-                    __builder.AddAttribute(93, "class", "d-flex align-items-center gap-2 me-2");
-                    __builder.AddAttribute(94, "b-8hn4bji4t0");
-                    __builder.OpenElement(95, "div");
-                    __builder.AddAttribute(96, "class", "progress");
-                    __builder.AddAttribute(97, "style", "width:120px;height:6px;");
-                    __builder.AddAttribute(98, "b-8hn4bji4t0");
-                    __builder.OpenElement(99, "div");
-                    __builder.AddAttribute(100, "class", "progress-bar progress-bar-striped progress-bar-animated");
+                    builder.OpenElement(92, "div");
+                    builder.AddAttribute(93, "class", "d-flex align-items-center gap-2 me-2");
+                    builder.AddAttribute(94, "b-8hn4bji4t0");
+                    builder.OpenElement(95, "div");
+                    builder.AddAttribute(96, "class", "progress");
+                    builder.AddAttribute(97, "style", "width:120px;height:6px;");
+                    builder.AddAttribute(98, "b-8hn4bji4t0");
+                    builder.OpenElement(99, "div");
+                    builder.AddAttribute(100, "class", "progress-bar progress-bar-striped progress-bar-animated");
                     // downloadProgress is used as a percentage, e.g. 45 gives "width:45%".
-                    __builder.AddAttribute(101, "style", "width:" + downloadProgress + "%");
-                    __builder.AddAttribute(102, "b-8hn4bji4t0");
-                    __builder.CloseElement();
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(103, "\n                        ");
-                    __builder.OpenElement(104, "small");
-                    __builder.AddAttribute(105, "b-8hn4bji4t0");
-                    __builder.AddContent(106, downloadProgress);
-                    __builder.AddContent(107, "%");
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.AddAttribute(101, "style", "width:" + downloadProgress + "%");
+                    builder.AddAttribute(102, "b-8hn4bji4t0");
+                    builder.CloseElement();
+                    builder.CloseElement();
+                    builder.AddMarkupContent(103, "\n                        ");
+                    builder.OpenElement(104, "small");
+                    builder.AddAttribute(105, "b-8hn4bji4t0");
+                    builder.AddContent(106, downloadProgress);
+                    builder.AddContent(107, "%");
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
                 else if (downloadedPath is not null)
                 {
-                    __builder.OpenElement(108, "button");
-                    __builder.AddAttribute(109, "class", "btn btn-success btn-sm me-2");
-                    __builder.AddAttribute<MouseEventArgs>(110, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LaunchUpdate));
-                    __builder.AddAttribute(111, "b-8hn4bji4t0");
-                    __builder.AddMarkupContent(112, "<i class=\"bi bi-play-fill me-1\" b-8hn4bji4t0></i>Kur\n                    ");
-                    __builder.CloseElement();
+                    builder.OpenElement(108, "button");
+                    builder.AddAttribute(109, "class", "btn btn-success btn-sm me-2");
+                    builder.AddAttribute(110, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LaunchUpdate));
+                    builder.AddAttribute(111, "b-8hn4bji4t0");
+                    builder.AddMarkupContent(112, "<i class=\"bi bi-play-fill me-1\" b-8hn4bji4t0></i>Kur\n                    ");
+                    builder.CloseElement();
                 }
                 else
                 {
-                    __builder.OpenElement(113, "button");
-                    __builder.AddAttribute(114, "class", "btn btn-primary btn-sm me-2");
-                    __builder.AddAttribute<MouseEventArgs>(115, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartDownload));
-                    __builder.AddAttribute(116, "b-8hn4bji4t0");
-                    __builder.AddMarkupContent(117, "<i class=\"bi bi-download me-1\" b-8hn4bji4t0></i>Guncelle\n                    ");
-                    __builder.CloseElement();
+                    builder.OpenElement(113, "button");
+                    builder.AddAttribute(114, "class", "btn btn-primary btn-sm me-2");
+                    builder.AddAttribute(115, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartDownload));
+                    builder.AddAttribute(116, "b-8hn4bji4t0");
+                    builder.AddMarkupContent(117, "<i class=\"bi bi-download me-1\" b-8hn4bji4t0></i>Guncelle\n                    ");
+                    builder.CloseElement();
                 }
                 // Mandatory updates have no close button, so the banner stays until the update is
                 // installed.
                 if (!updateInfo.IsMandatory)
                 {
-                    __builder.OpenElement(118, "button");
-                    __builder.AddAttribute(119, "type", "button");
-                    __builder.AddAttribute(120, "class", "btn-close btn-close-sm");
-                    __builder.AddAttribute<MouseEventArgs>(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DismissUpdate));
-                    __builder.AddAttribute(122, "b-8hn4bji4t0");
-                    __builder.CloseElement();
+                    builder.OpenElement(118, "button");
+                    builder.AddAttribute(119, "type", "button");
+                    builder.AddAttribute(120, "class", "btn-close btn-close-sm");
+                    builder.AddAttribute(121, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DismissUpdate));
+                    builder.AddAttribute(122, "b-8hn4bji4t0");
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.OpenElement(123, "main");
-            __builder.AddAttribute(124, "class", "main-content");
-            __builder.AddAttribute(125, "b-8hn4bji4t0");
-            __builder.AddContent(126, Body);
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(127, "\n\n    ");
-            __builder.OpenComponent<IncomingCallNotification>(128);
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(129, "\n\n    ");
-            __builder.OpenComponent<ToastNotification>(130);
-            __builder.CloseComponent();
-            __builder.CloseElement();
+            builder.OpenElement(123, "main");
+            builder.AddAttribute(124, "class", "main-content");
+            builder.AddAttribute(125, "b-8hn4bji4t0");
+            builder.AddContent(126, Body);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(127, "\n\n    ");
+            builder.OpenComponent<IncomingCallNotification>(128);
+            builder.CloseComponent();
+            builder.AddMarkupContent(129, "\n\n    ");
+            builder.OpenComponent<ToastNotification>(130);
+            builder.CloseComponent();
+            builder.CloseElement();
         }
 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private RecordingUploadService RecordingUpload { get; set; } 
-#nullable restore
-#line 8 "Layout/MainLayout.razor"
-       
+        [Inject] private RecordingUploadService RecordingUpload { get; set; } = default!;
+
     /// <summary>
     /// Start value before the hub connects; HandleConnectionStateChanged and OnAfterRenderAsync
     /// move it between 1 and 2.
@@ -546,21 +539,17 @@ namespace CallCenter.Windows.Layout
         UpdateSvc.DownloadCompleted -= OnDownloadCompleted;
     }
 
-#line default
-#line hidden
-#nullable disable
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private ToastService Toast { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private WindowsSessionEvents SessionEvents { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private AuthenticationStateProvider AuthStateProvider { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private UpdateService UpdateSvc { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private SecureStorage Storage { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private global::Microsoft.AspNetCore.Components.NavigationManager NavigationManager { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private HttpClient Http { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private ISipService SipService { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private WindowsPermissionService PermService { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private WindowsHubService HubService { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private WindowsAuthService AuthService { get; set; } 
-        [global::Microsoft.AspNetCore.Components.InjectAttribute] private BackgroundSyncService BackgroundSync { get; set; } 
+        [Inject] private ToastService Toast { get; set; } = default!;
+        [Inject] private WindowsSessionEvents SessionEvents { get; set; } = default!;
+        [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = default!;
+        [Inject] private UpdateService UpdateSvc { get; set; } = default!;
+        [Inject] private SecureStorage Storage { get; set; } = default!;
+        [Inject] private NavigationManager NavigationManager { get; set; } = default!;
+        [Inject] private HttpClient Http { get; set; } = default!;
+        [Inject] private ISipService SipService { get; set; } = default!;
+        [Inject] private WindowsPermissionService PermService { get; set; } = default!;
+        [Inject] private WindowsHubService HubService { get; set; } = default!;
+        [Inject] private WindowsAuthService AuthService { get; set; } = default!;
+        [Inject] private BackgroundSyncService BackgroundSync { get; set; } = default!;
     }
 }
-#pragma warning restore 1591
