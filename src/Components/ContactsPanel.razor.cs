@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using CallCenter.Shared.DTOs;
+using CallCenter.Shared.Enums;
 using CallCenter.Shared.Helpers;
 using CallCenter.Windows.Services;
 
@@ -16,10 +17,10 @@ public class ContactsPanel : ComponentBase
     [Parameter] public EventCallback<string> OnCallRequested { get; set; }
 
     /// <summary>
-    /// Read-only means role id 3 without admin rights; it hides the add, edit and delete buttons,
+    /// Read-only means the Operator role without admin rights; it hides the add, edit and delete buttons,
     /// but the favourite star and call button stay available.
     /// </summary>
-    private bool isReadOnly => PermService.CustomerRoleId == 3 && !PermService.IsAdmin;
+    private bool isReadOnly => PermService.CustomerRoleId == CustomerRoles.Operator.Id && !PermService.IsAdmin;
 
     private List<CrmContactSimpleDto> filteredContacts = new();
     private string searchQuery = "";

@@ -129,11 +129,11 @@ namespace CallCenter.Windows.Components
             builder.AddContent(19, "Tumu");
             builder.CloseElement();
             builder.OpenElement(20, "option");
-            builder.AddAttribute(21, "value", 1);
+            builder.AddAttribute(21, "value", CallDirections.Inbound.Id);
             builder.AddContent(22, "Gelen");
             builder.CloseElement();
             builder.OpenElement(23, "option");
-            builder.AddAttribute(24, "value", 2);
+            builder.AddAttribute(24, "value", CallDirections.Outbound.Id);
             builder.AddContent(25, "Giden");
             builder.CloseElement();
             builder.CloseElement();

@@ -1,4 +1,5 @@
 using CallCenter.Shared.DTOs;
+using CallCenter.Shared.Enums;
 using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -155,7 +156,7 @@ public class IncomingCallNotification : ComponentBase, IDisposable
     {
         // Only Waiting calls open the popup. Other statuses are ignored and leave any shown popup
         // unchanged.
-        if (notification.StatusId == 1) // Waiting = 1
+        if (notification.StatusId == CallStatuses.Ringing.Id)
         {
             incomingCall = notification;
             isSipCall = false;
@@ -206,7 +207,7 @@ public class IncomingCallNotification : ComponentBase, IDisposable
         {
             CallId = 0,
             CallerNumber = !string.IsNullOrEmpty(callerDisplay) ? callerDisplay : callerUri,
-            StatusId = 1
+            StatusId = CallStatuses.Ringing.Id
         };
         // Marks the popup as SIP so Accept and Reject act on the SIP line instead of the hub.
         isSipCall = true;
@@ -277,7 +278,7 @@ public class IncomingCallNotification : ComponentBase, IDisposable
         }
 
         // Durumu Busy'ye cek
-        await HubService.UpdateStatusAsync(5); // Busy = 5
+        await HubService.UpdateStatusAsync(AgentStatuses.Busy.Id);
 
         // No explicit StateHasChanged is needed here: the component re-renders after the
         // EventCallback handler completes, which hides the popup.

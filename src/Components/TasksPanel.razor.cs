@@ -121,9 +121,9 @@ public class TasksPanel : ComponentBase, IDisposable
 
     private async Task CallItem(MyCallListItemDto item)
     {
-        // The contact is marked with status 2 before the call is requested. UpdateStatus catches
+        // The contact is marked as Calling before the call is requested. UpdateStatus catches
         // its own exceptions, so the call request still goes out if the update throws.
-        await UpdateStatus(item.CampaignContactId, 2, null);
+        await UpdateStatus(item.CampaignContactId, CampaignContactStatuses.Calling.Id, null);
         // The phone number is passed on only when a parent has bound the callback.
         if (OnCallRequested.HasDelegate)
             await OnCallRequested.InvokeAsync(item.PhoneNumber);
@@ -265,9 +265,9 @@ public class TasksPanel : ComponentBase, IDisposable
         // Nothing is shown while the active list is empty.
         if (activeTab == "campaign" && items.Count > 0)
         {
-            // Status 1 counts as waiting. For example, 3 contacts with status 1 out of 10 renders
+            // Waiting contacts are counted. For example, 3 waiting contacts out of 10 renders
             // "3 bekliyor / 10 toplam".
-            var waitingCount = items.Count(i => i.StatusId == 1);
+            var waitingCount = items.Count(i => i.StatusId == CampaignContactStatuses.Waiting.Id);
             builder.AddContent(28, $"{waitingCount} bekliyor / {items.Count} toplam");
         }
         else if (activeTab == "callback" && callbackItems.Count > 0)

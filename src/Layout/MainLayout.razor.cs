@@ -231,9 +231,9 @@ namespace CallCenter.Windows.Layout
 
     /// <summary>
     /// Start value before the hub connects; HandleConnectionStateChanged and OnAfterRenderAsync
-    /// move it between 1 and 2.
+    /// move it between Offline and Available.
     /// </summary>
-    private int currentStatusId = 1;
+    private int currentStatusId = AgentStatuses.Offline.Id;
     private string agentName = "...";
     private string agentRole = "";
     private bool statusDropdownOpen;
@@ -301,12 +301,12 @@ namespace CallCenter.Windows.Layout
             UpdateSvc.DownloadProgressChanged += OnDownloadProgress;
             UpdateSvc.DownloadCompleted += OnDownloadCompleted;
 
-            // When the hub is still disconnected here, the status stays 1 until a Connected event
+            // When the hub is still disconnected here, the status stays Offline until a Connected event
             // arrives.
             await HubService.ConnectAsync();
 
             if (HubService.IsConnected)
-                currentStatusId = 2;
+                currentStatusId = AgentStatuses.Available.Id;
 
             // Not awaited, so a slow or failing check never blocks startup; a result arrives
             // through the UpdateAvailable event.
@@ -330,9 +330,9 @@ namespace CallCenter.Windows.Layout
         // Only Connected and Disconnected change the status; transitional states such as
         // Reconnecting leave it as it is.
         if (state == HubConnectionState.Connected)
-            currentStatusId = 2;
+            currentStatusId = AgentStatuses.Available.Id;
         else if (state == HubConnectionState.Disconnected)
-            currentStatusId = 1;
+            currentStatusId = AgentStatuses.Offline.Id;
 
         InvokeAsync(StateHasChanged);
     }

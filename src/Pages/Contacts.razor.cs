@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using CallCenter.Shared.DTOs;
+using CallCenter.Shared.Enums;
 using CallCenter.Shared.Helpers;
 using CallCenter.Windows.Services;
 
@@ -38,10 +39,10 @@ public class Contacts : ComponentBase
     private string? editEmail;
     private bool editIsFavorite;
     /// <summary>
-    /// Role id 3 is read-only unless the user is also admin; this hides the add, edit and delete
+    /// The Operator role is read-only unless the user is also admin; this hides the add, edit and delete
     /// buttons only, and favourite toggling stays available.
     /// </summary>
-    private bool isReadOnly => PermService.CustomerRoleId == 3 && !PermService.IsAdmin;
+    private bool isReadOnly => PermService.CustomerRoleId == CustomerRoles.Operator.Id && !PermService.IsAdmin;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -27,7 +27,7 @@ public class Dashboard : ComponentBase, IDisposable
     /// Permissions are loaded in OnInitializedAsync. Until that finishes, this depends on whatever
     /// CustomerRoleId holds at that point, so the first render can show the web panel notice.
     /// </summary>
-    private bool IsOperator => PermService.CustomerRoleId is 3 or 2;
+    private bool IsOperator => PermService.CustomerRoleId == CustomerRoles.Operator.Id || PermService.CustomerRoleId == CustomerRoles.TeamLeader.Id;
 
     private const string QuickLinksMarkup =
         "<div class=\"row g-3 mb-3\"><div class=\"col-12\"><div class=\"d-flex gap-2 flex-wrap\">" +
@@ -162,9 +162,9 @@ public class Dashboard : ComponentBase, IDisposable
         {
             var direction = CallDirections.GetById(call.DirectionId);
             var status = CallStatuses.GetById(call.StatusId);
-            // For direction id 1 the other party is the caller. For any other id it is the callee.
+            // For an inbound call the other party is the caller. For any other direction it is the callee.
             // The same number feeds both the display cell and the call-back link.
-            var number = call.DirectionId == 1 ? call.CallerNumber : call.CalleeNumber;
+            var number = call.DirectionId == CallDirections.Inbound.Id ? call.CallerNumber : call.CalleeNumber;
 
             builder.OpenElement(310, "tr");
 

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Timers;
 using CallCenter.Shared.DTOs;
+using CallCenter.Shared.Enums;
 using CallCenter.Windows.Components;
 using CallCenter.Windows.Models;
 using CallCenter.Windows.Services;
@@ -762,9 +763,9 @@ public class Dialer : ComponentBase, IAsyncDisposable
     protected override async Task OnInitializedAsync()
     {
         await PermService.LoadAsync();
-        // Only customer role id 3 may dial. Every other role gets the read-only overlay.
-        isAdminRole = PermService.CustomerRoleId != 3;
-        if (!PermService.HasModule(2))
+        // Only operators may dial. Every other role gets the read-only overlay.
+        isAdminRole = PermService.CustomerRoleId != CustomerRoles.Operator.Id;
+        if (!PermService.HasModule(AppModule.Dialer))
         {
             // "/dashboard" is a route of this page; the Dashboard page is at "/dashboard-old".
             NavigationManager.NavigateTo("/dashboard-old", replace: false);
@@ -1228,7 +1229,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
             }
 
             // Backend'e durum bildir
-            try { await HubService.UpdateStatusAsync(6); }
+            try { await HubService.UpdateStatusAsync(AgentStatuses.AfterCallWork.Id); }
             catch (Exception hubEx) { DiagLog($"HubService hatasi: {hubEx.Message}"); }
 
             DiagLog($"HandleCallEnded: endCallUid={endCallUid}, endCallId={endCallId}, wasRecording={wasRecording}");
@@ -1288,12 +1289,12 @@ public class Dialer : ComponentBase, IAsyncDisposable
                 _callEndProcessing = false;
             }
         });
-        // Five seconds after the call ends, the agent status moves from 6 back to 2. This runs
+        // Five seconds after the call ends, the agent status moves from AfterCallWork back to Available. This runs
         // even when the end was ignored as a duplicate.
         _ = Task.Run(async () =>
         {
             await Task.Delay(5000);
-            await HubService.UpdateStatusAsync(2);
+            await HubService.UpdateStatusAsync(AgentStatuses.Available.Id);
         });
     }
 
@@ -1444,7 +1445,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
         try
         {
             // Backend'e mesgul bildir
-            await HubService.UpdateStatusAsync(5);
+            await HubService.UpdateStatusAsync(AgentStatuses.Busy.Id);
 
             while (attempt < MaxOutboundLineAttempts)
             {
@@ -1507,7 +1508,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
                 Toast.ShowError(statusMessage);
 
                 // Backend'e durum bildir (basarisiz arama)
-                await HubService.UpdateStatusAsync(2);
+                await HubService.UpdateStatusAsync(AgentStatuses.Available.Id);
                 // HandleCallFailed was held back during the attempts, so its callback revert runs here.
                 await RevertCallbackIfUnansweredAsync();
                 return;
@@ -1516,7 +1517,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
             isCallStarting = false;
             statusMessage = "Arama baslatilamadi";
             statusClass = "text-danger";
-            await HubService.UpdateStatusAsync(2);
+            await HubService.UpdateStatusAsync(AgentStatuses.Available.Id);
         }
         catch (Exception ex)
         {
@@ -1527,7 +1528,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
             Toast.ShowError($"Arama hatasi: {ex.Message}");
             currentCallId = null;
             currentCallUid = null;
-            await HubService.UpdateStatusAsync(2);
+            await HubService.UpdateStatusAsync(AgentStatuses.Available.Id);
         }
     }
 
@@ -1735,8 +1736,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
             }
         });
 
-        // Status 6 is sent right away and status 2 five seconds later, matching HandleCallEnded.
-        await HubService.UpdateStatusAsync(6);
+        // AfterCallWork is sent right away and Available five seconds later, matching HandleCallEnded.
+        await HubService.UpdateStatusAsync(AgentStatuses.AfterCallWork.Id);
         var lines = await SipService.GetLinesAsync();
         this.lines = lines.ToList();
         StateHasChanged();
@@ -1744,7 +1745,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
         _ = Task.Run(async () =>
         {
             await Task.Delay(5000);
-            await HubService.UpdateStatusAsync(2);
+            await HubService.UpdateStatusAsync(AgentStatuses.Available.Id);
         });
     }
 

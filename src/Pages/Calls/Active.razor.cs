@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using CallCenter.Shared.DTOs;
+using CallCenter.Shared.Enums;
 using CallCenter.Windows.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -38,9 +39,9 @@ public partial class Active : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        // Users with role id 3 who are not admins are redirected. replace: true keeps this page
+        // Operators who are not admins are redirected. replace: true keeps this page
         // out of back-navigation.
-        if (PermService.CustomerRoleId == 3 && !PermService.IsAdmin)
+        if (PermService.CustomerRoleId == CustomerRoles.Operator.Id && !PermService.IsAdmin)
         {
             NavigationManager.NavigateTo("/dashboard", forceLoad: false, replace: true);
             return;
@@ -106,8 +107,8 @@ public partial class Active : ComponentBase, IDisposable
         if (call != null)
         {
             await SipService.AnswerCallAsync();
-            call.StatusId = 2; // Gorusmede
-            await HubService.UpdateStatusAsync(5);
+            call.StatusId = CallStatuses.InProgress.Id; // Gorusmede
+            await HubService.UpdateStatusAsync(AgentStatuses.Busy.Id);
         }
     }
 
@@ -127,7 +128,7 @@ public partial class Active : ComponentBase, IDisposable
             // buttons for the call's real state.
             var success = await SipService.HoldAsync();
             if (success)
-                call.StatusId = 3; // Beklemede
+                call.StatusId = CallStatuses.OnHold.Id; // Beklemede
         }
     }
 
@@ -138,7 +139,7 @@ public partial class Active : ComponentBase, IDisposable
         {
             var success = await SipService.UnholdAsync();
             if (success)
-                call.StatusId = 2; // Gorusmede
+                call.StatusId = CallStatuses.InProgress.Id; // Gorusmede
         }
     }
 
@@ -173,7 +174,7 @@ public partial class Active : ComponentBase, IDisposable
         await SipService.HangupAsync();
         activeCalls.RemoveAll(c => c.CallId == callId);
         await HubService.NotifyCallEndedAsync(callId);
-        await HubService.UpdateStatusAsync(6);
+        await HubService.UpdateStatusAsync(AgentStatuses.AfterCallWork.Id);
     }
 
     public void Dispose()
