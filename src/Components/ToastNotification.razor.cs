@@ -27,12 +27,11 @@ public class ToastNotification : ComponentBase, IDisposable
         InvokeAsync(() => { toasts.Add(message); StateHasChanged(); });
 
         // Otomatik kapat
-        var captured = message;
         // The continuation runs on the thread pool, which is why the removal and its render also
         // go through InvokeAsync.
         Task.Delay(4000).ContinueWith(_ =>
         {
-            InvokeAsync(() => { toasts.Remove(captured); StateHasChanged(); });
+            InvokeAsync(() => { toasts.Remove(message); StateHasChanged(); });
         });
     }
 

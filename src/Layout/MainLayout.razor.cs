@@ -283,12 +283,10 @@ namespace CallCenter.Windows.Layout
                 return;
             }
 
-            var name = await AuthService.GetFullNameAsync();
-            agentName = name ?? "Kullanici";
+            agentName = await AuthService.GetFullNameAsync() ?? "Kullanici";
 
             await PermService.LoadAsync();
-            var role = CustomerRoles.GetById(PermService.CustomerRoleId);
-            agentRole = role?.Description ?? "Operator";
+            agentRole = CustomerRoles.GetById(PermService.CustomerRoleId)?.Description ?? "Operator";
 
             // Handlers are attached before ConnectAsync so that state changes raised during the
             // connect are not missed.

@@ -161,12 +161,10 @@ public class NavMenu : ComponentBase, IDisposable
     /// </summary>
     private async Task RefreshUserInfo()
     {
-        var name = await AuthService.GetFullNameAsync();
-        fullName = name ?? "Kullanici";
+        fullName = await AuthService.GetFullNameAsync() ?? "Kullanici";
 
         await PermService.LoadAsync();
-        var role = CustomerRoles.GetById(PermService.CustomerRoleId);
-        roleName = role?.Description ?? "Operator";
+        roleName = CustomerRoles.GetById(PermService.CustomerRoleId)?.Description ?? "Operator";
 
         await InvokeAsync(StateHasChanged);
     }

@@ -363,8 +363,7 @@ public class Contacts : ComponentBase
     /// </summary>
     private async Task ToggleFavorite(int id)
     {
-        var result = await CrmContactService.ToggleFavoriteAsync(id);
-        if (result) await RefreshListAsync();
+        if (await CrmContactService.ToggleFavoriteAsync(id)) await RefreshListAsync();
         else Toast.ShowError("Favori durumu guncellenemedi.");
     }
 

@@ -1044,9 +1044,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
             // is.
             _callAnswered = true; // Callback aninda revert edilmeyecek
 
-            var lines = await SipService.GetLinesAsync();
-            this.lines = lines.ToList();
-            var connectedLine = this.lines.FirstOrDefault(l => l.State == LineState.Connected);
+            lines = (await SipService.GetLinesAsync()).ToList();
+            var connectedLine = lines.FirstOrDefault(l => l.State == LineState.Connected);
             // Numara bos ise dogrudan hat bilgisinden guncelle
             if (string.IsNullOrEmpty(phoneNumber) && connectedLine != null)
             {
@@ -1202,8 +1201,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
             DiagLog($"UI sifirlandi. IsCallActive={IsCallActive}, IsInCall={SipService.IsInCall}");
 
             // Hatlari sifirla
-            var lines = await SipService.GetLinesAsync();
-            this.lines = lines.ToList();
+            lines = (await SipService.GetLinesAsync()).ToList();
 
             // Not sync'i durdur ve son notu kaydet
             StopNotesTimer();
@@ -1330,8 +1328,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
     {
         await InvokeAsync(async () =>
         {
-            var lines = await SipService.GetLinesAsync();
-            this.lines = lines.ToList();
+            lines = (await SipService.GetLinesAsync()).ToList();
             StateHasChanged();
         });
     }
@@ -1738,8 +1735,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
 
         // AfterCallWork is sent right away and Available five seconds later, matching HandleCallEnded.
         await HubService.UpdateStatusAsync(AgentStatuses.AfterCallWork.Id);
-        var lines = await SipService.GetLinesAsync();
-        this.lines = lines.ToList();
+        lines = (await SipService.GetLinesAsync()).ToList();
         StateHasChanged();
 
         _ = Task.Run(async () =>

@@ -993,16 +993,16 @@ public class SipAccountForm : ComponentBase
                 EventCallback.Factory.CreateBinder(this, (int value) => newLine.ChannelNumber = value, newLine.ChannelNumber, CultureInfo.InvariantCulture),
                 twoWay: true);
             RenderLineInput(builder, 29, "col-md-4", "Kullanici Adi", "text",
-                BindConverter.FormatValue(newLine.Username, (CultureInfo?)null),
-                EventCallback.Factory.CreateBinder(this, (string? value) => newLine.Username = value!, newLine.Username, (CultureInfo?)null),
+                BindConverter.FormatValue(newLine.Username),
+                EventCallback.Factory.CreateBinder(this, (string? value) => newLine.Username = value!, newLine.Username),
                 twoWay: true);
             RenderLineInput(builder, 30, "col-md-3", "Sifre", "password",
-                BindConverter.FormatValue(newLine.Password, (CultureInfo?)null),
-                EventCallback.Factory.CreateBinder(this, (string? value) => newLine.Password = value!, newLine.Password, (CultureInfo?)null),
+                BindConverter.FormatValue(newLine.Password),
+                EventCallback.Factory.CreateBinder(this, (string? value) => newLine.Password = value!, newLine.Password),
                 twoWay: true);
             RenderLineInput(builder, 31, "col-md-3", "Aciklama", "text",
-                BindConverter.FormatValue(newLine.Description, (CultureInfo?)null),
-                EventCallback.Factory.CreateBinder(this, (string? value) => newLine.Description = value, newLine.Description, (CultureInfo?)null),
+                BindConverter.FormatValue(newLine.Description),
+                EventCallback.Factory.CreateBinder(this, (string? value) => newLine.Description = value, newLine.Description),
                 twoWay: true);
             builder.CloseElement();
 

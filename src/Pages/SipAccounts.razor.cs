@@ -215,7 +215,6 @@ public class SipAccounts : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         await LoadData();
-        return;
     }
 
     /// <summary>
@@ -283,13 +282,11 @@ public class SipAccounts : ComponentBase
     private void OpenCreateForm()
     {
         sipForm.OpenForCreate();
-        return;
     }
 
     private void OpenEditForm(SipAccountListDto sip)
     {
         sipForm.OpenForEdit(sip);
-        return;
     }
 
     /// <summary>

@@ -51,8 +51,7 @@ public partial class History
         {
             // A null body or any failure leaves an empty list, so the page shows the empty state
             // instead of an error.
-            var records = await Http.GetFromJsonAsync<List<CallHistoryItem>>("api/calls/history");
-            callRecords = records ?? [];
+            callRecords = await Http.GetFromJsonAsync<List<CallHistoryItem>>("api/calls/history") ?? [];
         }
         catch (Exception ex)
         {
