@@ -1,9 +1,5 @@
-using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
-
 using CallCenter.Windows.Models;
+using CallCenter.Windows.Services;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -16,8 +12,8 @@ public class AudioSettings : ComponentBase
     private const string ScopeAttribute = "b-ho7nlbrcyf";
 
     [Inject] private HttpClient Http { get; set; } = null!;
-    [Inject] private CallCenter.Windows.Services.SecureStorage Storage { get; set; } = null!;
-    [Inject] private CallCenter.Windows.Services.ISipService SipService { get; set; } = null!;
+    [Inject] private SecureStorage Storage { get; set; } = null!;
+    [Inject] private ISipService SipService { get; set; } = null!;
 
     private bool isOpen;
     private bool isLoading;
@@ -108,12 +104,12 @@ public class AudioSettings : ComponentBase
                     builder.AddAttribute(37, ScopeAttribute);
                     builder.AddMarkupContent(38, "<label class=\"audio-label\" b-ho7nlbrcyf><i class=\"bi bi-speaker-fill me-1\" b-ho7nlbrcyf></i>Hoparlor\n                        </label>");
 
-                    foreach (var spk in speakers)
+                    foreach (var speaker in speakers)
                     {
-                        bool isSelected = spk.DeviceIndex == selectedSpeakerIndex;
+                        bool isSelected = speaker.DeviceIndex == selectedSpeakerIndex;
                         builder.OpenElement(39, "div");
                         builder.AddAttribute(40, "class", "audio-device " + (isSelected ? "selected" : ""));
-                        builder.AddAttribute(41, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectSpeaker(spk.DeviceIndex)));
+                        builder.AddAttribute(41, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectSpeaker(speaker.DeviceIndex)));
                         builder.AddAttribute(42, ScopeAttribute);
                         builder.OpenElement(43, "i");
                         builder.AddAttribute(44, "class", "bi " + (isSelected ? "bi-check-circle-fill text-success" : "bi-circle"));
@@ -122,7 +118,7 @@ public class AudioSettings : ComponentBase
                         builder.AddMarkupContent(46, "\n                                ");
                         builder.OpenElement(47, "span");
                         builder.AddAttribute(48, ScopeAttribute);
-                        builder.AddContent(49, spk.DeviceName);
+                        builder.AddContent(49, speaker.DeviceName);
                         builder.CloseElement();
                         builder.CloseElement();
                     }
@@ -187,13 +183,13 @@ public class AudioSettings : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         var savedMic = await Storage.GetAsync("audio_input_device");
-        var savedSpk = await Storage.GetAsync("audio_output_device");
+        var savedSpeaker = await Storage.GetAsync("audio_output_device");
         var savedEcho = await Storage.GetAsync("audio_echo_guard");
 
-        if (savedMic != null && int.TryParse(savedMic, out int mi))
-            selectedMicIndex = mi;
-        if (savedSpk != null && int.TryParse(savedSpk, out int si))
-            selectedSpeakerIndex = si;
+        if (savedMic != null && int.TryParse(savedMic, out int micIndex))
+            selectedMicIndex = micIndex;
+        if (savedSpeaker != null && int.TryParse(savedSpeaker, out int speakerIndex))
+            selectedSpeakerIndex = speakerIndex;
         if (savedEcho != null && bool.TryParse(savedEcho, out bool echo))
             echoGuardEnabled = echo;
 

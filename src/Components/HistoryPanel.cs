@@ -179,10 +179,10 @@ namespace CallCenter.Windows.Components
             builder.AddAttribute(3, "class", "table table-sm table-hover mb-0");
             builder.AddMarkupContent(4, "<thead class=\"table-light\"><tr><th style=\"width:28px;\"></th>\r\n                        <th>Arayan</th>\r\n                        <th>Aranan</th>\r\n                        <th>Durum</th>\r\n                        <th>Tarih</th>\r\n                        <th>Sure</th></tr></thead>");
             builder.OpenElement(5, "tbody");
-            foreach (var r in filteredRecords)
+            foreach (var record in filteredRecords)
             {
-                var direction = CallDirections.GetById(r.DirectionId);
-                var status = CallStatuses.GetById(r.StatusId);
+                var direction = CallDirections.GetById(record.DirectionId);
+                var status = CallStatuses.GetById(record.StatusId);
                 builder.OpenElement(6, "tr");
 
                 builder.OpenElement(7, "td");
@@ -198,12 +198,12 @@ namespace CallCenter.Windows.Components
 
                 builder.OpenElement(12, "td");
                 builder.AddAttribute(13, "class", "fw-medium small");
-                builder.AddContent(14, r.CallerNumber);
+                builder.AddContent(14, record.CallerNumber);
                 builder.CloseElement();
 
                 builder.OpenElement(15, "td");
                 builder.AddAttribute(16, "class", "small");
-                builder.AddContent(17, r.CalleeNumber);
+                builder.AddContent(17, record.CalleeNumber);
                 builder.CloseElement();
 
                 builder.OpenElement(18, "td");
@@ -219,12 +219,12 @@ namespace CallCenter.Windows.Components
                 builder.AddAttribute(25, "style", "font-size:0.7rem;");
                 // Day and month only, no year, so calls from different years on the same date look
                 // identical; ToLocalTime assumes StartedAt arrives as UTC or unspecified.
-                builder.AddContent(26, r.StartedAt.ToLocalTime().ToString("dd.MM HH:mm"));
+                builder.AddContent(26, record.StartedAt.ToLocalTime().ToString("dd.MM HH:mm"));
                 builder.CloseElement();
 
                 builder.OpenElement(27, "td");
                 builder.AddAttribute(28, "class", "fw-medium small");
-                builder.AddContent(29, FormatDuration(r.DurationSeconds));
+                builder.AddContent(29, FormatDuration(record.DurationSeconds));
                 builder.CloseElement();
 
                 builder.CloseElement();

@@ -18,8 +18,8 @@ public class TasksPanel : ComponentBase, IDisposable
     [Inject] private WindowsHubService HubService { get; set; } = default!;
     [Inject] private ToastService Toast { get; set; } = default!;
     [Inject] private HttpClient Http { get; set; } = default!;
-    [Parameter] public Microsoft.AspNetCore.Components.EventCallback<string> OnCallRequested { get; set; }
-    [Parameter] public Microsoft.AspNetCore.Components.EventCallback<int?> OnActiveCallbackChanged { get; set; }
+    [Parameter] public EventCallback<string> OnCallRequested { get; set; }
+    [Parameter] public EventCallback<int?> OnActiveCallbackChanged { get; set; }
 
     private string activeTab = "campaign";
     private bool isLoading;

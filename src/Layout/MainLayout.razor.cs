@@ -262,9 +262,9 @@ namespace CallCenter.Windows.Layout
     {
         get
         {
-            var ts = AgentStatuses.GetById(currentStatusId);
-            if (ts is null) return "Cevrimdisi";
-            return StatusDisplayNames.TryGetValue(ts.SystemName, out var display) ? display : ts.SystemName;
+            var status = AgentStatuses.GetById(currentStatusId);
+            if (status is null) return "Cevrimdisi";
+            return StatusDisplayNames.TryGetValue(status.SystemName, out var display) ? display : status.SystemName;
         }
     }
 

@@ -1,11 +1,10 @@
-using System;
-using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
-using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using CallCenter.Shared.DTOs;
 using CallCenter.Windows.Services;
 using CallCenter.Windows.Layout;
 
@@ -13,7 +12,7 @@ namespace CallCenter.Windows.Pages
 {
     [Layout(typeof(LoginLayout))]
     [Route("/change-password")]
-    [Microsoft.AspNetCore.Authorization.Authorize]
+    [Authorize]
     public class ChangePassword : ComponentBase
     {
         /// <summary>
@@ -210,7 +209,7 @@ namespace CallCenter.Windows.Pages
 
             try
             {
-                var result = await AuthService.ChangePasswordAsync(new CallCenter.Shared.DTOs.ChangePasswordRequest
+                var result = await AuthService.ChangePasswordAsync(new ChangePasswordRequest
                 {
                     CurrentPassword = model.CurrentPassword,
                     NewPassword = model.NewPassword

@@ -1,7 +1,7 @@
 using System.Net.Http.Json;
-using System.Timers;
 using CallCenter.Shared.DTOs;
 using CallCenter.Shared.Enums;
+using CallCenter.Shared.Helpers;
 using CallCenter.Windows.Components;
 using CallCenter.Windows.Models;
 using CallCenter.Windows.Services;
@@ -76,7 +76,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
     private string phoneNumber
     {
         get => _phoneNumber;
-        set => _phoneNumber = Shared.Helpers.PhoneHelper.Sanitize(value);
+        set => _phoneNumber = PhoneHelper.Sanitize(value);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -818,10 +818,10 @@ public class Dialer : ComponentBase, IAsyncDisposable
         var savedSpkVol = await Storage.GetAsync("audio_spk_volume");
         // Saved volumes are stored as whole percents, 0 to 100, and applied as 0.0 to 1.0. For
         // example, 75 becomes 0.75.
-        if (savedMicVol != null && int.TryParse(savedMicVol, out var mv))
-            SipService.SetMicrophoneVolume(mv / 100f);
-        if (savedSpkVol != null && int.TryParse(savedSpkVol, out var sv))
-            SipService.SetSpeakerVolume(sv / 100f);
+        if (savedMicVol != null && int.TryParse(savedMicVol, out var micPercent))
+            SipService.SetMicrophoneVolume(micPercent / 100f);
+        if (savedSpkVol != null && int.TryParse(savedSpkVol, out var speakerPercent))
+            SipService.SetSpeakerVolume(speakerPercent / 100f);
 
         // SIP zaten register olmussa tekrar init etme
         if (SipService.IsRegistered)
@@ -1544,7 +1544,7 @@ public class Dialer : ComponentBase, IAsyncDisposable
         if (string.IsNullOrWhiteSpace(prefix))
             return displayNumber;
 
-        var normalizedPrefix = Shared.Helpers.PhoneHelper.Sanitize(prefix);
+        var normalizedPrefix = PhoneHelper.Sanitize(prefix);
         if (string.IsNullOrWhiteSpace(normalizedPrefix) || displayNumber.StartsWith(normalizedPrefix, StringComparison.Ordinal))
             return displayNumber;
 
@@ -1690,8 +1690,8 @@ public class Dialer : ComponentBase, IAsyncDisposable
                 var hangupTask = Task.Run(async () => await SipService.HangupAsync());
                 // Hangup is given ten seconds. After that, the sync continues anyway so the call
                 // record is still closed. The hangup task itself is not cancelled.
-                var result = await Task.WhenAny(hangupTask, Task.Delay(10000));
-                if (result != hangupTask)
+                var completedTask = await Task.WhenAny(hangupTask, Task.Delay(10000));
+                if (completedTask != hangupTask)
                     DiagLog("EndCall: HangupAsync 10sn timeout! Devam ediliyor.");
                 else
                     DiagLog("EndCall: HangupAsync tamamlandi.");

@@ -222,7 +222,7 @@ public class SipAccountForm : ComponentBase
         isVisible = true;
         StateHasChanged();
 
-        // Hatlarý yukle
+        // Hatlari yukle
         await LoadLinesAsync(sip.Id);
     }
 
